@@ -1,0 +1,121 @@
+using System;
+using System.Buffers.Binary;
+using System.IO;
+using System.Text;
+using Ixdalin.Net.Amc.Communications.Legacy;
+
+namespace Ixdalin.Net.Amc.Communications.FirmwareManagement
+{
+    public static class FirmwareMetadataExtractor
+    {
+        private const int _encodedFirmwareHeaderSize = 680;
+        private const int _decodedFirmwareHeaderSize = 512;
+
+        public static FirmwareMetadata FromFirmwareStreamHeader(Stream firmwareStream)
+        {
+            if (firmwareStream == null)
+            {
+                throw new ArgumentNullException(nameof(firmwareStream));
+            }
+            if (firmwareStream.Length < _encodedFirmwareHeaderSize)
+            {
+                throw new ArgumentException("The given stream cannot contain firmware metadata.", nameof(firmwareStream));
+            }
+            if (firmwareStream.CanRead == false)
+            {
+                throw new ArgumentException("Cannot read data from the given stream.");
+            }
+            // A non-seekable stream is accepted only if it already sits at the start. The header
+            // is always read from offset 0.
+            if (firmwareStream.Position != 0)
+            {
+                if (firmwareStream.CanSeek == false)
+                {
+                    throw new ArgumentException("Cannot seek to the correct header position in the given stream");
+                }
+                firmwareStream.Seek(0, SeekOrigin.Begin);
+            }
+
+            byte[] buffer = new byte[_encodedFirmwareHeaderSize];
+            firmwareStream.Read(buffer, 0, _encodedFirmwareHeaderSize);
+
+            return FromEncodedFirmwareHeader(buffer);
+        }
+
+        public static FirmwareMetadata FromEncodedFirmwareHeader(ReadOnlySpan<byte> encodedHeader)
+        {
+            // Only the first 680 bytes are decoded. Any bytes after them are ignored.
+            if (encodedHeader.Length < _encodedFirmwareHeaderSize)
+            {
+                throw new ArgumentException("The given header cannot contain firmware metadata.", nameof(encodedHeader));
+            }
+
+            // Code43.Convert4To3 decodes the 680 encoded bytes into this 512-byte buffer, which
+            // the decoded-length check then accepts.
+            byte[] buffer = new byte[_decodedFirmwareHeaderSize];
+            Code43.Convert4To3(encodedHeader.Slice(0, _encodedFirmwareHeaderSize), buffer);
+
+            return FromFirmwareHeader(buffer);
+        }
+
+        public static FirmwareMetadata FromFirmwareHeader(ReadOnlySpan<byte> header)
+        {
+            if (header.Length < _decodedFirmwareHeaderSize)
+            {
+                throw new ArgumentException("The given header cannot contain firmware metadata.", nameof(header));
+            }
+
+            FirmwareVersion classicVersion = ExtractClassicFirmwareVersion(header);
+            ExtendedFirmwareFlags extendedFlags = ExtractExtendedFlags(header);
+
+            string? modernVersion = null;
+            string? modernVariant = null;
+
+            // Without this flag the modern fields are never read and stay null, so callers can
+            // tell "absent" apart from an empty string.
+            if (extendedFlags.HasFlag(ExtendedFirmwareFlags.HasModernVersion))
+            {
+                // modern firmware is available
+                modernVersion = ExtractModernFirmwareVersion(header);
+                modernVariant = ExtractModernFirmwareVariant(header);
+            }
+
+            return new FirmwareMetadata(classicVersion,
+                                        modernVersion, modernVariant,
+                                        extendedFlags.HasFlag(ExtendedFirmwareFlags.SupportsSmartSec));
+        }
+
+        private static FirmwareVersion ExtractClassicFirmwareVersion(ReadOnlySpan<byte> header)
+        {
+            // Bytes 32 to 51. Unlike the modern fields, this text is passed on untrimmed.
+            return new FirmwareVersion(Encoding.ASCII.GetString(header.Slice(32, 20)));
+        }
+
+        private static string ExtractModernFirmwareVersion(ReadOnlySpan<byte> header)
+        {
+            // Bytes 352 to 415. Trailing NULs and spaces are trimmed, so an all-padding field
+            // becomes an empty string, not null.
+            return Encoding.ASCII.GetString(header.Slice(352, 64)).TrimEnd('\0', ' ');
+        }
+
+        private static string ExtractModernFirmwareVariant(ReadOnlySpan<byte> header)
+        {
+            // Bytes 320 to 351, trimmed the same way as the modern version.
+            return Encoding.ASCII.GetString(header.Slice(320, 32)).TrimEnd('\0', ' ');
+        }
+
+        private static ExtendedFirmwareFlags ExtractExtendedFlags(ReadOnlySpan<byte> header)
+        {
+            // Bytes 17 to 19 must hold the marker "FFS". Without it the header carries no extended
+            // flags, so the modern version, the variant and secure key support all read as absent.
+            if (header[17] != 'F' || header[18] != 'F' || header[19] != 'S')
+            {
+                return ExtendedFirmwareFlags.None;
+            }
+
+            // The flags are a 16-bit little-endian value at bytes 20 and 21. Only those two bytes
+            // are read, though the slice runs to the end of the header.
+            return (ExtendedFirmwareFlags)BinaryPrimitives.ReadUInt16LittleEndian(header.Slice(20));
+        }
+    }
+}

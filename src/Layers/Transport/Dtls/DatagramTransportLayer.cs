@@ -1,0 +1,163 @@
+/*
+ * Presents an IDtlsClient as an asynchronous transport layer. ConnectAsync runs the blocking
+ * handshake on a pool thread and then starts a background loop that polls Receive and pushes each
+ * decrypted datagram to WhenPacketReceived. SendAsync serializes blocking sends behind an async
+ * lock. Both paths store their tokens in DtlsCancellationTokenAccessor inside the worker delegate,
+ * because the BouncyCastle calls underneath take no token and read them from that async-local
+ * state. Dispose closes the client first, then cancels the receive loop and disposes the subject.
+ */
+using System;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+using Ixdalin.Net.Amc.Communications.Extensions;
+using Nito.AsyncEx;
+using System.Reactive.Linq;
+using System.Reactive.Subjects;
+
+namespace Ixdalin.Net.Amc.Communications.Layers.Transport.Dtls;
+
+internal sealed class DatagramTransportLayer : IDtlsTransportLayer
+{
+   private const int _mtuSize = 1500;
+   private readonly IDtlsClient _dtlsClient;
+   private readonly Subject<IReceivedResult> _whenPacketReceived = new();
+   /// <summary>
+   /// One source serves the whole lifetime of the layer: its token stops the receive loop, and it
+   /// is cancelled only in Dispose.
+   /// </summary>
+   private readonly CancellationTokenSource _receiveCancellationTokenSource = new();
+   /// <summary>
+   /// Read lazily by GetUsedKeyType, so it reports the key type chosen during the handshake rather
+   /// than the one known at construction.
+   /// </summary>
+   private readonly Func<DtlsKeyType> _keyTypeAccessor;
+   private readonly AsyncLock _mutex = new();
+   private bool _disposed;
+
+   public DatagramTransportLayer(IDtlsClient dtlsClient, Func<DtlsKeyType> keyTypeAccessor)
+   {
+      _dtlsClient = dtlsClient ?? throw new ArgumentNullException(nameof(dtlsClient));
+      _keyTypeAccessor = keyTypeAccessor ?? throw new ArgumentNullException(nameof(keyTypeAccessor));
+   }
+
+   public DatagramTransportLayer(IDtlsClient dtlsClient)
+   {
+      _dtlsClient = dtlsClient ?? throw new ArgumentNullException(nameof(dtlsClient));
+   }
+
+   public IPAddress HostIpAddress => null;
+   public DtlsKeyType GetUsedKeyType() => _keyTypeAccessor();
+
+   public async Task ConnectAsync(CancellationToken cancellationToken)
+   {
+      ThrowIfObjectIsDisposed();
+      await Task.Run(() =>
+      {
+         // Set inside the delegate so the values live in the worker's async flow, which is the
+         // flow that Connect's blocking calls into the datagram adapter run on.
+         DtlsCancellationTokenAccessor.SendCancellationToken = cancellationToken;
+         DtlsCancellationTokenAccessor.ReceiveCancellationToken = _receiveCancellationTokenSource.Token;
+
+         _dtlsClient.Connect();
+      }, cancellationToken).ConfigureAwait(false);
+      // Started only after a successful handshake; the task is not awaited, so the loop runs until
+      // cancellation or disposal.
+      ReceiverBackgroundAsync(_receiveCancellationTokenSource.Token);
+   }
+
+   public Task SendAsync(byte[] datagram, CancellationToken cancellationToken)
+   {
+      ThrowIfObjectIsDisposed();
+
+      if (datagram == null)
+      {
+         throw new ArgumentNullException(nameof(datagram));
+      }
+
+      if (datagram.Length == 0)
+      {
+         throw new ArgumentException("The given datagram is empty", nameof(datagram));
+      }
+
+      return Task.Run(async () =>
+      {
+         DtlsCancellationTokenAccessor.SendCancellationToken = cancellationToken;
+         // The lock keeps concurrent SendAsync calls from entering the DTLS transport at the same
+         // time.
+         using (await _mutex.LockAsync(cancellationToken).ConfigureAwait(false))
+         {
+            _dtlsClient.Send(datagram, 0, datagram.Length);
+         }
+      }, cancellationToken);
+   }
+
+   public IObservable<IReceivedResult> WhenPacketReceived => _whenPacketReceived.AsObservable();
+
+   public void Dispose()
+   {
+      if (_disposed)
+      {
+         return;
+      }
+
+      _dtlsClient?.Close();
+
+      _receiveCancellationTokenSource?.Cancel();
+      _receiveCancellationTokenSource?.Dispose();
+      _whenPacketReceived?.Dispose();
+
+      _disposed = true;
+   }
+
+   private Task ReceiverBackgroundAsync(CancellationToken cancellationToken) =>
+      Task.Run(() =>
+      {
+         var receivedBytes = new byte[_mtuSize];
+         var waitTimeInMs = (int)DefaultTimeIntervals.WaitTimeInMs;
+
+         while (true)
+         {
+            try
+            {
+               cancellationToken.ThrowIfCancellationRequested();
+
+               // Only a positive count publishes anything; -1 on timeout or 0 from a missing
+               // client just loops again.
+               var numberOfReceivedBytes = _dtlsClient?.Receive(receivedBytes, 0, receivedBytes.Length, waitTimeInMs) ?? 0;
+               if (numberOfReceivedBytes > 0)
+               {
+                  // The buffer is reused on every pass, so only the received prefix is copied into
+                  // a new array before it is published.
+                  var result = new DtlsReceivedResult(receivedBytes.Take(numberOfReceivedBytes).ToArray());
+                  _whenPacketReceived.SafeOnNext(result);
+               }
+            }
+            catch (OperationCanceledException)
+            {
+               // Cancellation ends the stream as a normal completion rather than as an error.
+               _whenPacketReceived.SafeOnCompleted();
+               break;
+            }
+            catch (ObjectDisposedException)
+            {
+               _whenPacketReceived.SafeOnCompleted();
+               break;
+            }
+            catch (Exception e)
+            {
+               // Other failures are reported to subscribers while the loop keeps polling.
+               _whenPacketReceived.SafeOnError(e);
+            }
+         }
+      });
+
+   private void ThrowIfObjectIsDisposed()
+   {
+      if (_disposed)
+      {
+         throw new ObjectDisposedException(GetType().FullName);
+      }
+   }
+}

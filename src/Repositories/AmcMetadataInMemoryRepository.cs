@@ -1,0 +1,70 @@
+/*
+ * Keeps the latest metadata for each device endpoint in memory and shares it through one lazily
+ * built instance. Keys compare with EndPointEqualityComparer instead of the default EndPoint
+ * equality. AddOrUpdate inserts or replaces an entry, while GetByEndPoint returns null for
+ * endpoints it has never seen.
+ */
+using System.Collections.Concurrent;
+using System.Net;
+using Ixdalin.Net.Amc.Communications.SessionManagement;
+
+namespace Ixdalin.Net.Amc.Communications.Repositories;
+
+internal sealed class AmcMetadataInMemoryRepository : IAmcMetadataRepository
+{
+	/// <summary>
+	/// Lazy builds the shared instance on the first GetInstance call. The public constructor still
+	/// allows separate, unshared repositories.
+	/// </summary>
+	private static readonly Lazy<AmcMetadataInMemoryRepository> _lazyRepository = new(() => new AmcMetadataInMemoryRepository());
+	private readonly ConcurrentDictionary<EndPoint, AmcMetadata> _repository;
+
+	public AmcMetadataInMemoryRepository()
+	{
+		_repository = new ConcurrentDictionary<EndPoint, AmcMetadata>(new EndPointEqualityComparer());
+	}
+
+	public static IAmcMetadataRepository GetInstance()
+	{
+		return _lazyRepository.Value;
+    }
+
+	public void AddOrUpdate(EndPoint endPoint, AmcMetadata amcMetaData)
+	{
+		if (endPoint == null)
+		{
+			throw new ArgumentNullException(nameof(endPoint));
+		}
+		if (amcMetaData == null)
+		{
+			throw new ArgumentNullException(nameof(amcMetaData));
+		}
+
+		// TryUpdate replaces the value only while the stored value is still the one just read.
+		if (_repository.TryGetValue(endPoint, out var amcMetadata))
+		{
+#pragma warning disable CA1806
+			_repository.TryUpdate(endPoint, amcMetaData, amcMetadata);
+		}
+		else
+		{
+			_repository.TryAdd(endPoint, amcMetaData);
+		}
+#pragma warning restore CA1806
+
+	}
+
+	public AmcMetadata? GetByEndPoint(EndPoint endPoint)
+	{
+		if (endPoint == null)
+		{
+			throw new ArgumentNullException(nameof(endPoint));
+		}
+		// An unknown endpoint yields null rather than an exception.
+		if (!_repository.TryGetValue(endPoint, out var amcMetadata))
+		{
+			return null;
+		}
+		return amcMetadata;
+	}
+}
