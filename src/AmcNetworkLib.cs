@@ -140,6 +140,8 @@ namespace Ixdalin.Net.Amc.Communications {
         /// <summary>
         /// Gets the device communication salt.
         /// </summary>
+        // Every instance holds a non-null salt, so callers can read Dcs.MacAddress and
+        // Dcs.SerialNumber without a null check.
         public DeviceCommunicationSalt Dcs { get; }
     }
 
@@ -187,6 +189,8 @@ namespace Ixdalin.Net.Amc.Communications {
         /// <summary>
         /// Gets the client.
         /// </summary>
+        // Unlike the one-argument constructor, a null action is rejected rather than replaced
+        // by the no-op.
         public TClient Client { get; }
 
         /// <summary>
@@ -267,7 +271,9 @@ namespace Ixdalin.Net.Amc.Communications {
         /// The serial number runs from index 14 to the end of the string, directly after the 'S'
         /// marker at index 13.
         /// </summary>
+        // Start index of Serial number following the fixed string ";SN:"
         private const int _startIndexOfSerialNumber = 14;
+        /// Index 13 must hold 'S' (case-insensitive); the serial number starts one past it.
         private const int _serialNumberPrefixStartIndex = 13;
         /// <summary>
         /// Used as the length of the one-character 'S' marker read at index 13, not as the length
@@ -290,6 +296,7 @@ namespace Ixdalin.Net.Amc.Communications {
 
             // Validation runs before any Substring call, so the fixed indexes below always fall
             // inside a string of length 28 or 32.
+            // An empty string also throws ArgumentNullException here, not FormatException.
             if (!IsValidDcs(dcs))
             {
                 throw new FormatException("Invalid DCS format.");
@@ -324,6 +331,10 @@ namespace Ixdalin.Net.Amc.Communications {
         /// </summary>
         /// <param name="dcs">The DCS string.</param>
         /// <returns><c>True</c> if the dcs string has the required length of 28 or 32 and is prefixed with "M". Otherwise <c>false</c>.</returns>
+        // The serial number runs to the end of the string, so it is 14 characters for a
+        // 28-character DCS and 18 for a 32-character one.
+        // PhysicalAddress.Parse throws FormatException if those 12 characters are not hex
+        // digits, even after IsValidDcs passed.
         private static bool IsValidDcs(string dcs)
         {
             // Pattern matching binds tighter than &&, so the length test is evaluated whole; the
@@ -588,6 +599,8 @@ namespace Ixdalin.Net.Amc.Communications {
         {
             if (masterKey?.Length == 0)
             {
+                // A null master key is passed through to the derivation; only an empty, non-null array
+                // is rejected.
                 throw new ArgumentNullException(nameof(masterKey));
             }
 
@@ -699,8 +712,11 @@ namespace Ixdalin.Net.Amc.Communications.SessionManagement {
         /// one shared instance and affects sessions created afterwards.
         /// </summary>
         private static ITransportLayerExtensionsWrapper _transportLayerExtensionsWrapper;
+        /// The service inventory client factory is used with different multiplexers, including support testing.
         private static IServiceInventoryClientFactory _serviceInventoryClientFactory;
+        /// The UDP session manager.
         private static ISessionManager<IUdpTransportLayer> _udpSessionManager;
+        /// The DTLS transport layer factory.
         private static IDtlsTransportLayerFactory _dtlsTransportLayerFactory;
 
         /// <summary>
@@ -728,6 +744,7 @@ namespace Ixdalin.Net.Amc.Communications.SessionManagement {
         /// <returns>The <see cref="DtlsSessionManager"/> instance.</returns>
         public static ISessionManager<IDtlsTransportLayer> GetInstance(
             ITransportLayerExtensionsWrapper transportLayerExtensionsWrapper,
+            /// Creates a new instance of the <see cref="IDtlsTransportLayer"/>.
             IServiceInventoryClientFactory serviceInventoryClientFactory,
             ISessionManager<IUdpTransportLayer> udpSessionManager,
             IDtlsTransportLayerFactory dtlsTransportLayerFactory)
@@ -766,12 +783,18 @@ namespace Ixdalin.Net.Amc.Communications.SessionManagement {
                         () => this.CleanupSession(endPoint, session));
                 }
 
+                // Both layers start null so the catch can dispose exactly what was created before
+                // a failure.
+                // Each caller gets its own wrapper; disposing it lowers the shared count
+                // instead of closing the layer.
                 IUdpTransportLayer udpTransportLayer = null;
                 IDtlsTransportLayer dtlsTransportLayer = null;
                 try
                 {
                     // The UDP layer is taken from the UDP session manager, and the cached session
                     // later disposes it together with the DTLS layer.
+                    // This takes a reference on the shared UDP session; it is returned through
+                    // LowerLayer.Dispose in CleanupSession or in the catch below.
                     udpTransportLayer = await _udpSessionManager.GetOrCreateSessionAsync(endPoint, cancellationToken).ConfigureAwait(false);
                     // Two separate checks, SmartSec support and then the advertised DTLS service,
                     // must both pass before any handshake is tried.
@@ -782,6 +805,8 @@ namespace Ixdalin.Net.Amc.Communications.SessionManagement {
 
                     // The DTLS handshake runs over the Normal channel of the UDP layer, the same
                     // channel used for the inventory query.
+                    // Capability and inventory checks run over plain UDP before any DTLS handshake
+                    // is attempted.
                     var normalMultiplexLayer = new MultiplexLayer(ServiceLayer.Normal, udpTransportLayer);
                     var serviceInventoryClient = _serviceInventoryClientFactory.Create(normalMultiplexLayer);
                     if (!await serviceInventoryClient
@@ -800,6 +825,8 @@ namespace Ixdalin.Net.Amc.Communications.SessionManagement {
                     var newSession = new CachedSession(dtlsTransportLayer, udpTransportLayer);
                     if (!this._sessions.TryAdd(endPoint, newSession))
                     {
+                        // Adding can only fail if an entry appeared outside this lock, since the
+                        // lookup above ran under the same lock.
                         throw new InvalidOperationException("Failed to add session to session cache.");
                     }
 
@@ -834,6 +861,8 @@ namespace Ixdalin.Net.Amc.Communications.SessionManagement {
             }
         }
 
+        // Removing the entry does not dispose it; wrappers still out keep using it and
+        // clean it up when their count reaches zero.
         private void CleanupSession(EndPoint endPoint, CachedSession session)
         {
             if (endPoint == null)
@@ -850,6 +879,8 @@ namespace Ixdalin.Net.Amc.Communications.SessionManagement {
             // lock in blocking mode.
             using (this._locks.GetOrAdd(endPoint, _ => new AsyncLock()).Lock())
             {
+                // The synchronous Lock blocks the calling thread, so CleanupSession must not run while
+                // the same endpoint's lock is held.
                 session.ReferenceCount--;
 
                 // Example: count 2 drops to 1 and nothing happens; the next dispose drops it to 0
@@ -861,7 +892,10 @@ namespace Ixdalin.Net.Amc.Communications.SessionManagement {
                     var entry = new KeyValuePair<EndPoint, CachedSession>(endPoint, session);
                     this._sessions.TryRemove(entry);
                     // The DTLS layer is disposed before the UDP layer beneath it.
+                    // Removal matches both key and value, so a newer session cached for the
+                    // endpoint after ForceNewSession is not removed.
                     session.TransportLayer.Dispose();
+                    // The DTLS layer is disposed before the UDP layer it runs on.
                     session.LowerLayer.Dispose();
                 }
             }
@@ -904,6 +938,8 @@ namespace Ixdalin.Net.Amc.Communications.SessionManagement {
             public IPAddress HostIpAddress => this._wrappedLayer.HostIpAddress;
 
             /// <inheritdoc/>
+            // Exchange with null makes Dispose idempotent and thread-safe: the count is
+            // decremented only once per wrapper.
             public Task ConnectAsync(CancellationToken cancellationToken)
             {
                 return this._wrappedLayer.ConnectAsync(cancellationToken);
@@ -949,6 +985,7 @@ namespace Ixdalin.Net.Amc.Communications.SessionManagement {
             /// <summary>
             /// Gets or sets the reference count.
             /// </summary>
+            // The creator holds the first reference; each later cache hit adds one.
             public int ReferenceCount { get; set; }
 
             /// <summary>

@@ -51,7 +51,7 @@ namespace Ixdalin.Net.Amc.Communications.AccessManagement
             {
                 // The property builds a new filtered sequence on each read, and each subscriber
                 // deserializes every incoming packet itself.
-                return from packet in _transportLayer.WhenPacketReceived.Where(SdebPacketPredicate())
+                return from packet in _transportLayer.WhenPacketReceived.Select(result => result.ReceivedBytes).Where(SdebPacketPredicate())
                        select _accessPacketSerializer.Deserialize(packet, 0, packet.Length);
             }
         }

@@ -3,7 +3,7 @@ namespace Ixdalin.Net.Amc.Communications.AccessManagement
 /// <summary>
 /// This interface defines a packet that is used by AccessManagementClient.
 /// </summary>
-internal interface IAccessPacket
+public interface IAccessPacket
     {
         /// <summary>
         /// Type of the packet.

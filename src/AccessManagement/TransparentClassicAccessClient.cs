@@ -46,6 +46,6 @@ namespace Ixdalin.Net.Amc.Communications.AccessManagement
         /// Unlike ClassicAccessClient, no marker filter is applied, so subscribers see all traffic
         /// on the transport.
         /// </summary>
-        public IObservable<byte[]> WhenPacketReceived => _transportLayer.WhenPacketReceived;
+        public IObservable<byte[]> WhenPacketReceived => System.Reactive.Linq.Observable.Select(_transportLayer.WhenPacketReceived, result => result.ReceivedBytes);
     }
 }

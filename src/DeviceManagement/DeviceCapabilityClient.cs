@@ -1,35 +1,56 @@
-using System;
-using System.Threading;
-using System.Threading.Tasks;
-using Ixdalin.Net.Amc.Communications.Extensions;
-using Ixdalin.Net.Amc.Communications.Layers.Transport;
-
-namespace Ixdalin.Net.Amc.Communications.DeviceManagement;
-
-internal sealed class DeviceCapabilityClient : IDeviceCapabilityClient
+namespace Ixdalin.Net.Amc.Communications.DeviceManagement
 {
-    private readonly ITransportLayer _udpTransportLayer;
+    using System;
+    using System.Threading;
+    using System.Threading.Tasks;
+    using Ixdalin.Net.Amc.Communications.Layers.Transport;
+    using ITransportLayerExtensions = Ixdalin.Net.Amc.Communications.Extensions.TransportLayerExtensions;
 
-    public DeviceCapabilityClient(ITransportLayer udpTransportLayer)
+    /// <inheritdoc />
+    internal sealed class DeviceCapabilityClient : IDeviceCapabilityClient
     {
-        _udpTransportLayer = udpTransportLayer ?? throw new ArgumentNullException(nameof(udpTransportLayer));
-    }
+        /// <summary>
+        /// Transport layer used for UDP communications
+        /// </summary>
+        private readonly ITransportLayer _udpTransportLayer;
 
-    public async Task<bool> IsSmartSecSupportedAsync(CancellationToken cancellationToken = default(CancellationToken))
-    {
-        using CancellationTokenSource linkedCancellationSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        linkedCancellationSource.CancelAfter(DefaultTimeIntervals.Timeout);
+        /// <summary>
+        /// Initializes a new instance of the <see cref="DeviceCapabilityClient"/> class.
+        /// </summary>
+        /// <param name="udpTransportLayer">Transport layer with the target device configuration</param>
+        /// <exception cref="ArgumentNullException"><paramref name="udpTransportLayer"/> is null</exception>
+        public DeviceCapabilityClient(ITransportLayer udpTransportLayer)
+        {
+            this._udpTransportLayer = udpTransportLayer ?? throw new ArgumentNullException(nameof(udpTransportLayer));
+        }
 
-        return await _udpTransportLayer.IsSmartSecSupportedAsync(linkedCancellationSource.Token).ConfigureAwait(false);
-    }
+        /// <inheritdoc />
+        public async Task<bool> IsSmartSecSupportedAsync(CancellationToken cancellationToken = default)
+        {
+            // The linked source cancels when either the caller's token fires or the default
+            // timeout elapses, so a device that never answers cannot block the call forever.
+            using (var linkedCancellationSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
+            {
+                // The timeout is applied on top of the caller's token; a caller can shorten the
+                // wait but not extend it past DefaultTimeIntervals.Timeout.
+                linkedCancellationSource.CancelAfter(DefaultTimeIntervals.Timeout);
+                // Disposing the linked source after the await is safe because the result has
+                // already been received; cancellation surfaces as an exception from the transport
+                // call.
+                return await ITransportLayerExtensions.IsSmartSecSupportedAsync(this._udpTransportLayer, linkedCancellationSource.Token);
+            }
+        }
 
-    public async Task<bool> IsHscSessionActiveAsync(CancellationToken cancellationToken = default(CancellationToken))
-    {
-        using CancellationTokenSource linkedCancellationSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        linkedCancellationSource.CancelAfter(DefaultTimeIntervals.Timeout);
-
-        (bool isHscSessionActive, _) = await _udpTransportLayer.IsHscSessionActiveAsync(linkedCancellationSource.Token).ConfigureAwait(false);
-
-        return isHscSessionActive;
+        /// <inheritdoc />
+        public async Task<bool> IsHscSessionActiveAsync(CancellationToken cancellationToken = default)
+        {
+            using (var linkedCancellationSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
+            {
+                linkedCancellationSource.CancelAfter(DefaultTimeIntervals.Timeout);
+                // Only the first element of the returned tuple is reported as the session state;
+                // the other element is discarded here.
+                return (await ITransportLayerExtensions.IsHscSessionActiveAsync(this._udpTransportLayer, linkedCancellationSource.Token).ConfigureAwait(false)).Item1;
+            }
+        }
     }
 }

@@ -1,65 +1,84 @@
 using System;
 using System.Net;
-using System.Threading.Tasks;
 using System.Threading;
+using System.Threading.Tasks;
+using Ixdalin.Net.Amc.Communications.Exceptions;
 using Ixdalin.Net.Amc.Communications.Extensions;
 using Ixdalin.Net.Amc.Communications.Layers.Transport.Udp;
 using Ixdalin.Net.Amc.Communications.Logger;
 using Ixdalin.Net.Amc.Communications.SessionManagement;
 
-namespace Ixdalin.Net.Amc.Communications.DeviceManagement;
-
-/// <summary>
-/// Default implementation of factory which is able to create <see cref="IDeviceCapabilityClient"/> instances.
-/// </summary>
-public sealed class DeviceCapabilityClientFactory : IDeviceCapabilityClientFactory
+namespace Ixdalin.Net.Amc.Communications.DeviceManagement
 {
-    private readonly IAmcLogger _amcLogger;
-    private readonly ISessionManager<IUdpTransportLayer> _udpSessionManager;
-
+    
+    using Amc.Communications.Logger;
+    
+    using Amc.Communications.NetworkConfiguration;
+    
+    using Layers.Discovery;
+    
+    using Layers.Transport.Udp;
+    
+    using SessionManagement;
+    
     /// <summary>
-    /// Initializes a new instance of the <see cref="DeviceCapabilityClientFactory"/> class.
+    /// Creates capability client sessions over the shared default UDP session manager.
     /// </summary>
-    public DeviceCapabilityClientFactory() : this(new NullAmcLogger())
+    public sealed class DeviceCapabilityClientFactory : IDeviceCapabilityClientFactory
     {
-    }
+        private readonly IAmcLogger _amcLogger;
 
-    /// <summary>
-    /// Initializes a new instance of the <see cref="DeviceCapabilityClientFactory"/> class.
-    /// </summary>
-    /// <param name="amcLogger">The AMC logger.</param>
-    public DeviceCapabilityClientFactory(IAmcLogger amcLogger)
-    {
-        _amcLogger = amcLogger ?? throw new ArgumentNullException(nameof(amcLogger));
-        _udpSessionManager = UdpSessionManager.GetDefaultInstance();
-    }
+        private readonly ISessionManager<IUdpTransportLayer> _udpSessionManager;
 
-    /// <inheritdoc cref="IDeviceCapabilityClientFactory.CreateClientSessionAsync"/>
-    public async Task<IClientSession<IDeviceCapabilityClient>> CreateClientSessionAsync(EndPoint endPoint, CancellationToken cancellationToken = default(CancellationToken))
-    {
-        endPoint.ThrowIfInvalid();
-        IUdpTransportLayer udpTransportLayer = null;
-        using CancellationTokenSource linkedCancellationSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        linkedCancellationSource.CancelAfter(DefaultTimeIntervals.Timeout);
-
-        try
+        public DeviceCapabilityClientFactory()
+            : this(new NullAmcLogger())
         {
-            _amcLogger.LogInformation(endPoint, Direction.None, "Creating device capability client session...");
-            udpTransportLayer = await _udpSessionManager.GetOrCreateSessionAsync(endPoint, cancellationToken).ConfigureAwait(false);
-            var client = new ClientSession<IDeviceCapabilityClient>(new DeviceCapabilityClient(udpTransportLayer), () =>
+        }
+
+        /// <param name="amcLogger">The AMC logger.</param>
+        /// Initializes a new instance of the <see cref="DeviceCapabilityClientFactory"/> class.
+        public DeviceCapabilityClientFactory(IAmcLogger amcLogger)
+        {
+            _amcLogger = amcLogger ?? throw new ArgumentNullException(nameof (amcLogger));
+            _udpSessionManager = UdpSessionManager.GetDefaultInstance();
+        }
+
+        /// <inheritdoc cref="IDeviceCapabilityClientFactory.CreateClientSessionAsync"/>
+        public async Task<IClientSession<IDeviceCapabilityClient>> CreateClientSessionAsync(EndPoint endPoint, CancellationToken cancellationToken = default(CancellationToken))
+        {
+            endPoint.ThrowIfInvalid();
+            IUdpTransportLayer udpTransportLayer = null;
+
+            // The linked timeout source is created, but the session request below uses the
+            // caller's token, so this deadline does not bound it.
+            using var linkedCancellationSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            linkedCancellationSource.CancelAfter(DefaultTimeIntervals.Timeout);
+            try
             {
+                _amcLogger.LogDebug(endPoint, Direction.None, "Creating device capability client session...");
+
+                udpTransportLayer = await _udpSessionManager.GetOrCreateSessionAsync(endPoint, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+                var deviceCapabilityClient = new DeviceCapabilityClient(udpTransportLayer);
+                // Disposing the session disposes the UDP layer it wraps; the null check guards the
+                // lambda even though the layer is set before this point.
+                var clientSession = new ClientSession<IDeviceCapabilityClient>(deviceCapabilityClient, delegate
+                {
+                    udpTransportLayer?.Dispose();
+                    _amcLogger.LogDebug(endPoint, Direction.None, "Device capability client session is disposed.");
+                });
+
+                _amcLogger.LogDebug(endPoint, Direction.None, "Device capability client session created.");
+                return clientSession;
+            }
+            catch (Exception ex)
+            {
+                _amcLogger.LogError(endPoint, Direction.None, ex, ex.Message);
+                // On failure the UDP layer is released only if it was already obtained, and the
+                // exception is rethrown unchanged after logging.
                 udpTransportLayer?.Dispose();
                 _amcLogger.LogDebug(endPoint, Direction.None, "Device capability client session is disposed.");
-            });
-            _amcLogger.LogInformation(endPoint, Direction.None, "Device capability client session created.");
-            return client;
-        }
-        catch (Exception exc)
-        {
-            _amcLogger.LogError(endPoint, Direction.None, exc, exc.Message);
-            udpTransportLayer?.Dispose();
-            _amcLogger.LogDebug(endPoint, Direction.None, "Device capability client session is disposed.");
-            throw;
+                throw;
+            }
         }
     }
 }

@@ -7,42 +7,64 @@ using Ixdalin.Net.Amc.Communications.AccessManagement;
 using Ixdalin.Net.Amc.Communications.Exceptions;
 using Ixdalin.Net.Amc.Communications.Extensions;
 
-namespace Ixdalin.Net.Amc.Communications.DeviceManagement;
-
-internal sealed class DeviceManagementClient : IDeviceManagementClient
+namespace Ixdalin.Net.Amc.Communications.DeviceManagement
 {
-    private const string _coldStartRequestPacketType = "l9";
-    private const string _coldStartReplyPacketType = "q2";
-    private const string _coldStartPacketData = "000000020000";
-
-    private readonly EndPoint _endPoint;
-    private readonly IAccessClientFactory _accessClientFactory;
-
-    public DeviceManagementClient(EndPoint endPoint, IAccessClientFactory accessClientFactory)
+    
+    using Amc.Communications.AccessManagement;
+    
+    using Amc.Communications.Exceptions;
+    
+    /// <summary>
+    /// Runs the cold-start command over an access session opened for a single endpoint, retrying
+    /// the request until a matching reply arrives or the time limit expires.
+    /// </summary>
+    internal sealed class DeviceManagementClient : IDeviceManagementClient
     {
-        _endPoint = endPoint ?? throw new ArgumentNullException(nameof(endPoint));
-        _accessClientFactory = accessClientFactory ?? throw new ArgumentNullException(nameof(accessClientFactory));
-    }
+        private const string _coldStartRequestPacketType = "l9";
 
-    public async Task RunColdStartAsync(CancellationToken cancellationToken = default(CancellationToken))
-    {
-        if (_endPoint is not IPEndPoint)
+        private const string _coldStartReplyPacketType = "q2";
+
+        private const string _coldStartPacketData = "000000020000";
+
+        private readonly EndPoint _endPoint;
+
+        private readonly IAccessClientFactory _accessClientFactory;
+
+        public DeviceManagementClient(EndPoint endPoint, IAccessClientFactory accessClientFactory)
         {
-            throw new NotSupportedException("Only IPEndpoint is supported.");
+            _endPoint = endPoint ?? throw new ArgumentNullException(nameof (endPoint));
+            _accessClientFactory = accessClientFactory ?? throw new ArgumentNullException(nameof (accessClientFactory));
         }
 
-        using CancellationTokenSource linkedCancellationSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        linkedCancellationSource.CancelAfter(DefaultTimeIntervals.Timeout);
-
-        using IClientSession<IAccessClient> accessClient = await _accessClientFactory.CreateAsync(_endPoint, linkedCancellationSource.Token).ConfigureAwait(false);
-
-        var client = accessClient.Client;
-        IObservable<IAccessPacket> whenPacketReceived = client.WhenPacketReceived.Where(p => string.Equals(p.Type, _coldStartReplyPacketType, StringComparison.Ordinal));
-        IAccessPacket message = client.AccessPacketCreator.CreatePacket(_coldStartRequestPacketType, _coldStartPacketData);
-        var response = await client.ResendUntilReplyAvailableAsync(message, whenPacketReceived, linkedCancellationSource.Token).ConfigureAwait(false);
-        if (response?.Type != _coldStartReplyPacketType)
+        public async Task RunColdStartAsync(CancellationToken cancellationToken = default(CancellationToken))
         {
-            throw new DeviceOperationFailedException("Failed to run the cold start command on target AMC.");
+            // Only IP endpoints are accepted here; any other endpoint type fails before a session
+            // is opened or any packet is sent.
+            if (!(_endPoint is IPEndPoint))
+            {
+                throw new NotSupportedException("Only IPEndpoint is supported.");
+            }
+
+            using CancellationTokenSource linkedCancellationSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            // The linked source ends the whole operation after the default timeout, even when the
+            // caller's token never cancels, so the session setup and all resends share one
+            // deadline.
+            linkedCancellationSource.CancelAfter(DefaultTimeIntervals.Timeout);
+
+            using IClientSession<IAccessClient> accessClient = await _accessClientFactory.CreateAsync(_endPoint, linkedCancellationSource.Token).ConfigureAwait(continueOnCapturedContext: false);
+             // The reply filter uses ordinal comparison on the two-character type, so only an
+             // exact case-sensitive match counts as the cold-start reply.
+             var coldStartReplyPacketContext = accessClient.Client.WhenPacketReceived.Where((IAccessPacket p)
+                 => string.Equals(p.Type, "q2", StringComparison.Ordinal));
+             IAccessPacket coldStartRequestPacketContext = accessClient.Client.AccessPacketCreator.CreatePacket("l9", "000000020000");
+            
+            var replyColdStart = await accessClient.Client.ResendUntilReplyAvailableAsync(coldStartRequestPacketContext, coldStartReplyPacketContext, linkedCancellationSource.Token)
+                .ConfigureAwait(continueOnCapturedContext: false);
+            // A null reply or a reply of another type is treated as failure rather than success.
+            if (replyColdStart?.Type != "q2")
+            {
+                throw new DeviceOperationFailedException("Failed to run the cold start command on target AMC.");
+            }
         }
     }
 }

@@ -1,40 +1,36 @@
-using System.Net;
-using System.Security;
-
-namespace Ixdalin.Net.Amc.Communications.Discovery;
-
-/// <summary>
-/// Represents the security details of an AMC.
-/// </summary>
-/// <remarks>
-/// This object is returned by the <see cref="IDiscoveryClient"/> as part of the discovery response.
-/// </remarks>
-public sealed class SecurityDetail
+namespace Ixdalin.Net.Amc.Communications.Discovery
 {
-    /// <summary>
-    /// Gets whether the device has a custom device key.
-    /// </summary>
-    /// <remarks>
-    /// Every AMC allows to set a custom device key. This key is used to establish a secure communication with the device. 
-    /// </remarks>
-    public bool HasCustomKey { get; }
+    using System.Net;
+    using System.Security;
 
     /// <summary>
-    /// Gets the legacy password of the device.
+    /// Security details of the device.
     /// </summary>
-    /// <remarks>
-    /// In case the <see cref="HasCustomKey"/> is false, this contains the legacy password of the device.
-    /// </remarks>
-    public SecureString LegacyPassword { get; }
-
-    /// <summary>
-    /// Initializes a new instance of the <see cref="SecurityDetail"/> class.
-    /// </summary>
-    /// <param name="hasCustomKey">The custom key indicator.</param>
-    /// <param name="legacyPassword">The legacy password.</param>
-    public SecurityDetail(bool hasCustomKey, string legacyPassword = null)
+    public sealed class SecurityDetail
     {
-        HasCustomKey = hasCustomKey;
-        LegacyPassword = string.IsNullOrEmpty(legacyPassword) ? null : new NetworkCredential(string.Empty, legacyPassword).SecurePassword;
+        /// <summary>
+        /// Shows whether the device has custom recovery key or not.
+        /// </summary>
+        public bool HasCustomKey { get; }
+
+        /// <summary>
+        /// Gets the secure legacy password of the device.
+        /// </summary>
+        public SecureString LegacyPassword { get; }
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="SecurityDetail" /> class.
+        /// </summary>
+        /// <param name="hasCustomKey">if set to <c>true</c> the device has custom recovery key.</param>
+        /// <param name="legacyPassword">The legacy password of the device.</param>
+        public SecurityDetail(bool hasCustomKey, string legacyPassword = null)
+        {
+            HasCustomKey = hasCustomKey;
+            // An empty password is treated as no password, so LegacyPassword is null for both null
+            // and empty input and callers must check for null before use.
+            LegacyPassword = string.IsNullOrEmpty(legacyPassword)
+                ? null
+                : new NetworkCredential(string.Empty, legacyPassword).SecurePassword;
+        }
     }
 }

@@ -43,6 +43,8 @@ public sealed class AmcFirmwareVersion
 
         // Each present string must pass FirmwareVersion's 20-character format check, so one
         // malformed value throws even if the other is valid.
+        // Each non-empty string must be in the 20-character raw format, or FirmwareVersion
+        // throws ArgumentException from here.
         if (!string.IsNullOrEmpty(bootloaderVersion))
             BootloaderVersion = new FirmwareVersion(bootloaderVersion);
 
@@ -62,7 +64,17 @@ public sealed class AmcFirmwareVersion
 	public AmcFirmwareVersion(FirmwareVersion? bootloaderVersion, FirmwareVersion? applicationVersion)
 	{
         // Same rule as the string overload: one side may be null, but never both.
+        // Either version may be null on its own; callers must expect BootloaderVersion or
+        // ApplicationVersion to be null.
+        /// <param name="bootloaderVersion">Firmware version of the Bootloader.</param>
+        /// <param name="applicationVersion">Firmware version Application .</param>
+        /// <exception cref="ArgumentException">Thrown when both versions are null/empty.</exception>
         if (bootloaderVersion == null && applicationVersion == null) 
+            // Unlike the FirmwareVersion overload, one empty string is allowed, leaving that
+            // property null; both empty is rejected.
+            /// <param name="bootloaderVersion">Firmware version of the Bootloader.</param>
+            /// <param name="applicationVersion">Firmware version Application .</param>
+            /// <exception cref="ArgumentException">Thrown when both versions strings are null or empty or when they contain an invalid format.</exception>
             throw new ArgumentException("Both versions string should not be null/empty.");
 
         BootloaderVersion = bootloaderVersion;

@@ -1,27 +1,42 @@
-/*
- * Final state: reports the Completed stage with NaN progress and clears context.State, so no next
- * state is set.
- */
+* Final state: reports the Completed stage with NaN progress and clears context.State, so no next
+* state is set.
 using System;
+using System.Reactive;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace Ixdalin.Net.Amc.Communications.FirmwareManagement;
-
-internal sealed class CompletedState : IDownloading
+namespace Ixdalin.Net.Amc.Communications.FirmwareManagement
 {
-    public Task ExecuteAsync(FirmwareDownloadContext context, CancellationToken cancellationToken)
+    /// <summary>
+    /// Indicates that the download process is completed.
+    /// </summary>
+    internal sealed class CompletedState : IDownloading
     {
-        if (context == null) throw new ArgumentNullException(nameof(context));
+        /// <summary>
+        /// Executes the logic required in the current state.
+        /// </summary>
+        /// <param name="context">State context.</param>
+        /// <param name="cancellationToken">The cancellation token.</param>
+        /// <exception cref="ArgumentNullException">Thrown when <paramref name="context"/> is null.</exception>
+        public Task ExecuteAsync(FirmwareDownloadContext context, CancellationToken cancellationToken)
+        {
+            if (context == null)
+            {
+                throw new ArgumentNullException(nameof(context));
+            }
 
-        context.DownloadProgress?.Report(new FirmwareDownloadProgress(FirmwareDownloadStage.Completed));
-        context.State = null;
+            // The Completed report has no progress value, so Progress is NaN.
+            context.DownloadProgress?.Report(new FirmwareDownloadProgress(FirmwareDownloadStage.Completed));
 
-        return Task.CompletedTask;
-    }
+            // A null state is the terminal marker that ends the state loop.
+            context.State = null;
 
-    public override string ToString()
-    {
-        return nameof(CompletedState);
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Gets the state as text presentation.
+        /// </summary>
+        public override string ToString() => $"{nameof(CompletedState)}";
     }
 }

@@ -14,6 +14,10 @@ using Ixdalin.Net.Amc.Communications.Extensions;
 
 namespace Ixdalin.Net.Amc.Communications.FirmwareManagement;
 
+/// Does the following operations:
+/// 1. Gets the flash data block from the upgrade data and send it;
+/// 2. Increments the current page;
+/// 3. Moves to the starting state once all data is sent.
 internal sealed class DownloadingState : IDownloading
 {
     private const string _downloadReplyPacketType = "q2";
@@ -26,6 +30,7 @@ internal sealed class DownloadingState : IDownloading
         context.DownloadProgress?.Report(new FirmwareDownloadProgress(FirmwareDownloadStage.Downloading, context.Progress));
 
         // Pages are at most 512 bytes, so a 1300-byte image goes out as 512, 512 and 276.
+        // Pages hold at most 512 bytes; for example, 1300 bytes are sent as 512, 512 and 276.
         int pageSize = Math.Min(context.BytesRemaining, 512);
         byte[] data = await context.Firmware.GetDataBlockAsync(context.BytesSent, pageSize, cancellationToken).ConfigureAwait(false);
         string dataBlock = Encoding.ASCII.GetString(data, 0, pageSize);
@@ -43,11 +48,15 @@ internal sealed class DownloadingState : IDownloading
         // page is sent on the next run.
         if (context.CurrentPage == downloadingAckPacket.FirmwareAcknowledgedPage())
         {
+            // The counters move only when the device confirms this exact page; otherwise the state
+            // stays unchanged and the same page is sent again on the next run.
             context.CurrentPage++;
             context.BytesSent += pageSize;
             context.BytesRemaining -= pageSize;
         }
 
+        // The state changes only after the last page is confirmed, so a page that is never
+        // acknowledged keeps this state running.
         if (context.IsDownloadCompleted)
         {
             // The report at the top of each run comes before the send, so this one marks the

@@ -48,6 +48,8 @@ public sealed class FirmwareMetadata
         this.FirmwareVersion = firmwareVersion ?? throw new ArgumentNullException(nameof(firmwareVersion));
         // The texts are null when the header lacks the HasModernVersion flag, and may be empty
         // when the flag is set but the fields hold only padding.
+        // Only the version is required; the two text fields may be null and are stored
+        // unchecked.
         ModernVersionText = modernVersionText;
         ModernVariantText = modernVariantText;
         IsSmartSecSupported = isSmartSecSupported;

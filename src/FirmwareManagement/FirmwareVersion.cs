@@ -51,11 +51,15 @@ public sealed class FirmwareVersion : IEquatable<FirmwareVersion>
         if (version[2] != '.' || version[10] != '.' || version[13] != '.') throw new ArgumentException("Missing field separator in version", nameof(version));
 
         Version = version;
+        // The display version is chars 0-4 plus a space plus chars 8-15, so chars 5-7 and
+        // 16-19 are dropped from the display.
         DisplayVersion = ExtractDisplayVersion(version);
 
         // Characters 0 to 1 give FirmwareType, where 0 means bootloader, and characters 3 to 4
         // give MajorVersion; a non-numeric pair throws.
         if (!int.TryParse(version.AsSpan(0, 2), out int firmwareType)) throw new ArgumentException("Unexpected type in version", nameof(version));
+        // The type field is parsed after DisplayVersion is set, but a failure still throws, so
+        // no half-built instance escapes.
         FirmwareType = firmwareType;
 
         if (!int.TryParse(version.AsSpan(3, 2), out int majorVersion)) throw new ArgumentException("Unexpected major in version", nameof(version));
@@ -90,6 +94,8 @@ public sealed class FirmwareVersion : IEquatable<FirmwareVersion>
     /// <param name="obj">The object to compare to this instance.</param>
     /// <returns><b>true</b> if <paramref name="obj" /> is an <see cref="FirmwareVersion" /> object and its value is
     /// the same as this instance; otherwise, <b>false</b>.</returns>
+    // Equality compares only DisplayVersion, so two raw strings that differ only in the
+    // dropped characters are equal; GetHashCode uses the same field to stay consistent.
     public override bool Equals(object? obj)
     {
         var other = obj as FirmwareVersion;

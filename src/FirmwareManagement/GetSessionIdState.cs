@@ -14,6 +14,9 @@ using Ixdalin.Net.Amc.Communications.HostSecure;
 
 namespace Ixdalin.Net.Amc.Communications.FirmwareManagement;
 
+/// Sends a GetSessionId Host Secure command on the Host Secure channel and if the command was:
+/// 1. Successfull, stores in the context the session identifier returned from the device; or
+/// 2. Not successfull (rejected or timeout), change the session identifier to be the emergency one.
 internal sealed class GetSessionIdState : IDownloading
 {
     private readonly TimeSpan _hscReplyWaitInterval;
@@ -21,6 +24,8 @@ internal sealed class GetSessionIdState : IDownloading
     {
     }
 
+    /// <param name="hscReplyWaitInterval">Time to wait for Host Secure reply from the device.</param>
+    /// Creates a new instance of <see cref="GetSessionIdState"/>.
     public GetSessionIdState(TimeSpan hscReplyWaitInterval)
     {
         _hscReplyWaitInterval = hscReplyWaitInterval;

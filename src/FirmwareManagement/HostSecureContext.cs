@@ -1,12 +1,20 @@
-/*
- * Shared holder for the DKey derived from the device reply and the session identifier obtained
- * later.
- */
-namespace Ixdalin.Net.Amc.Communications.FirmwareManagement;
-
-internal sealed class HostSecureContext
+namespace Ixdalin.Net.Amc.Communications.FirmwareManagement
 {
-    public byte[] DKey { get; set; }
+    /// <summary>
+    /// Host Secure related data.
+    /// </summary>
+    * Shared holder for the DKey derived from the device reply and the session identifier obtained
+    * later.
+    internal sealed class HostSecureContext
+    {
+        /// <summary>
+        /// Gets or sets the device D key.
+        /// </summary>
+        public byte[] DKey { get; set; } = default!;
 
-    public byte[] SessionIdentifier { get; set; }
+        /// <summary>
+        /// Gets or sets the session identifier.
+        /// </summary>
+        public byte[] SessionIdentifier { get; set; } = default!;
+    }
 }

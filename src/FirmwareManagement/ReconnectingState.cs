@@ -9,6 +9,7 @@ using Ixdalin.Net.Amc.Communications.AccessManagement;
 
 namespace Ixdalin.Net.Amc.Communications.FirmwareManagement;
 
+/// Reconnect to the firmware endpoint session.
 internal sealed class ReconnectingState : IDownloading
 {
     public async Task ExecuteAsync(FirmwareDownloadContext context, CancellationToken cancellationToken)
@@ -17,6 +18,8 @@ internal sealed class ReconnectingState : IDownloading
 
         // The old session is disposed before reconnecting, so it is gone even when every attempt
         // fails.
+        // The old session is disposed before reconnecting, because the device restarted and
+        // that connection is not used again.
         context.AccessClientSession.Dispose();
 
         int retry = 0;
@@ -33,9 +36,12 @@ internal sealed class ReconnectingState : IDownloading
                 // Only timeouts are retried: the first three fail silently and the fourth
                 // rethrows, giving four tries in all; other exceptions propagate at once.
                 if (retry++ >= 3) throw;
+                // Only timeouts are retried: the first try plus three retries, four attempts
+                // in all, before the TimeoutException is rethrown.
                 continue;
             }
 
+            // A successful reconnect breaks out here; the continue above skips this line.
             break;
         }
     }

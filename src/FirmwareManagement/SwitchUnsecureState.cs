@@ -12,6 +12,7 @@ using Ixdalin.Net.Amc.Communications.HostSecure;
 
 namespace Ixdalin.Net.Amc.Communications.FirmwareManagement;
 
+/// This command is used for tell the device to switch unsecure mode and logout from Host Secure Service.
 internal sealed class SwitchUnsecureState : IDownloading
 {
     public async Task ExecuteAsync(FirmwareDownloadContext context, CancellationToken cancellationToken)

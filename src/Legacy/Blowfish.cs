@@ -54,6 +54,7 @@ internal sealed class Blowfish
     /// <param name="key">The key.</param>
     private static void InitContext(EncryptionContext context, byte[] key)
     {
+        // The last part is processed with zero padding.
         int i;
 
         /* transfer default P to context P */

@@ -22,6 +22,7 @@ public static class Code43
     /// overload throws ArgumentOutOfRangeException for longer input.
     /// </summary>
     private const int _maxEncodableSize = 1610612735; // 0x5fffffff
+    // Each block contains 24 bits == 8 bits from octet1 + 8 bits from octet2 + 8 bits from octet3
     private const int _bytesPerDecodedBlock = 3;
     private const int _bytesPerEncodedBlock = 4;
     #endregion
@@ -30,6 +31,7 @@ public static class Code43
     /// </summary>
     /// <param name="dataSize">Size of the buffer that needs encoding.</param>
     /// <returns>Size that the encoded buffer needs to have.</returns>
+    // Returns the length of the encoded data without additional '=' paddings
     public static int GetEncodedDataLength(int dataSize)
     {
         if ((dataSize < 0) || (dataSize > _maxEncodableSize))
@@ -75,6 +77,7 @@ public static class Code43
     /// <param name="data">Buffer to be encoded.</param>
     /// <param name="encodedData">Result buffer to store the encoded source buffer.</param>
     /// <returns>Size of the encoded result buffer.</returns>
+    // Encodes blocks of three bytes into four printable bytes
     public static int Convert3To4(ReadOnlySpan<byte> data, Span<byte> encodedData)
     {
         // Capacity is checked up front so the indexing below cannot run past the target. A larger
@@ -102,11 +105,14 @@ public static class Code43
         }
         // A 1-byte tail needs two output bytes to carry its 8 bits; a 2-byte tail also fills a
         // third byte below, matching the +2 and +3 in GetEncodedDataLength.
+        // If there is one byte remaining it will still only need 2 converted to encodedData
+        // This sets the encodedData to start from the next byte that data will be translating to
         if (data.Length >= 1)
         {
             encodedData[0] = data[0];
             encodedData[1] = (byte)(data[0] >> 6);
         }
+        // If there are two bytes remaining, third encodedData will only have 4 bits
         if (data.Length == 2)
         {
             encodedData[1] |= (byte)(data[1] << 2);
@@ -125,6 +131,8 @@ public static class Code43
     /// </summary>
     /// <param name="encodedDataSize">Encoded buffer size.</param>
     /// <returns>Decoded buffer size.</returns>
+    // Returns the length of data without additional decoding parameters
+    // Returns the number of elements successfully copied into the destination (same as input parameter)
     public static int GetDecodedDataLength(int encodedDataSize)
     {
         if (encodedDataSize < 0)

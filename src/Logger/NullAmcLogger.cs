@@ -1,3 +1,4 @@
+using System.Net;
 using System.Diagnostics.CodeAnalysis;
 
 namespace Ixdalin.Net.Amc.Communications.Logger;

@@ -6,5 +6,7 @@ namespace Ixdalin.Net.Amc.Communications.NetworkConfiguration
     internal interface INetworkSettingsSerializer
     {
         byte[] Serialize(NetworkSettings settings);
+
+        NetworkSettings Deserialize(byte[] buffer);
     }
 }

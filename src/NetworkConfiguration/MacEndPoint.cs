@@ -1,89 +1,107 @@
-namespace Ixdalin.Net.Amc.Communications.NetworkConfiguration;
-
-/// <summary>
-/// Class for the Mac end point.
-/// </summary>
-public sealed class MacEndPoint : EndPoint
+namespace Ixdalin.Net.Amc.Communications.NetworkConfiguration
 {
-    /// <summary>
-    /// Constructor of <see cref="MacEndPoint"/>.
-    /// </summary>
-    /// <param name="macAddress">Mac address of the <see cref="MacEndPoint"/> device.</param>
-    public MacEndPoint(PhysicalAddress macAddress)
-        : this(macAddress, System.Net.Sockets.AddressFamily.Unspecified)
-    {
-    }
+    using System;
+    using System.Net;
+    using System.Net.NetworkInformation;
+    using System.Net.Sockets;
 
     /// <summary>
-    /// Constructor of <see cref="MacEndPoint"/>.
+    /// Represents a <see cref="MacEndPoint"/> class used for SmartSec Authentication.
     /// </summary>
-    /// <param name="macAddress">Mac address of the <see cref="MacEndPoint"/> device.</param>
-    /// <param name="addressFamily">Address family for the <see cref="MacEndPoint"/>.</param>
-    public MacEndPoint(
-        PhysicalAddress macAddress,
-        System.Net.Sockets.AddressFamily addressFamily)
+    /// <seealso cref="PhysicalAddress" />
+    /// <seealso cref="AddressFamily" />
+    /// <seealso cref="EndPoint" />
+    public sealed class MacEndPoint : EndPoint
     {
-        MacAddress = macAddress ?? throw new ArgumentNullException(nameof(macAddress));
+        /// <summary>
+        /// Gets the Hardware address.
+        /// </summary>
+        public PhysicalAddress MacAddress { get; }
 
-        if (addressFamily != System.Net.Sockets.AddressFamily.Unspecified)
+        /// <summary>
+        /// Gets the Address family of MAC address.
+        /// </summary>
+        public override AddressFamily AddressFamily { get; }
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="MacEndPoint"/> class.
+        /// </summary>
+        /// <param name="macAddress">The Mac address.</param>
+        public MacEndPoint(PhysicalAddress macAddress)
+            : this(macAddress, AddressFamily.Unspecified)
         {
-            throw new ArgumentException(
-                "Invalid address family.",
-                nameof(addressFamily));
         }
 
-        AddressFamily = addressFamily;
-    }
-
-    /// <summary>
-    /// Device Mac address.
-    /// </summary>
-    public PhysicalAddress MacAddress { get; }
-
-    /// <summary>
-    /// Sets Address family. It should be System.Net.Sockets.AddressFamily.Unspecified.
-    /// </summary>
-    public override System.Net.Sockets.AddressFamily AddressFamily { get; }
-
-    /// <summary>
-    /// Overrides the base <see cref="EndPoint.Equals(object?)"/>.
-    /// </summary>
-    /// <param name="comparand">
-    /// The <see cref="object"/> to compare.
-    /// </param>
-    /// <returns>
-    /// True if the values are equal, otherwise False.
-    /// </returns>
-    public override bool Equals(object? comparand)
-    {
-        if (comparand is not MacEndPoint other)
+        /// <summary>
+        /// Initializes a new instance of the <see cref="MacEndPoint"/> class.
+        /// </summary>
+        /// <exception cref="ArgumentNullException">
+        /// macAddress
+        /// or
+        /// addressFamily.
+        /// </exception>
+        /// <param name="macAddress">The Mac address.</param>
+        /// <param name="addressFamily">The address family unit.</param>
+        public MacEndPoint(PhysicalAddress macAddress, AddressFamily addressFamily)
         {
-            return false;
+            // A MAC end point always requires a MAC address.
+            /// <param name="macAddress">Mac address of the <see cref="MacEndPoint"/> device.</param>
+            /// <param name="addressFamily">Address family for the <see cref="MacEndPoint"/>.</param>
+            MacAddress = macAddress ?? throw new ArgumentNullException(nameof(macAddress));
+            // Only AddressFamily.Unspecified is accepted, so every instance has that family and
+            // equality comes down to the MAC address.
+            if (addressFamily != AddressFamily.Unspecified)
+            {
+                throw new ArgumentException("Invalid address family.", nameof(addressFamily));
+            }
+
+            AddressFamily = addressFamily;
         }
 
-        return Equals(AddressFamily, other.AddressFamily)
-            && Equals(MacAddress, other.MacAddress);
-    }
+        /// <summary>
+        /// Determines whether the specified <see cref="object" />, is equal to this instance.
+        /// </summary>
+        /// <param name="comparand">The compare and.</param>
+        /// <returns>
+        ///   <c>true</c> if the specified <see cref="object" /> is equal to this instance; otherwise, <c>false</c>.
+        /// </returns>
+        public override bool Equals(object comparand)
+        {
+            var macEndPoint = comparand as MacEndPoint;
+            if (macEndPoint == null)
+            {
+                /// True if the values are equal, otherwise False.
+                return false;
+            }
 
-    /// <summary>
-    /// Overrides the base <see cref="EndPoint.GetHashCode"/>.
-    /// </summary>
-    /// <returns>
-    /// Hashcode of the <see cref="StringComparer.OrdinalIgnoreCase"/> string. <seealso cref="EndPoint.ToString"/>.
-    /// </returns>
-    public override int GetHashCode()
-    {
-        return StringComparer.OrdinalIgnoreCase.GetHashCode(this.ToString());
-    }
+            // Equal only to another MacEndPoint; an IP end point with any value never matches.
+            return Equals(AddressFamily, macEndPoint.AddressFamily)
+                   && Equals(MacAddress, macEndPoint.MacAddress);
+        }
 
-    /// <summary>
-    /// Overrides the base <see cref="EndPoint.ToString"/>.
-    /// </summary>
-    /// <returns>
-    /// Mac End Point in a format.
-    /// </returns>
-    public override string ToString()
-    {
-        return $"{AddressFamily}/{MacAddress ?? null}";
+        /// <summary>
+        /// Returns the hash code for this instance.
+        /// </summary>
+        /// <returns>
+        /// A <see cref="T:System.Int32" /> that represents the hash code for this instance.
+        /// </returns>
+        public override int GetHashCode()
+        {
+            // Hashes the text form ignoring case, so instances that compare equal also give the
+            // same hash.
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(ToString());
+        }
+
+        /// <summary>
+        /// Returns a <see cref="string" /> that represents this instance.
+        /// </summary>
+        /// <returns>
+        /// A <see cref="string" /> that represents this instance.
+        /// </returns>
+        public override string ToString()
+        {
+            // The text form is the address family, a slash, then the MAC address text.
+            return $"{AddressFamily}/{MacAddress}";
+        }
     }
 }

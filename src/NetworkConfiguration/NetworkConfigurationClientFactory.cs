@@ -1,209 +1,222 @@
-namespace Ixdalin.Net.Amc.Communications.NetworkConfiguration;
-
-/// <summary>
-/// Implementation of the <see cref="INetworkConfigurationClientFactory"/> interface allowing to create <see cref="INetworkConfigurationClient"/> clients.
-/// </summary>
-public sealed class NetworkConfigurationClientFactory : INetworkConfigurationClientFactory
+namespace Ixdalin.Net.Amc.Communications.NetworkConfiguration
 {
-    private readonly IAmcLogger _amcLogger;
-    private readonly ISessionManager<IUdpTransportLayer> _udpSessionManager;
-    private readonly ISessionManager<IDtlsTransportLayer> _dtlsSessionManager;
-    private readonly IServiceInventoryClientFactory _serviceInventoryClientFactory;
-    private readonly INetworkSettingsSerializer _networkSettingsSerializer;
-    private readonly ISubnetGetter _subnetGetter;
-    private readonly IAmcSocketFactory _amcSocketFactory;
-    private readonly IAmcDiscoveryPacketSerializer _discoveryPacketSerializer;
-    private readonly IInternalAmcDiscoveryClient _internalAmcDiscoveryClient;
+    using Ixdalin.Net.Amc.Communications.Discovery;
+    using Ixdalin.Net.Amc.Communications.DeviceManagement;
+    using Ixdalin.Net.Amc.Communications.Extensions;
+    using Ixdalin.Net.Amc.Communications.Layers.Discovery;
+    using Ixdalin.Net.Amc.Communications.Layers.Multiplex;
+    using Ixdalin.Net.Amc.Communications.Layers.Transport.Socket;
+    using Ixdalin.Net.Amc.Communications.Layers.Transport.Dtls;
+    using Ixdalin.Net.Amc.Communications.Layers.Transport.Udp;
+    using Ixdalin.Net.Amc.Communications.Logger;
+    using Ixdalin.Net.Amc.Communications.SessionManagement;
+    using Ixdalin.Net.Amc.Communications.ServiceInventory;
+    using System;
+    using System.Net;
+    using System.Threading;
+    using System.Threading.Tasks;
 
     /// <summary>
-    /// Default constructor.
+    /// Factory that creates a network configuration client.
     /// </summary>
-    /// <param name="deviceCommunicationKeyProvider">
-    /// The <see cref="IDeviceCommunicationKeyProvider"/> used to retrieving keys for <see cref="IDtlsTransportLayer"/>.
-    /// </param>
-    public NetworkConfigurationClientFactory(IDeviceCommunicationKeyProvider deviceCommunicationKeyProvider)
-        : this(new NullAmcLogger(), deviceCommunicationKeyProvider)
+    public sealed class NetworkConfigurationClientFactory : INetworkConfigurationClientFactory
     {
-    }
+        /// <summary>
+        /// Builds the collaborators once; each created session picks the secure or legacy client
+        /// for its end point.
+        /// </summary>
+        private readonly IAmcLogger _amcLogger;
+        private readonly ISessionManager<IUdpTransportLayer> _udpSessionManager;
+        private readonly ISessionManager<IDtlsTransportLayer> _dtlsSessionManager;
+        private readonly IServiceInventoryClientFactory _serviceInventoryClientFactory;
+        private readonly INetworkSettingsSerializer _networkSettingsSerializer;
+        private readonly ISubnetGetter _subnetGetter;
+        private readonly IAmcSocketFactory _amcSocketFactory;
+        private readonly IAmcDiscoveryPacketSerializer _discoveryPacketSerializer;
+        private readonly IInternalAmcDiscoveryClient _internalAmcDiscoveryClient;
 
-    /// <summary>
-    /// Default constructor.
-    /// </summary>
-    /// <param name="amcLogger">The logger to be used to log messages.</param>
-    /// <param name="keyProvider">
-    /// The <see cref="IDeviceCommunicationKeyProvider"/> used to retrieving keys for <see cref="IDtlsTransportLayer"/>.
-    /// </param>
-    public NetworkConfigurationClientFactory(IAmcLogger amcLogger, IDeviceCommunicationKeyProvider keyProvider)
-    {
-        _amcLogger = amcLogger ?? throw new ArgumentNullException(nameof(amcLogger));
-        if (keyProvider is null)
+        /// <summary>
+        /// Initializes a new instance of the <see cref="NetworkConfigurationClientFactory"/> class.
+        /// </summary>
+        /// <param name="deviceCommunicationKeyProvider">The instance of a <see cref="IDeviceCommunicationKeyProvider"/>.</param>
+        public NetworkConfigurationClientFactory(IDeviceCommunicationKeyProvider deviceCommunicationKeyProvider)
+            : this(new NullAmcLogger(), deviceCommunicationKeyProvider)
         {
-            throw new ArgumentNullException(nameof(keyProvider));
         }
 
-        _udpSessionManager = UdpSessionManager.GetDefaultInstance();
-        _serviceInventoryClientFactory = new ServiceInventoryClientFactory();
-        var transportLayersExtensionWrapper = new TransportLayerExtensionsWrapper();
-        _dtlsSessionManager = DtlsSessionManager.GetInstance(
-            transportLayersExtensionWrapper,
-            _serviceInventoryClientFactory,
-            _udpSessionManager,
-            new Layers.Transport.Dtls.DtlsTransportLayerFactory(keyProvider, new KeyHandlingAdapter()));
-        _networkSettingsSerializer = new NetworkSettingsSerializer();
-        _subnetGetter = new SubnetGetter();
-        _amcSocketFactory = new AmcSocketFactory();
-        _discoveryPacketSerializer = new AmcDiscoveryPacketSerializer();
-        _internalAmcDiscoveryClient = new InternalAmcDiscoveryClient(new AmcDiscoveryClientFactory());
-    }
-
-    /// <inheritdoc />
-    public async Task<IClientSession<INetworkConfigurationClient>> CreateClientSessionAsync(EndPoint endPoint, CancellationToken cancellationToken = default)
-    {
-        endPoint.ThrowIfInvalid();
-        using var linkedCancellationSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        linkedCancellationSource.CancelAfter(DefaultTimeIntervals.Timeout);
-        try
+        /// <summary>
+        /// Initializes a new instance of the <see cref="NetworkConfigurationClientFactory"/> class.
+        /// </summary>
+        /// <param name="amcLogger">The log implementation.</param>
+        /// <param name="keyProvider">The instance of a <see cref="IDeviceCommunicationKeyProvider"/>.</param>
+        public NetworkConfigurationClientFactory(IAmcLogger amcLogger, IDeviceCommunicationKeyProvider keyProvider)
         {
-            _amcLogger.LogInformation(
-                endPoint,
-                Direction.None,
-                "Creating network configuration client session...");
-
-            using var udpTransportLayer = await _udpSessionManager.GetOrCreateSessionAsync(endPoint, linkedCancellationSource.Token).ConfigureAwait(false);
-            var deviceCapabilityClient = new SpecialDeviceCapabilityClient(endPoint, _internalAmcDiscoveryClient, new DeviceCapabilityClient(udpTransportLayer));
-            var isSmartSecSupported = await deviceCapabilityClient.IsSmartSecSupportedAsync(cancellationToken).ConfigureAwait(false);
-            _amcLogger.LogInformation(
-                endPoint,
-                Direction.None,
-                $"The target AMC device has DTLS support: {isSmartSecSupported}.");
-
-            IClientSession<INetworkConfigurationClient> result;
-            if (isSmartSecSupported)
+            _amcLogger = amcLogger ?? throw new ArgumentNullException(nameof(amcLogger));
+            if (keyProvider == null)
             {
-                if (endPoint is MacEndPoint)
+                throw new ArgumentNullException(nameof(keyProvider));
+            }
+
+            // The UDP session manager is a shared default instance, so sessions may be reused
+            // across factories.
+            _udpSessionManager = UdpSessionManager.GetDefaultInstance();
+            _serviceInventoryClientFactory = new ServiceInventoryClientFactory();
+            TransportLayerExtensionsWrapper transportLayerExtensionsWrapper = new TransportLayerExtensionsWrapper();
+            _dtlsSessionManager = DtlsSessionManager.GetInstance(
+                transportLayerExtensionsWrapper,
+                _serviceInventoryClientFactory,
+                _udpSessionManager,
+                new DtlsTransportLayerFactory(keyProvider, new KeyHandlingAdapter()));
+            _networkSettingsSerializer = new NetworkSettingsSerializer();
+            _subnetGetter = new SubnetGetter();
+            _amcSocketFactory = new AmcSocketFactory();
+            _discoveryPacketSerializer = new AmcDiscoveryPacketSerializer();
+            _internalAmcDiscoveryClient = new InternalAmcDiscoveryClient(new AmcDiscoveryClientFactory());
+        }
+
+        /// <summary>
+        /// Creates a network configuration client.
+        /// </summary>
+        /// <param name="endPoint">The remote end point.</param>
+        /// <param name="cancellationToken">The cancellation token.</param>
+        /// <returns>A network configuration client session.</returns>
+        public async Task<IClientSession<INetworkConfigurationClient>> CreateClientSessionAsync(EndPoint endPoint, CancellationToken cancellationToken = default(CancellationToken))
+        {
+            // Rejects an invalid end point before any timeout or session is set up.
+            endPoint.ThrowIfInvalid();
+
+            using (var linkedCancellationSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
+            {
+                // The whole creation, including session setup, is bounded by the default timeout
+                // as well as the caller's token.
+                linkedCancellationSource.CancelAfter(DefaultTimeIntervals.Timeout);
+                try
                 {
-                    throw new NotSupportedException("Invalid endpoint type. IP endpoint type is used for DTLS communication.");
+                    _amcLogger.LogDebug(endPoint, Direction.None, "Creating network configuration client session...");
+                    // The UDP session serves only the capability check and is disposed when this
+                    // block ends, whichever client is returned.
+                    using (IUdpTransportLayer udpTransportLayer = await _udpSessionManager.GetOrCreateSessionAsync(endPoint, linkedCancellationSource.Token).ConfigureAwait(false))
+                    {
+                        var specialDeviceCapabilityClient = new SpecialDeviceCapabilityClient(
+                            endPoint,
+                            _internalAmcDiscoveryClient,
+                            new DeviceCapabilityClient(udpTransportLayer));
+
+                        // This check gets the caller's token rather than the linked one, so the
+                        // default timeout does not bound it.
+                        bool isSmartSecCapable = await specialDeviceCapabilityClient.IsSmartSecSupportedAsync(cancellationToken).ConfigureAwait(false);
+                        _amcLogger.LogInformation(endPoint, Direction.None, $"The target AMC device is SmartSec Capable: {isSmartSecCapable}.");
+                        IClientSession<INetworkConfigurationClient> clientSession;
+                        if (isSmartSecCapable)
+                        {
+                            // SmartSec needs an IP end point; a MAC end point works only on the
+                            // legacy path.
+                            if (endPoint is MacEndPoint)
+                            {
+                                throw new NotSupportedException("Invalid endpoint type. IP endpoint type is used for SmartSec communication.");
+                            }
+
+                            clientSession = await this.CreateSmartSecNetworkConfigurationClientAsync(endPoint, linkedCancellationSource.Token).ConfigureAwait(false);
+                        }
+                        else
+                        {
+                            clientSession = this.CreateLegacyNetworkConfigurationClient(endPoint);
+                        }
+
+                        _amcLogger.LogDebug(endPoint, Direction.None, "Network configuration client session is created.");
+
+                        return clientSession;
+                    }
+                }
+                catch (Exception exception)
+                {
+                    // Every failure is logged here and rethrown unchanged.
+                    _amcLogger.LogError(endPoint, Direction.None, exception, exception.Message);
+                    throw;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Opens a DTLS session and checks that the device offers the network configuration service
+        /// before building the client.
+        /// </summary>
+        private async Task<IClientSession<INetworkConfigurationClient>> CreateSmartSecNetworkConfigurationClientAsync(EndPoint endPoint, CancellationToken cancellationToken)
+        {
+            _amcLogger.LogDebug(endPoint, Direction.None, "Creating SmartSec network configuration client...");
+            IDtlsTransportLayer dtlsTransportLayer = null;
+            try
+            {
+                dtlsTransportLayer = await _dtlsSessionManager.GetOrCreateSessionAsync(endPoint, cancellationToken).ConfigureAwait(false);
+                // Service inventory and settings share one secure multiplex layer over the same
+                // DTLS session.
+                var secureMultiplexLayer = new MultiplexLayer(ServiceLayer.Secure, dtlsTransportLayer);
+                IServiceInventoryClient serviceInventoryClient = _serviceInventoryClientFactory.Create(secureMultiplexLayer);
+                bool isNetworkConfigurationSupported = await serviceInventoryClient.IsServiceSupportedAsync(ServiceIdentifier.NetworkConfiguration, cancellationToken).ConfigureAwait(false);
+                if (!isNetworkConfigurationSupported)
+                {
+                    throw new NotSupportedException($"The target AMC does not support {nameof(ServiceIdentifier.NetworkConfiguration)} service.");
                 }
 
-                result = await CreateSmartSecNetworkConfigurationClientAsync(endPoint, linkedCancellationSource.Token).ConfigureAwait(false);
+                var networkConfigurationClient = new NetworkConfigurationClient(secureMultiplexLayer, _networkSettingsSerializer);
+
+                _amcLogger.LogDebug(endPoint, Direction.None, "SmartSec network configuration client is created.");
+
+                // The DTLS session now belongs to the returned client session and is disposed when
+                // that session is disposed.
+                return new ClientSession<INetworkConfigurationClient>(
+                    networkConfigurationClient,
+                    () =>
+                    {
+                        dtlsTransportLayer?.Dispose();
+
+                        _amcLogger.LogDebug(endPoint, Direction.None, "SmartSec network configuration client session is disposed.");
+                    });
             }
-            else
+            catch (Exception)
             {
-                result = CreateLegacyNetworkConfigurationClient(endPoint);
-            }
-
-            _amcLogger.LogInformation(
-                endPoint,
-                Direction.None,
-                "Network configuration client session is created.");
-
-            return result;
-        }
-        catch (Exception exception)
-        {
-            _amcLogger.LogError(
-                endPoint,
-                Direction.None,
-                exception,
-                exception.Message);
-
-            throw;
-        }
-    }
-
-    /// <summary>
-    /// Creates NetworkConfiguration client for DTLS Enhanced AMC.
-    /// </summary>
-    private async Task<IClientSession<INetworkConfigurationClient>> CreateSmartSecNetworkConfigurationClientAsync(EndPoint endPoint, CancellationToken cancellationToken)
-    {
-        _amcLogger.LogDebug(
-            endPoint,
-            Direction.None,
-            "Creating network configuration client with DTLS support...");
-
-        IDtlsTransportLayer? dtlsTransportLayer = null;
-        try
-        {
-            dtlsTransportLayer = await _dtlsSessionManager.GetOrCreateSessionAsync(endPoint, cancellationToken).ConfigureAwait(false);
-            var secureMultiplexLayer = new MultiplexLayer(ServiceLayer.Secure, dtlsTransportLayer);
-            var serviceInventoryClient = _serviceInventoryClientFactory.Create(secureMultiplexLayer);
-            var supported = await serviceInventoryClient.IsServiceSupportedAsync(ServiceInventory.ServiceIdentifier.NetworkConfiguration, cancellationToken).ConfigureAwait(false);
-            if (!supported)
-            {
-                throw new NotSupportedException("The target AMC does not support NetworkConfiguration service.");
-            }
-
-            var client = new NetworkConfigurationClient(secureMultiplexLayer, _networkSettingsSerializer);
-            _amcLogger.LogDebug(
-                endPoint,
-                Direction.None,
-                "Network configuration client with DTLS support is created.");
-
-            return new ClientSession<INetworkConfigurationClient>(client, () =>
-            {
+                // On any failure the partly opened DTLS session is released before rethrowing, so
+                // it is not leaked.
                 dtlsTransportLayer?.Dispose();
-                _amcLogger.LogDebug(
-                    endPoint,
-                    Direction.None,
-                    "Network configuration client session With DTLS support has been disposed.");
-            });
+                _amcLogger.LogDebug(endPoint, Direction.None, "SmartSec network configuration client session is disposed.");
+                throw;
+            }
         }
-        catch (Exception)
+
+        /// <summary>
+        /// Builds a broadcast-based client; its discovery layer is owned by the returned session
+        /// and disposed with it.
+        /// </summary>
+        private IClientSession<INetworkConfigurationClient> CreateLegacyNetworkConfigurationClient(EndPoint endPoint)
         {
-            dtlsTransportLayer?.Dispose();
-            _amcLogger.LogDebug(
-                endPoint,
-                Direction.None,
-                "Network configuration client session With DTLS support has been disposed.");
-
-            throw;
-        }
-    }
-
-    /// <summary>
-    /// Creates legacy NetworkConfiguration client for Classic/Professional AMC devices.
-    /// </summary>
-    private IClientSession<INetworkConfigurationClient> CreateLegacyNetworkConfigurationClient(EndPoint endPoint)
-    {
-        _amcLogger.LogDebug(
-            endPoint,
-            Direction.None,
-            "Creating Legacy network configuration client...");
-
-        AmcDiscoveryLayer? amcDiscoveryLayer = null;
-        try
-        {
-            var internalDiscoveryClient = new InternalAmcDiscoveryClient(new AmcDiscoveryClientFactory());
-            amcDiscoveryLayer = new AmcDiscoveryLayer(
-                _subnetGetter,
-                _amcSocketFactory,
-                _discoveryPacketSerializer,
-                false);
-
-            var client = new LegacyNetworkConfigurationClient(endPoint, internalDiscoveryClient, amcDiscoveryLayer);
-            _amcLogger.LogDebug(
-                endPoint,
-                Direction.None,
-                "Legacy network configuration client is created.");
-
-            return new ClientSession<INetworkConfigurationClient>(client, () =>
+            _amcLogger.LogDebug(endPoint, Direction.None, "Creating Legacy network configuration client...");
+            IAmcDiscoveryLayer amcDiscoveryLayer = null;
+            try
             {
-                _amcLogger.LogDebug(
-                    endPoint,
-                    Direction.None,
-                    "Legacy network configuration client session is disposed.");
-                amcDiscoveryLayer?.Dispose();
-            });
-        }
-        catch (Exception)
-        {
-            _amcLogger.LogDebug(
-                endPoint,
-                Direction.None,
-                "Legacy network configuration client session is disposed.");
-            amcDiscoveryLayer?.Dispose();
+                // A separate discovery client is made here instead of reusing the factory's shared
+                // one.
+                var amcDiscoveryClient = new InternalAmcDiscoveryClient(new AmcDiscoveryClientFactory());
+                amcDiscoveryLayer = new AmcDiscoveryLayer(_subnetGetter, _amcSocketFactory, _discoveryPacketSerializer, false);
+                var networkConfigurationClient = new LegacyNetworkConfigurationClient(endPoint, amcDiscoveryClient, amcDiscoveryLayer);
 
-            throw;
+                _amcLogger.LogDebug(endPoint, Direction.None, "Legacy network configuration client is created.");
+
+                return new ClientSession<INetworkConfigurationClient>(
+                    networkConfigurationClient,
+                    () =>
+                    {
+                        _amcLogger.LogDebug(endPoint, Direction.None, "Legacy network configuration client session is disposed.");
+                        amcDiscoveryLayer?.Dispose();
+                    });
+            }
+            catch (Exception)
+            {
+                _amcLogger.LogDebug(endPoint, Direction.None, "Legacy network configuration client session is disposed.");
+                // If construction fails after the discovery layer exists, it is disposed before
+                // rethrowing.
+                amcDiscoveryLayer?.Dispose();
+                throw;
+            }
         }
     }
 }

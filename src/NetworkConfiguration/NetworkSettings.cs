@@ -1,82 +1,111 @@
-namespace Ixdalin.Net.Amc.Communications.NetworkConfiguration;
-
-/// <summary>
-/// Representation of the AMC network settings.
-/// </summary>
-public sealed class NetworkSettings
+namespace Ixdalin.Net.Amc.Communications.NetworkConfiguration
 {
+    using System;
+    using System.Net;
+
     /// <summary>
-    /// Constructor of <see cref="NetworkSettings"/>.
+    /// The control panel network settings.
     /// </summary>
-    /// <param name="hostname">The AMC hostname.</param>
-    /// <param name="useDhcp">true, if uses DHCP, false if uses static IP.</param>
-    /// <param name="staticAddress">The static IP address to be used or ignored if useDhcp is enabled.</param>
-    /// <param name="port">The port open on the device.</param>
-    /// <param name="useGateway">true, if the gateway address is used.</param>
-    /// <param name="gatewayAddress">The IP address of the gateway.</param>
-    /// <param name="subnetMask">The address of the subnet mask.</param>
-    public NetworkSettings(
-        string hostname,
-        bool useDhcp,
-        IPAddress staticAddress,
-        int port,
-        bool useGateway,
-        IPAddress gatewayAddress,
-        IPAddress subnetMask)
+    public sealed class NetworkSettings
     {
-        if (string.IsNullOrEmpty(hostname))
+        /// <summary>
+        /// Initializes a new instance of the <see cref="NetworkSettings"/> class.
+        /// </summary>
+        /// <param name="hostname">The hostname.</param>
+        /// <param name="useDhcp">true to use DHCP.</param>
+        /// <param name="staticAddress">The IP address.</param>
+        /// <param name="port">The port.</param>
+        /// <param name="useGateway">true to enable gateway address.</param>
+        /// <param name="gatewayAddress">The gateway address.</param>
+        /// <param name="subnetMask">The sub-net mask address.</param>
+        public NetworkSettings(
+            string hostname,
+            bool useDhcp,
+            IPAddress staticAddress,
+            int port,
+            bool useGateway,
+            IPAddress gatewayAddress,
+            IPAddress subnetMask)
         {
-            throw new ArgumentNullException(nameof(hostname));
+            // An empty hostname is rejected like null, so Hostname always holds at least one
+            // character.
+            if (string.IsNullOrEmpty(hostname))
+            {
+                throw new ArgumentNullException(nameof(hostname));
+            }
+
+            Hostname = hostname;
+            UseDhcp = useDhcp;
+
+            // A static address is required even when DHCP is chosen, because the serializer always
+            // writes one.
+            if (staticAddress == null)
+            {
+                throw new ArgumentNullException(nameof(staticAddress));
+            }
+
+            StaticAddress = staticAddress;
+
+            // Port must be 0 to 65535 inclusive; zero is allowed.
+            if (port < 0 || port > IPEndPoint.MaxPort)
+            {
+                throw new ArgumentOutOfRangeException(nameof(port));
+            }
+
+            Port = port;
+
+            UseGateway = useGateway;
+
+            // A gateway address is required even when UseGateway is false, as the request always
+            // carries one.
+            if (gatewayAddress == null)
+            {
+                throw new ArgumentNullException(nameof(gatewayAddress));
+            }
+
+            GatewayAddress = gatewayAddress;
+
+            if (subnetMask == null)
+            {
+                throw new ArgumentNullException(nameof(subnetMask));
+            }
+
+            SubnetMask = subnetMask;
         }
 
-        Hostname = hostname;
-        UseDhcp = useDhcp;
-        StaticAddress = staticAddress ?? throw new ArgumentNullException(nameof(staticAddress));
+        /// <summary>
+        /// Gets the hostname.
+        /// </summary>
+        public string Hostname { get; }
 
-        if (port is < 0 or > ushort.MaxValue)
-        {
-            throw new ArgumentOutOfRangeException(nameof(port));
-        }
+        /// <summary>
+        /// Gets a value indicating whether to use DHCP.
+        /// </summary>
+        public bool UseDhcp { get; }
 
-        Port = port;
-        UseGateway = useGateway;
-        GatewayAddress = gatewayAddress ?? throw new ArgumentNullException(nameof(gatewayAddress));
-        SubnetMask = subnetMask ?? throw new ArgumentNullException(nameof(subnetMask));
+        /// <summary>
+        /// Gets the IP address.
+        /// </summary>
+        public IPAddress StaticAddress { get; }
+
+        /// <summary>
+        /// Gets a value indicating whether to use the gateway address.
+        /// </summary>
+        public bool UseGateway { get; }
+
+        /// <summary>
+        /// Gets the gateway address.
+        /// </summary>
+        public IPAddress GatewayAddress { get; }
+
+        /// <summary>
+        /// Gets the sub-net mask address.
+        /// </summary>
+        public IPAddress SubnetMask { get; }
+
+        /// <summary>
+        /// Gets the port.
+        /// </summary>
+        public int Port { get; }
     }
-
-    /// <summary>
-    /// Hostname of the target AMC device.
-    /// </summary>
-    public string Hostname { get; }
-
-    /// <summary>
-    /// true, if the device is obtaining the network configuration via DHCP, false if uses static IP.
-    /// </summary>
-    public bool UseDhcp { get; }
-
-    /// <summary>
-    /// Static IP address. This value is ignored if <see cref="UseDhcp"/> is true.
-    /// </summary>
-    public IPAddress StaticAddress { get; }
-
-    /// <summary>
-    /// Defines if the device will use gateway address.
-    /// </summary>
-    public bool UseGateway { get; }
-
-    /// <summary>
-    /// Gateway IP address.
-    /// </summary>
-    public IPAddress GatewayAddress { get; }
-
-    /// <summary>
-    /// Subnet mask address.
-    /// </summary>
-    public IPAddress SubnetMask { get; }
-
-    /// <summary>
-    /// The TCP port of the protected TCP channel.
-    /// </summary>
-    /// <remarks>Will be configured only for AMC devices with DTLS support.</remarks>
-    public int Port { get; }
 }

@@ -1,3 +1,6 @@
+using System.Net.Sockets;
+using System.Text;
+using System.Net;
 namespace Ixdalin.Net.Amc.Communications.NetworkConfiguration;
 
 /// <summary>
@@ -126,14 +129,18 @@ internal sealed class NetworkSettingsSerializer : INetworkSettingsSerializer
          * New fields have to be added to reserved part of packet
          */
         /* Serializing */
+        // A name of up to 14 bytes fits; a shorter name is followed by zero bytes, and a
+        // 14-byte name has no terminator.
         var payload = new byte[_totalLength];
         SerializeToBuffer(payload, _addressOffset, settings.StaticAddress);
         SerializeToBuffer(payload, _subnetOffset, settings.SubnetMask);
         SerializeToBuffer(payload, _gatewayOffset, settings.GatewayAddress);
+        // The port is written low byte first: 8080 (0x1F90) becomes 0x90, 0x1F.
         SerializeToBuffer(payload, _portOffset, (ushort)settings.Port);
         payload[_reservedOffset] = 0;
 
         /* Fill flags */
+        // Cleared before the flag bits are ORed in; DHCP plus gateway gives 3.
         payload[_flagsOffset] = 0;
         if (settings.UseDhcp)
         {
@@ -281,12 +288,15 @@ internal sealed class NetworkSettingsSerializer : INetworkSettingsSerializer
             throw new ArgumentOutOfRangeException(nameof(offset));
         }
 
+        // This guard asks for room beyond the two written bytes; offset 12 passes since 16 <
+        // 30.
         if (offset + 4 >= buffer.Length)
         {
             throw new ArgumentOutOfRangeException(nameof(offset));
         }
 
         buffer[offset] = (byte)(value & 0x00ff);
+        // Low byte at the lower offset, then the high byte.
         buffer[offset + 1] = (byte)((value & 0xff00) >> 8);
     }
 
@@ -303,6 +313,7 @@ internal sealed class NetworkSettingsSerializer : INetworkSettingsSerializer
             throw new ArgumentOutOfRangeException(nameof(offset));
         }
 
+        // The check requires the offset plus four to be below the buffer length.
         if (offset + _addressSize >= buffer.Length)
         {
             throw new ArgumentOutOfRangeException(nameof(offset));

@@ -10,6 +10,8 @@ using Ixdalin.Net.Amc.Communications.SessionManagement;
 
 namespace Ixdalin.Net.Amc.Communications.Repositories;
 
+/// Holds metadata per controller end point, shared across the process through GetInstance; a
+/// public constructor still allows separate instances with their own storage.
 internal sealed class AmcMetadataInMemoryRepository : IAmcMetadataRepository
 {
 	/// <summary>
@@ -19,11 +21,14 @@ internal sealed class AmcMetadataInMemoryRepository : IAmcMetadataRepository
 	private static readonly Lazy<AmcMetadataInMemoryRepository> _lazyRepository = new(() => new AmcMetadataInMemoryRepository());
 	private readonly ConcurrentDictionary<EndPoint, AmcMetadata> _repository;
 
+	// Lazy gives thread-safe creation of the shared instance on first use of GetInstance.
 	public AmcMetadataInMemoryRepository()
 	{
 		_repository = new ConcurrentDictionary<EndPoint, AmcMetadata>(new EndPointEqualityComparer());
 	}
 
+	// Keys are compared with the session end point comparer, so two end point objects that
+	// it treats as equal share one entry.
 	public static IAmcMetadataRepository GetInstance()
 	{
 		return _lazyRepository.Value;
@@ -46,8 +51,12 @@ internal sealed class AmcMetadataInMemoryRepository : IAmcMetadataRepository
 #pragma warning disable CA1806
 			_repository.TryUpdate(endPoint, amcMetaData, amcMetadata);
 		}
+		// Read then TryUpdate is not atomic: if another thread replaces the value in between,
+		// TryUpdate fails and this call's value is silently dropped.
 		else
 		{
+			// If another thread added the key first, TryAdd returns false and this value is
+			// dropped.
 			_repository.TryAdd(endPoint, amcMetaData);
 		}
 #pragma warning restore CA1806

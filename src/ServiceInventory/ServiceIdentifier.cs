@@ -85,6 +85,8 @@ internal readonly struct ServiceIdentifier : IEquatable<ServiceIdentifier>
 		{
 			// The largest product is 255 * 397 = 101235, which fits in an int. The layer's byte
 			// value is then xored in, so equal pairs always hash equal.
+			// Multiplying by 397 spreads the ID before mixing in the layer; unchecked permits
+			// overflow. Example: ID 0x10 on Secure gives 16*397 ^ 1 = 6353.
 			return (ServiceId.GetHashCode() * 397) ^ (byte)ServiceLayer;
 		}
 	}

@@ -1,14 +1,19 @@
+using System;
+
 namespace Ixdalin.Net.Amc.Communications.ServiceInventory
 {
     /// <summary>
-    /// Identifies the layer to which a service belongs to.
+    /// The Encryption level (or service layer) as defined in the service inventory
     /// </summary>
-    internal enum ServiceLayer : byte
+    /// <remarks>
+    /// Needed for initial kex and as argument for CreateClientSessionAsync to request an encrypted session
+    /// </remarks>
+    internal enum ServiceLayer : Byte
     {
+        Normal = 0x00,
         /// <summary>
-        /// Stored as byte, so ServiceIdentifier's hash can cast it directly; Normal is 0, Secure 1.
+        /// The byte values match the service inventory encoding, so they must not be renumbered.
         /// </summary>
-        Normal,
-        Secure,
+        Secure = 0x01
     }
 }

@@ -1,3 +1,4 @@
+using System.Net;
 namespace Ixdalin.Net.Amc.Communications.SessionManagement;
 
 using Ixdalin.Net.Amc.Communications.Layers.Transport;

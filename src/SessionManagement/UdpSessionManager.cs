@@ -44,6 +44,7 @@ internal sealed class UdpSessionManager : ISessionManager<IUdpTransportLayer>
             udpTransportLayerFactory ?? throw new ArgumentNullException(nameof(udpTransportLayerFactory));
     }
 
+    /// Creates a new instance of the currently configured <see cref="UdpSessionManager"/>.
     private static UdpSessionManager CreateDefaultSessionManager()
     {
         return new UdpSessionManager(new UdpTransportLayerFactory());
@@ -66,6 +67,10 @@ internal sealed class UdpSessionManager : ISessionManager<IUdpTransportLayer>
     public static ISessionManager<IUdpTransportLayer> CreateTestInstance(
         IUdpTransportLayerFactory udpTransportLayerFactory)
     {
+        // Each call builds a separate manager with its own cache, apart from the default
+        // instance.
+        /// <param name="udpTransportLayerFactory">The <see cref="IUdpTransportLayerFactory"/>.</param>
+        /// <returns>An instance of <see cref="ISessionManager{IUdpTransportLayer}"/>.</returns>
         return new UdpSessionManager(udpTransportLayerFactory);
     }
 
@@ -83,6 +88,12 @@ internal sealed class UdpSessionManager : ISessionManager<IUdpTransportLayer>
         // endpoint share one connection instead of both connecting.
         using (await endPointLock.LockAsync(cancellationToken).ConfigureAwait(false))
         {
+            // Under the endpoint lock, the lookup and the insert below cannot interleave with
+            // another request for the same endpoint.
+            // We only want one task per endpoint to enforce synchronous access.
+            // Asynchronous access would be racey when checking for duplicate tasks.
+            // We thus try to add a new entry otherwise use an existing one, i.e. GetOrAdd().
+            // http://msdn.microsoft.com/en-us/library/dd997369(v=vs.110).aspx
             if (_sessions.TryGetValue(endPoint, out var session))
             {
                 // Raised under the endpoint lock; every wrapper handed out must be disposed once
@@ -91,6 +102,8 @@ internal sealed class UdpSessionManager : ISessionManager<IUdpTransportLayer>
 
                 // The closure captures this exact session object, so cleanup acts on it even if
                 // the cache later holds a different session for the same endpoint.
+                // The closure captures this session object, so cleanup affects it even after
+                // it has been replaced in the cache.
                 return new LayerWrapper(session.TransportLayer, () => CleanupSession(endPoint, session));
             }
 
@@ -100,6 +113,8 @@ internal sealed class UdpSessionManager : ISessionManager<IUdpTransportLayer>
             {
                 transportLayer = _udpTransportLayerFactory.Create(endPoint);
 
+                // A cancelled or failed connect reaches the catch, which disposes the
+                // half-built layer and caches nothing.
                 await transportLayer.ConnectAsync(cancellationToken).ConfigureAwait(false);
 
                 // A new session starts with a count of 1, which stands for the wrapper returned to
@@ -143,6 +158,7 @@ internal sealed class UdpSessionManager : ISessionManager<IUdpTransportLayer>
         }
     }
 
+    // The removed session is not disposed here; its last wrapper disposes it.
     private void CleanupSession(EndPoint endPoint, CachedSession session)
     {
         if (endPoint == null)
@@ -167,6 +183,9 @@ internal sealed class UdpSessionManager : ISessionManager<IUdpTransportLayer>
                 // session, so an older session left behind by ForceNewSession never evicts its
                 // newer successor.
                 _ = _sessions.TryRemove(new KeyValuePair<EndPoint, CachedSession>(endPoint, session));
+                // cleans the session
+                // Value-matched removal leaves a replacement session for the same endpoint
+                // untouched.
                 session.TransportLayer.Dispose();
             }
         }
@@ -196,6 +215,7 @@ internal sealed class UdpSessionManager : ISessionManager<IUdpTransportLayer>
         {
             // Exchange clears the action atomically, so disposing one wrapper twice, or from two
             // threads at once, lowers the count only once.
+            // Only the first Dispose per wrapper releases a reference; later calls do nothing.
             Interlocked.Exchange(ref _disposeAction, null)?.Invoke();
         }
 
@@ -217,11 +237,13 @@ internal sealed class UdpSessionManager : ISessionManager<IUdpTransportLayer>
             TransportLayer = transport ?? throw new ArgumentNullException(nameof(transport));
             // Starts at 1 because it is only ever created on behalf of the caller that connected
             // it.
+            // Starts at 1 for the caller that created it.
             ReferenceCount = 1;
         }
 
         public int ReferenceCount { get; set; }
 
+        // ReSharper disable once MemberCanBePrivate.Local
         public IUdpTransportLayer TransportLayer { get; }
     }
 }

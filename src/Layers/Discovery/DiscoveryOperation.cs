@@ -23,6 +23,18 @@ internal enum DiscoveryOperation : byte
         /// <summary>
         /// The password change packet.
         /// </summary>
-        PasswordChange = 0x04
+        PasswordChange = 0x04,
+
+        /// <summary>
+        /// The discovery reply packet, under the names the device side and the reply parser use.
+        /// </summary>
+        Response = DiscoveryReply,
+        DiscoveryResponse = DiscoveryReply,
+
+        /// <summary>
+        /// The network configuration change packet, under the names the legacy client uses.
+        /// </summary>
+        SetConfigRequest = NetworkConfigChange,
+        SetIpConfig = NetworkConfigChange,
     }
 }

@@ -10,20 +10,32 @@ using System.Net;
 namespace Ixdalin.Net.Amc.Communications.Layers.Discovery
 {
     /// <summary>
-    /// Stores a local address together with the addresses of the same subnetwork.
+    /// Represents a subnet containing the subnet source address and all target addresses.
     /// </summary>
     internal sealed class SubNetwork
     {
         /// <summary>
-        /// Local host ethernet, wireless or virtual address.
+        /// Gets the sources adress.
         /// </summary>
+        /// <value>The source address.</value>
         public IPEndPoint SourceAddress { get; }
 
         /// <summary>
-        /// Collection of ip addresses and corresponding udp ports on a remote host.
+        /// Gets the target addresses.
         /// </summary>
+        /// <value>The target addresses.</value>
         public IEnumerable<IPEndPoint> TargetAddresses { get; }
 
+        /// <summary>
+        /// Initializes a new instance of the <see cref="SubNetwork"/> class.
+        /// </summary>
+        /// <param name="sourceAddress">The source address.</param>
+        /// <param name="targetAddresses">The target addresses.</param>
+        /// <exception cref="System.ArgumentNullException">
+        /// sourceAddress
+        /// or
+        /// targetAddresses
+        /// </exception>
         public SubNetwork(IPEndPoint sourceAddress, IEnumerable<IPEndPoint> targetAddresses)
         {
             SourceAddress = sourceAddress ?? throw new ArgumentNullException(nameof(sourceAddress));

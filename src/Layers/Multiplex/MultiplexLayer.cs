@@ -3,7 +3,6 @@ using Ixdalin.Net.Amc.Communications.ServiceInventory;
 using System;
 using System.ComponentModel;
 using System.Reactive.Linq;
-using static Ixdalin.Net.Amc.Communications.Diagnostic.TraceLog;
 
 namespace Ixdalin.Net.Amc.Communications.Layers.Multiplex
 {
@@ -65,6 +64,8 @@ namespace Ixdalin.Net.Amc.Communications.Layers.Multiplex
         /// </summary>
         public IObservable<MultiplexPacket> WhenPacketReceived => _transportLayer.WhenPacketReceived
             .Select<IReceivedResult, byte[]>(result => { return result.ReceivedBytes; })
+            // Datagrams that are not multiplex packets or belong to the other layer are
+            // dropped silently; each subscription subscribes to the transport stream anew.
             .Where(buffer => MultiplexPacket.DoesBufferContainsMuxPacket(buffer))
             .Select<byte[], MultiplexPacket>(buffer => MultiplexPacket.Deserialize(buffer))
             .Where(packet => { return packet.Service.ServiceLayer == this.ServiceLayer; });

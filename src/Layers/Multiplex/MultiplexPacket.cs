@@ -1,26 +1,29 @@
-using Ixdalin.Net.Amc.Communications.ServiceInventory;
 using System;
 using System.Linq;
 
+using Ixdalin.Net.Amc.Communications.ServiceInventory;
+
 namespace Ixdalin.Net.Amc.Communications.Layers.Multiplex
 {
-    /// <remarks>
-    /// Packet layout: Header (3 byte) + [extra data (length given in the header)] + Data
-    /// </remarks>
+    /// <summary>
+    /// Wire layout: marker byte, service id, count of optional bytes, the optional bytes, then the
+    /// payload.
+    /// </summary>
     internal sealed class MultiplexPacket
     {
-        public ServiceIdentifier Service { get; }
-        public byte[] Payload { get; }
+        private const byte _marker = 0x4D; // 4D = M
+        private const byte _secureMarker = 0x53; // 53 = S
 
-        private const byte _marker = 0x4d; // 'M'
-        private const byte _secureMarker = 0x53; // 'S'
+        public ServiceIdentifier Service { get; }
+
+        public byte[] Payload { get; }
 
         internal const int HeaderSize = 3;
 
         public MultiplexPacket(ServiceIdentifier serviceIdentifier, byte[] buffer = null)
         {
-            this.Service = serviceIdentifier;
-            this.Payload = buffer ?? Array.Empty<byte>();
+            Service = serviceIdentifier;
+            Payload = buffer ?? Array.Empty<byte>();
         }
 
         public static MultiplexPacket Deserialize(Span<byte> buffer)
@@ -30,42 +33,60 @@ namespace Ixdalin.Net.Amc.Communications.Layers.Multiplex
                 throw new InvalidProgramException("Cannot handle non Multiplex packet");
             }
 
-            var headerOffset = HeaderSize;
-            var serviceLayer = buffer[0] switch
+            int headerSize = HeaderSize;
+            ServiceLayer serviceLayer;
+            switch (buffer[0])
             {
-                _marker => ServiceLayer.Normal,
-                _secureMarker => ServiceLayer.Secure,
-                _ => throw new FormatException("Invalid marker"),
-            };
-            var serviceIdentifier = new ServiceIdentifier(buffer[1], serviceLayer);
-            byte extraHeaderSize = buffer[2];
+                case _marker:
+                    serviceLayer = ServiceLayer.Normal;
+                    break;
+                case _secureMarker:
+                    serviceLayer = ServiceLayer.Secure;
+                    break;
+                default:
+                    throw new FormatException("Invalid marker");
+            }
 
-            // extra data and build Payload
-            headerOffset += extraHeaderSize;
-            var dataSize = buffer.Length - headerOffset;
-            byte[] data = new byte[dataSize];
-            Array.Copy(buffer.ToArray(), headerOffset, data, 0, dataSize);
+            ServiceIdentifier serviceIdentifier = new ServiceIdentifier(buffer[1], serviceLayer);
 
-            return new MultiplexPacket(serviceIdentifier, data);
+            byte optionalBytesCount = buffer[2];
+            // Optional bytes are skipped. For example, a 10-byte buffer with a count of 2 gives a
+            // header of 5 and a 5-byte payload.
+            headerSize += optionalBytesCount;
+
+            // omit optional bytes
+            byte[] payload = new byte[buffer.Length - headerSize];
+            Array.Copy(buffer.ToArray(), headerSize, payload, 0, buffer.Length - headerSize);
+
+            return new MultiplexPacket(serviceIdentifier, payload);
         }
 
         public static bool DoesBufferContainsMuxPacket(Span<byte> buffer)
         {
+            // The third byte must not claim more optional bytes than remain, so the payload length
+            // is never negative.
             return buffer.Length >= HeaderSize
                 && (buffer[0] == _marker || buffer[0] == _secureMarker)
                 && buffer.Length - HeaderSize >= buffer[2];
         }
 
+        /// <summary>
+        /// The optional-byte count is always written as zero, so a serialized packet has a 3-byte
+        /// header and an empty payload gives exactly 3 bytes.
+        /// </summary>
         public byte[] Serialize()
         {
-            var buffer = new byte[]
+            return new byte[]
             {
-                (this.Service.ServiceLayer == ServiceLayer.Normal ? _marker : _secureMarker),
-                this.Service.ServiceId,
-                0, // extraMuxHeaderSize, currently unused
-            };
+                // marker
+                Service.ServiceLayer == ServiceLayer.Normal ? _marker : _secureMarker,
 
-            return buffer.Concat(this.Payload).ToArray();
+                // header
+                Service.ServiceId,
+
+                // header continued bytes (could be empty)
+                0
+            }.Concat(Payload).ToArray();
         }
     }
 }

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 /// <summary>
 /// This interface defines methods for transport layer.
 /// </summary>
-internal interface ITransportLayer : IPacketSender<byte[]>, IPacketReceiver<byte[]>, IDisposable
+internal interface ITransportLayer : IPacketSender<byte[]>, IPacketReceiver<IReceivedResult>, IDisposable
     {
         /// <summary>
         /// Gets the ip address of host (devices which connects to the AMC).

@@ -1,3 +1,8 @@
+using System.Reactive.Linq;
+using System.Reactive.Subjects;
+using Ixdalin.Net.Amc.Communications.Layers.Multiplex;
+using Ixdalin.Net.Amc.Communications.ServiceInventory;
+
 namespace Ixdalin.Net.Amc.Communications.NetworkConfiguration.Services;
 
 internal class NetworkConfigurationService : INetworkConfigurationService, IDisposable

@@ -37,6 +37,7 @@ internal sealed class DatagramTransportAdapter : DatagramTransport, TlsCloseable
 
    public DatagramTransportAdapter(IMultiplexLayer multiplexLayer)
    {
+      // ------------------------------------------------------------------------
       _multiplexLayer = multiplexLayer ?? throw new ArgumentNullException(nameof(multiplexLayer));
 
       _multiplexPacketQueue = [];
@@ -47,6 +48,7 @@ internal sealed class DatagramTransportAdapter : DatagramTransport, TlsCloseable
                                      .Subscribe(packet => _multiplexPacketQueue.Add(packet));
    }
 
+   // ------------------------------------------------------------------------
    public void Send(byte[] buf, int off, int len)
    {
       var cancellationToken = DtlsCancellationTokenAccessor.SendCancellationToken;
@@ -91,6 +93,9 @@ internal sealed class DatagramTransportAdapter : DatagramTransport, TlsCloseable
 #pragma warning restore S7442 // ConfigureAwait(false) should be called after awaiting
    }
 
+   // Note: This function is acting as an async->sync wrapper
+   // Execution blocks until a datagram is received, the wait time elapses,
+   // or a cancellation is thrown
    public int Receive(byte[] buf, int off, int len, int waitMillis)
    {
       var cancellationToken = DtlsCancellationTokenAccessor.ReceiveCancellationToken;
@@ -134,6 +139,7 @@ internal sealed class DatagramTransportAdapter : DatagramTransport, TlsCloseable
             }
             receivedPacket = packet.Value;
             break;
+         // Get the packet from the queue based on it's notification type
          case NotificationKind.OnError:
             // An upstream error is rethrown with the original exception kept as the inner
             // exception.
@@ -169,19 +175,22 @@ internal sealed class DatagramTransportAdapter : DatagramTransport, TlsCloseable
       // Copies from the start of the payload into buf at off; a payload longer than len is cut to
       // len bytes.
       Array.Copy(data, 0, buf, off, len);
-      return data.Length;
+      return len;
    }
 
+   // ------------------------------------------------------------------------
    public int GetSendLimit()
    {
       return _mtu - _defaultHeaderLimit;
    }
 
+   // ------------------------------------------------------------------------
    public int GetReceiveLimit()
    {
       return _mtu - _defaultHeaderLimit;
    }
 
+   // ------------------------------------------------------------------------
    public void Close()
    {
       _subscription?.Dispose();

@@ -18,8 +18,11 @@ using System.Reactive.Subjects;
 
 namespace Ixdalin.Net.Amc.Communications.Layers.Transport.Dtls;
 
+/// Wraps a DTLS client as a datagram transport: connects, sends under a lock, and pumps
+/// received records into an observable until disposed.
 internal sealed class DatagramTransportLayer : IDtlsTransportLayer
 {
+   /// Receive buffer size; a record larger than this buffer cannot be delivered whole.
    private const int _mtuSize = 1500;
    private readonly IDtlsClient _dtlsClient;
    private readonly Subject<IReceivedResult> _whenPacketReceived = new();
@@ -50,14 +53,19 @@ internal sealed class DatagramTransportLayer : IDtlsTransportLayer
    public IPAddress HostIpAddress => null;
    public DtlsKeyType GetUsedKeyType() => _keyTypeAccessor();
 
+   /// The receive loop starts only after the handshake succeeds; if Connect throws, no
+   /// receiver runs.
    public async Task ConnectAsync(CancellationToken cancellationToken)
    {
       ThrowIfObjectIsDisposed();
+      // Connect in background task to enable DTLS client to use timeouts
       await Task.Run(() =>
       {
          // Set inside the delegate so the values live in the worker's async flow, which is the
          // flow that Connect's blocking calls into the datagram adapter run on.
          DtlsCancellationTokenAccessor.SendCancellationToken = cancellationToken;
+         // These AsyncLocal values flow into the Task.Run body and what it calls, so they
+         // must be set inside the lambda, not before it.
          DtlsCancellationTokenAccessor.ReceiveCancellationToken = _receiveCancellationTokenSource.Token;
 
          _dtlsClient.Connect();
@@ -67,6 +75,7 @@ internal sealed class DatagramTransportLayer : IDtlsTransportLayer
       ReceiverBackgroundAsync(_receiveCancellationTokenSource.Token);
    }
 
+   // Run background task for receiving
    public Task SendAsync(byte[] datagram, CancellationToken cancellationToken)
    {
       ThrowIfObjectIsDisposed();
@@ -81,11 +90,13 @@ internal sealed class DatagramTransportLayer : IDtlsTransportLayer
          throw new ArgumentException("The given datagram is empty", nameof(datagram));
       }
 
+      // Run in background because DTLS client uses mutex to detect DATA and HANDSHAKE timeouts, but doesn't respect cancellation tokens.
       return Task.Run(async () =>
       {
          DtlsCancellationTokenAccessor.SendCancellationToken = cancellationToken;
          // The lock keeps concurrent SendAsync calls from entering the DTLS transport at the same
          // time.
+         // Set inside the task so the token flows only to this send's execution context.
          using (await _mutex.LockAsync(cancellationToken).ConfigureAwait(false))
          {
             _dtlsClient.Send(datagram, 0, datagram.Length);
@@ -95,6 +106,8 @@ internal sealed class DatagramTransportLayer : IDtlsTransportLayer
 
    public IObservable<IReceivedResult> WhenPacketReceived => _whenPacketReceived.AsObservable();
 
+   /// Closing the client first makes a blocked Receive return or throw, so the loop can end;
+   /// the token is then cancelled for the next iteration check.
    public void Dispose()
    {
       if (_disposed)
@@ -106,6 +119,8 @@ internal sealed class DatagramTransportLayer : IDtlsTransportLayer
 
       _receiveCancellationTokenSource?.Cancel();
       _receiveCancellationTokenSource?.Dispose();
+      // The subject is disposed right after cancellation, so a late completion from the
+      // receive loop can reach an already disposed subject.
       _whenPacketReceived?.Dispose();
 
       _disposed = true;
@@ -117,6 +132,8 @@ internal sealed class DatagramTransportLayer : IDtlsTransportLayer
          var receivedBytes = new byte[_mtuSize];
          var waitTimeInMs = (int)DefaultTimeIntervals.WaitTimeInMs;
 
+         // Receive waits at most this long, so the cancellation check runs at least once
+         // per interval even with no traffic.
          while (true)
          {
             try
@@ -134,6 +151,8 @@ internal sealed class DatagramTransportLayer : IDtlsTransportLayer
                   _whenPacketReceived.SafeOnNext(result);
                }
             }
+            // Copies only the received bytes, because the buffer is reused on
+            // every iteration and subscribers may keep the array.
             catch (OperationCanceledException)
             {
                // Cancellation ends the stream as a normal completion rather than as an error.

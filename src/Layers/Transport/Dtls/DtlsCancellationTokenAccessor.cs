@@ -7,6 +7,8 @@ using System.Threading;
 
 namespace Ixdalin.Net.Amc.Communications.Layers.Transport.Dtls;
 
+/// Per-execution-context tokens, so a send and the receive loop each see their own token
+/// without passing it through the DTLS library.
 internal static class DtlsCancellationTokenAccessor
 {
    private static readonly AsyncLocal<CancellationToken> _sendCancellationToken = new();

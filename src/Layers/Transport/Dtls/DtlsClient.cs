@@ -12,6 +12,7 @@ using Org.BouncyCastle.Security;
 
 namespace Ixdalin.Net.Amc.Communications.Layers.Transport.Dtls;
 
+// DTLS client wrapper for BouncyCastle DTLS
 [ExcludeFromCodeCoverage]
 internal sealed class DtlsClient(TlsPskIdentity dtlsIdentity, DatagramTransport datagramTransport) : IDtlsClient
 {
@@ -22,6 +23,8 @@ internal sealed class DtlsClient(TlsPskIdentity dtlsIdentity, DatagramTransport 
    /// </summary>
    private DtlsTransport _dtlsTransport;
 
+   /// Every handshake failure, including a key mismatch or a bad hint, is rethrown as a
+   /// TimeoutException with the cause as inner exception.
    public void Connect()
    {
       PskDtlsClient pskDtlsClient = null;
@@ -45,6 +48,7 @@ internal sealed class DtlsClient(TlsPskIdentity dtlsIdentity, DatagramTransport 
       }
    }
 
+   // Closes the handles registered during the failed handshake.
    public void Send(byte[] datagram, int offset, int length)
    {
       if (datagram == null)
@@ -86,6 +90,7 @@ internal sealed class DtlsClient(TlsPskIdentity dtlsIdentity, DatagramTransport 
          throw new ArgumentOutOfRangeException(nameof(length));
       }
 
+      // A wait of zero is allowed and passed straight to the DTLS transport.
       if (waitMillis < 0)
       {
          throw new ArgumentException("The wait time must be greater than or equal to zero", nameof(waitMillis));
@@ -96,6 +101,8 @@ internal sealed class DtlsClient(TlsPskIdentity dtlsIdentity, DatagramTransport 
       return _dtlsTransport.Receive(datagram, offset, length, waitMillis);
    }
 
+   /// Closes the session before the underlying datagram transport; either may be null-safe
+   /// skipped.
    public void Close()
    {
       // The DTLS session is closed before the adapter, whose Close ends its packet subscription.

@@ -16,8 +16,11 @@ using Nito.AsyncEx;
 
 namespace Ixdalin.Net.Amc.Communications.Layers.Transport.Dtls;
 
+// PSK identity. The key is chosen by the identity hint received from the server.
 internal sealed class DtlsPskIdentity : TlsPskIdentity
 {
+   /// Hint format is three '-'-separated fields, with the key version second and the salt
+   /// third, for example "X-INIT-abc" selects the provisioning key with salt "abc".
    private const string _initDckv = "INIT";
    private const string _pskFixIdentityString = "DCK-FIX";
    private const string _pskOobIdentityString = "DCK-OOB";
@@ -59,6 +62,8 @@ internal sealed class DtlsPskIdentity : TlsPskIdentity
       // skipping the identity hint
    }
 
+   /// Called by the handshake with the server's hint; it stores the salt for this endpoint
+   /// before choosing a key, so the salt is saved even if key selection throws.
    public void NotifyIdentityHint(byte[] pskIdentityHint)
    {
       if (pskIdentityHint == null)
@@ -76,6 +81,7 @@ internal sealed class DtlsPskIdentity : TlsPskIdentity
       var hintFields = hintString.Split(_hintSeparator);
       if (hintFields.Length != _hintFieldsLength)
       {
+         // Exactly three fields are required, so a salt that itself contains '-' is rejected.
          throw new ArgumentException("Invalid server hint format.", nameof(pskIdentityHint));
       }
 
@@ -119,8 +125,12 @@ internal sealed class DtlsPskIdentity : TlsPskIdentity
       // The provider also reports whether the provisioning key is fixed; a fixed key ignores any
       // returned bytes and derives the PSK from the salt instead.
       var provisionKey = AsyncContext.Run(async () => await _deviceCommunicationKeyProvider.GetProvisionKeyAsync(_endPoint).ConfigureAwait(false));
-      var isProvisionKeyFixed = provisionKey.isProvisionKeyFixed;
+      var isProvisionKeyFixed = provisionKey.IsStillNeeded;
 
+      // A fixed provisioning key ignores the returned key and derives the PSK from the salt
+      // only.
+      // Blocks the handshake thread until the async key lookup finishes, because this
+      // callback is synchronous.
       if (isProvisionKeyFixed)
       {
          _pskIdentity = _pskFixIdentityString;
@@ -128,14 +138,14 @@ internal sealed class DtlsPskIdentity : TlsPskIdentity
       }
       else
       {
-         if (provisionKey.provisionKey is null or { Length: 0 })
+         if (provisionKey.ProvisionKey is null or { Length: 0 })
          {
             throw new SmartSecInvalidKeyException("No Provision key is passed.", hintString);
          }
 
          _pskIdentity = _pskOobIdentityString;
          // The out-of-band key is used directly as the PSK.
-         _psk = provisionKey.provisionKey;
+         _psk = provisionKey.ProvisionKey;
       }
    }
 
@@ -143,17 +153,19 @@ internal sealed class DtlsPskIdentity : TlsPskIdentity
    {
       // When hint is the custom key, PSK identity must be empty string to resume a provisioned session.
       
+      // Custom keys are sent with an empty identity; the second value of the lookup is
+      // discarded.
       _pskIdentity = string.Empty;
 
       var customKey = AsyncContext.Run(async () => await _deviceCommunicationKeyProvider.GetCustomKeyAsync(_endPoint).ConfigureAwait(false));
 
-      if (customKey.customKey is null or { Length: 0 })
+      if (customKey.CustomKey is null or { Length: 0 })
       {
          throw new SmartSecInvalidKeyException("No custom key is passed.", hintString);
       }
 
       // The PSK is derived from the custom key together with the salt, not taken as the raw custom
       // key.
-      _psk = _keyHandlingAdapter.GetDck(customKey.customKey, dcs);
+      _psk = _keyHandlingAdapter.GetDck(customKey.CustomKey, dcs);
    }
 }

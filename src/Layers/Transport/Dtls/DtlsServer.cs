@@ -37,7 +37,7 @@ internal sealed class DtlsServer(TlsPskIdentityManager dtlsIdentityManager, Data
 
    public void Send(byte[] datagram, int offset, int length)
    {
-      _dtlsTransport.Send(datagram, offset, datagram.Length);
+      _dtlsTransport.Send(datagram, offset, length);
    }
 
    public int Receive(byte[] datagram, int offset, int length, int waitMillis)

@@ -7,7 +7,7 @@ using Ixdalin.Net.Amc.Communications.Layers.Transport;
 /// <summary>
 /// This interface defines methods for the transport layer using dtls.
 /// </summary>
-internal interface IDtlsTransportLayer : ITransportLayer, IPacketSender<byte[]>, IPacketReceiver<byte[]>, IDisposable
+internal interface IDtlsTransportLayer : ITransportLayer, IPacketSender<byte[]>, IDisposable
     {
         /// <summary>
         /// Gets the key type used.

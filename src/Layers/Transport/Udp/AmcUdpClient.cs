@@ -10,6 +10,7 @@ namespace Ixdalin.Net.Amc.Communications.Layers.Transport.Udp;
 internal sealed class AmcUdpClient : IAmcUdpClient
 {
     private readonly UdpClient _udpClient;
+    // Assign socket port
     internal int ListenerPort { get; }
     public IPAddress HostIpAddress => _udpClient.Client.Connected ? (_udpClient.Client.LocalEndPoint as IPEndPoint)?.Address : null;
     public AmcUdpClient(int port = 0)

@@ -14,6 +14,11 @@ using Ixdalin.Net.Amc.Communications.Layers.Transport.Socket;
 namespace Ixdalin.Net.Amc.Communications.Layers.Transport.Udp;
 internal sealed class UdpServerTransportLayer : ITransportLayer
 {
+    /// <summary>
+    /// Replies may cross routers; a DTLS record of up to 1500 bytes (the MTU) fits the receive buffer.
+    /// </summary>
+    private const int _timeToLive = 64;
+    private const int _receiveBufferSize = 1500;
     private readonly EndPoint _endPoint;
     private readonly IAmcSocket _udpSocket;
     private readonly ITargetAddressProvider _targetAddressProvider;
@@ -36,7 +41,8 @@ internal sealed class UdpServerTransportLayer : ITransportLayer
     public IPAddress HostIpAddress { get; }
     public async Task ConnectAsync(CancellationToken cancellationToken)
     {
-        _udpSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.IpTimeToLive, true);
+        // The int overload sets the hop count itself; the bool overload would set it to 1.
+        _udpSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.IpTimeToLive, _timeToLive);
         await _udpSocket.BindAsync(_endPoint, cancellationToken).ConfigureAwait(false);
         // The loop starts only after the bind completes, so ReceiveFromAsync never runs on an
         // unbound socket. The OnlyOnFaulted continuation observes a fault from the loop.
@@ -91,10 +97,10 @@ internal sealed class UdpServerTransportLayer : ITransportLayer
             try
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                // A new 1000-byte buffer for each receive means an array already published is
+                // A new MTU-sized buffer for each receive means an array already published is
                 // never overwritten. The payload is then copied down to the received count; for
                 // example, 12 bytes received gives a 12-element array.
-                byte[] receivedBuffer = new byte[1000];
+                byte[] receivedBuffer = new byte[_receiveBufferSize];
                 var socketReceiveFromResult = await _udpSocket.ReceiveFromAsync(receivedBuffer, remoteEndPoint, cancellationToken)
                                                               .ConfigureAwait(false);
                 if (socketReceiveFromResult.ReceivedBytes <= 0)

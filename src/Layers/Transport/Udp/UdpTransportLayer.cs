@@ -14,6 +14,7 @@ internal sealed class UdpTransportLayer : IUdpTransportLayer
 {
     private readonly IPEndPoint _endPoint;
     private readonly Subject<IReceivedResult> _whenPacketReceived;
+    // ----------------------------
     private readonly IAmcUdpClient _amcUdpClient;
     private readonly CancellationTokenSource _receiveCancellationTokenSource;
     private bool _disposed;
@@ -23,6 +24,7 @@ internal sealed class UdpTransportLayer : IUdpTransportLayer
         {
             throw new ArgumentNullException(nameof(endPoint));
         }
+        // Ctor
         _amcUdpClient = amcUdpClient ?? throw new ArgumentNullException(nameof(amcUdpClient));
         if (IsEndpointNotValid(endPoint))
         {
@@ -72,8 +74,10 @@ internal sealed class UdpTransportLayer : IUdpTransportLayer
         }
         // Cancelling first ends the loop through OperationCanceledException, which completes the
         // stream; the flag makes repeated calls no-ops.
+        // Cancel all proper tasks
         _receiveCancellationTokenSource?.Cancel();
         _receiveCancellationTokenSource?.Dispose();
+        // Dispose data
         _amcUdpClient?.Dispose();
         _whenPacketReceived?.Dispose();
         _disposed = true;

@@ -8,6 +8,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Net;
 using System.Reactive.Linq;
 namespace Ixdalin.Net.Amc.Communications.Layers.Transport.Udp;
+/// (U)DP Layer Logging implementation.
 [ExcludeFromCodeCoverage]
 internal sealed class UdpTransportLayerLoggerAdapter : ITransportLayer
 {

@@ -1,0 +1,13 @@
+/*
+ * Constants of the host secure communication (HSC) frames: 0x02, a key marker, then the payload.
+ * The key markers are below 0x40, where an SDEB frame's group byte never lies.
+ */
+namespace Ixdalin.Net.Amc.Communications.HostSecure;
+
+internal static class HostSecureHelper
+{
+    /// <summary>
+    /// The key markers of the HSC frames the host understands.
+    /// </summary>
+    public static readonly byte[] SupportedKeyMarkers = { (byte)HostSecureKeyEnum.DKEY };
+}
