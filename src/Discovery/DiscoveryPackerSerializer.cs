@@ -82,7 +82,7 @@ internal class DiscoveryPackerSerializer : IDiscoveryPackerSerializer
         var header = _encoding.GetString(decryptedData, _headerOffset, _headerLength);
         var classname = _encoding.GetString(decryptedData, _deviceClassNameOffset, _deviceClassNameLength);
         char type = _encoding.GetString(decryptedData, _operationTypeOffset, _operationTypeLength)[0];
-        if (header != _askHeader && classname != "IXDALIN-AMC" && type != _typeRequest)
+        if (header != _askHeader || classname != "IXDALIN-AMC"[.._deviceClassNameLength] || type != _typeRequest)
         {
             return false;
         }
@@ -90,7 +90,7 @@ internal class DiscoveryPackerSerializer : IDiscoveryPackerSerializer
         return true;
     }
 
-    public byte[] Serialize(DiscoveryPacket packet)
+    public byte[] Serialize(DeviceDiscoveryPacket packet)
     {
         char type = _typeRequest;
         var header = _askHeader;

@@ -42,7 +42,7 @@ internal class DiscoveryService: IDiscoveryService
 
     #region Private methods
 
-    private static DiscoveryPacket CreateDiscoverResponsePacket(DiscoveryResponse response)
+    private static DeviceDiscoveryPacket CreateDiscoverResponsePacket(DiscoveryResponse response)
     {
         var flags = DiscoveryPacketFlags.SupportsKeyBasedSecurity | DiscoveryPacketFlags.HasExtendedData;
 
@@ -67,7 +67,7 @@ internal class DiscoveryService: IDiscoveryService
         }
 
 
-        DiscoveryPacket packet = new DiscoveryPacket(
+        DeviceDiscoveryPacket packet = new DeviceDiscoveryPacket(
             DiscoveryOperation.Response,
             "IXDALIN-AMC",
             flags,

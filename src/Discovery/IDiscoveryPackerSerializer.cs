@@ -8,5 +8,5 @@ internal interface IDiscoveryPackerSerializer
 {
     bool ValidateDiscoveryPacket(byte[] buffer);
 
-    byte[] Serialize(DiscoveryPacket packet);
+    byte[] Serialize(DeviceDiscoveryPacket packet);
 }

@@ -27,9 +27,8 @@ namespace Ixdalin.Net.Amc.Communications.NetworkConfiguration
             IPAddress gatewayAddress,
             IPAddress subnetMask)
         {
-            // An empty hostname is rejected like null, so Hostname always holds at least one
-            // character.
-            if (string.IsNullOrEmpty(hostname))
+            // A device without a hostname reports an empty one; only null is rejected.
+            if (hostname == null)
             {
                 throw new ArgumentNullException(nameof(hostname));
             }

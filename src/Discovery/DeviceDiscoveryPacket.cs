@@ -1,3 +1,7 @@
+/*
+ * The discovery reply as the device side builds it (DiscoveryService); the host side reads replies
+ * into Layers.Discovery.DiscoveryPacket.
+ */
 using System;
 using System.Net;
 using System.Net.NetworkInformation;
@@ -5,7 +9,7 @@ using Ixdalin.Net.Amc.Communications.Layers.Discovery;
 
 namespace Ixdalin.Net.Amc.Communications.Discovery;
 
-internal sealed class DiscoveryPacket
+internal sealed class DeviceDiscoveryPacket
 {
     public DiscoveryOperation Operation { get; }
 
@@ -29,7 +33,7 @@ internal sealed class DiscoveryPacket
 
     public DeviceKeyKind DeviceKeyKind { get; }
 
-    public DiscoveryPacket(DiscoveryOperation operation, string deviceClassName, DiscoveryPacketFlags flags, PhysicalAddress macAddress,string serialNumber, string hostname, IPAddress staticAddress, IPAddress gatewayAddress, IPAddress subnetMask, ushort port, DeviceKeyKind deviceKeyKind)
+    public DeviceDiscoveryPacket(DiscoveryOperation operation, string deviceClassName, DiscoveryPacketFlags flags, PhysicalAddress macAddress,string serialNumber, string hostname, IPAddress staticAddress, IPAddress gatewayAddress, IPAddress subnetMask, ushort port, DeviceKeyKind deviceKeyKind)
     {
         Operation = operation;
         DeviceClassName = deviceClassName ?? throw new ArgumentNullException(nameof(deviceClassName));
