@@ -49,15 +49,14 @@ namespace Ixdalin.Net.Amc.Communications.DeviceManagement
             endPoint.ThrowIfInvalid();
             IUdpTransportLayer udpTransportLayer = null;
 
-            // The linked timeout source is created, but the session request below uses the
-            // caller's token, so this deadline does not bound it.
+            // The linked timeout source bounds the session request below.
             using var linkedCancellationSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             linkedCancellationSource.CancelAfter(DefaultTimeIntervals.Timeout);
             try
             {
                 _amcLogger.LogDebug(endPoint, Direction.None, "Creating device capability client session...");
 
-                udpTransportLayer = await _udpSessionManager.GetOrCreateSessionAsync(endPoint, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+                udpTransportLayer = await _udpSessionManager.GetOrCreateSessionAsync(endPoint, linkedCancellationSource.Token).ConfigureAwait(continueOnCapturedContext: false);
                 var deviceCapabilityClient = new DeviceCapabilityClient(udpTransportLayer);
                 // Disposing the session disposes the UDP layer it wraps; the null check guards the
                 // lambda even though the layer is set before this point.
