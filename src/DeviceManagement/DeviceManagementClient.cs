@@ -52,10 +52,9 @@ namespace Ixdalin.Net.Amc.Communications.DeviceManagement
             linkedCancellationSource.CancelAfter(DefaultTimeIntervals.Timeout);
 
             using IClientSession<IAccessClient> accessClient = await _accessClientFactory.CreateAsync(_endPoint, linkedCancellationSource.Token).ConfigureAwait(continueOnCapturedContext: false);
-             // The reply filter uses ordinal comparison on the two-character type, so only an
-             // exact case-sensitive match counts as the cold-start reply.
-             var coldStartReplyPacketContext = accessClient.Client.WhenPacketReceived.Where((IAccessPacket p)
-                 => string.Equals(p.Type, "q2", StringComparison.Ordinal));
+             // The first packet the device sends back is its reply to the cold start; the check
+             // below tells "q2" from any other type.
+             var coldStartReplyPacketContext = accessClient.Client.WhenPacketReceived;
              IAccessPacket coldStartRequestPacketContext = accessClient.Client.AccessPacketCreator.CreatePacket("l9", "000000020000");
             
             var replyColdStart = await accessClient.Client.ResendUntilReplyAvailableAsync(coldStartRequestPacketContext, coldStartReplyPacketContext, linkedCancellationSource.Token)

@@ -1,0 +1,14 @@
+/*
+ * Random salts from .NET's cryptographic random number generator.
+ */
+using System.Security.Cryptography;
+
+namespace Ixdalin.Net.Amc.Communications.HostSecure;
+
+internal sealed class SaltGenerator : ISaltGenerator
+{
+    public byte[] Generate(int slatLength)
+    {
+        return RandomNumberGenerator.GetBytes(slatLength);
+    }
+}

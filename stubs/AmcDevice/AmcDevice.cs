@@ -1,0 +1,151 @@
+/*
+ * STAND-IN for an AMC device. A real device runs its own application, which answers the telegrams
+ * this library only carries; that application can't be had here. This one is built on the
+ * library's own DeviceCommunicationStackFactory, with SmartSec on or off, and answers:
+ * - discovery requests, with its own configuration;
+ * - the access telegram "l9" (cold start) with "q2", or with the type it was given;
+ * - "os" with an "sL" OS telegram of its state (running, so no 'U' at data[50]);
+ * - with SmartSec off (the stack hands out plain datagrams only then) and an HSC session: the OS
+ *   upgrade probe with an OsUpgradeReply, and the HSC commands GetSessionId and SwitchUnsecure,
+ *   which ends the session. A command not sealed with its DKey gets a reject.
+ */
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Reactive.Linq;
+using Ixdalin.Net.Amc.Communications.AccessManagement;
+using Ixdalin.Net.Amc.Communications.Discovery;
+using Ixdalin.Net.Amc.Communications.HostSecure;
+
+namespace Ixdalin.Net.Amc.Communications.Stubs;
+
+/// <summary>
+/// The HSC session a stand-in device holds: the master key its DKey comes from, its date and the session's identifier.
+/// </summary>
+public sealed class HscSession
+{
+    public HscSession(byte[] masterKey, string date, byte[] sessionId)
+    {
+        MasterKey = masterKey ?? throw new ArgumentNullException(nameof(masterKey));
+        Date = date ?? throw new ArgumentNullException(nameof(date));
+        SessionId = sessionId ?? throw new ArgumentNullException(nameof(sessionId));
+    }
+
+    public byte[] MasterKey { get; }
+
+    public string Date { get; }
+
+    public byte[] SessionId { get; }
+}
+
+public sealed class AmcDevice : IDisposable
+{
+    private const string _osTelegramData = "00000000000000000000000000000000000000000000000000-";
+
+    private readonly IDeviceCommunicationStack _stack;
+    private readonly string _coldStartReplyType;
+    private readonly CancellationTokenSource _stopped = new CancellationTokenSource();
+    private readonly List<IDisposable> _subscriptions = new List<IDisposable>();
+    private readonly HostSecureCommandSerializer _hscSerializer = new HostSecureCommandSerializer(new HostSecureCryptography());
+
+    public AmcDevice(IPEndPoint endPoint, string serialNumber, PhysicalAddress macAddress, bool smartSec, HscSession hscSession = null, string coldStartReplyType = "q2")
+    {
+        EndPoint = endPoint ?? throw new ArgumentNullException(nameof(endPoint));
+        SerialNumber = serialNumber ?? throw new ArgumentNullException(nameof(serialNumber));
+        MacAddress = macAddress ?? throw new ArgumentNullException(nameof(macAddress));
+        HscSession = hscSession;
+        _coldStartReplyType = coldStartReplyType;
+        _stack = DeviceCommunicationStackFactory.Create(new AmcConfiguration(
+            endPoint.Address, endPoint.Port, serialNumber, macAddress, new FixedKeyProvider(), endPoint, () => { }, () => { }, () => { }, smartSec));
+    }
+
+    public IPEndPoint EndPoint { get; }
+
+    public string SerialNumber { get; }
+
+    public PhysicalAddress MacAddress { get; }
+
+    /// <summary>
+    /// The device's HSC session; null when it has none (any more).
+    /// </summary>
+    public HscSession HscSession { get; private set; }
+
+    public async Task StartAsync(CancellationToken cancellationToken)
+    {
+        await _stack.InitializeAsync(cancellationToken).ConfigureAwait(false);
+        _subscriptions.Add(_stack.DiscoveryService.WhenDiscoveryRequested.Subscribe(remote => _ = _stack.DiscoveryService.SendDiscoveryResponseAsync(
+            new DiscoveryResponse(MacAddress, SerialNumber, "AMC" + SerialNumber, EndPoint.Port), remote, _stopped.Token)));
+        _subscriptions.Add(_stack.AccessControlManagementService.WhenPacketReceived.Subscribe(packet => _ = AnswerAsync(packet)));
+        if (_stack.TransparentClassicAccessService != null)
+        {
+            _subscriptions.Add(_stack.TransparentClassicAccessService.WhenPacketReceived
+                .Where(HostSecureCommandSerializer.IsHostSecureFrame).Subscribe(frame => _ = AnswerHostSecureAsync(frame)));
+        }
+    }
+
+    public void Dispose()
+    {
+        _stopped.Cancel();
+        _subscriptions.ForEach(subscription => subscription.Dispose());
+        _stack.Dispose();
+    }
+
+    private Task AnswerAsync(IAccessPacket packet)
+    {
+        return packet.Type switch
+        {
+            "l9" => _stack.AccessControlManagementService.SendAsync(_coldStartReplyType, string.Empty, _stopped.Token),
+            OsUpgradeReply.PacketType when packet.Data == OsUpgradeReply.RequestData => AnswerOsUpgradeAsync(),
+            "os" => _stack.AccessControlManagementService.SendAsync("sL", _osTelegramData, _stopped.Token),
+            _ => Task.CompletedTask,
+        };
+    }
+
+    private Task AnswerOsUpgradeAsync()
+    {
+        var session = HscSession;
+        if (session == null || _stack.TransparentClassicAccessService == null)
+        {
+            return Task.CompletedTask;
+        }
+
+        var reply = new OsUpgradeReply(SerialNumber, session.Date).ToPacket(isHscSessionActive: true);
+        return _stack.TransparentClassicAccessService.SendAsync(new SdebPacketSerializer().Serialize(reply), _stopped.Token);
+    }
+
+    private Task AnswerHostSecureAsync(byte[] frame)
+    {
+        var session = HscSession;
+        if (session == null)
+        {
+            return Task.CompletedTask;
+        }
+
+        var key = new HostSecureKey(HostSecureKeyEnum.DKEY, new HostSecureDKeyGenerator(session.MasterKey).Generate(SerialNumber, session.Date));
+        var (command, data) = _hscSerializer.DeserializeCommand(frame, key.Key);
+        IHostSecureCommandResponse response = (HostSecureCommandType)command switch
+        {
+            _ when data == null => new RejectCommandResponse(command),
+            HostSecureCommandType.GETSESSIONID => new SessionIdentifierCommandResponse(session.SessionId),
+            HostSecureCommandType.SWITCHUNSECURE when data.SequenceEqual(session.SessionId) || data.SequenceEqual(HostSecureHelper.EmergencySid) => new OkCommandResponse(command),
+            _ => new RejectCommandResponse(command),
+        };
+        if (response is OkCommandResponse)
+        {
+            HscSession = null;
+        }
+
+        return _stack.TransparentClassicAccessService.SendAsync(_hscSerializer.Serialize(response, key, new SaltGenerator()), _stopped.Token);
+    }
+
+    /// <summary>
+    /// The device uses its fixed key, derived from its MAC address and serial number.
+    /// </summary>
+    private sealed class FixedKeyProvider : IDeviceKeyProvider
+    {
+        public DeviceKeyKind GetDeviceKeyKind(IPEndPoint endPoint) => DeviceKeyKind.FixedKey;
+
+        public string GetDisplayKey(IPEndPoint endPoint) => null;
+
+        public byte[] GetDeviceCommunicationKey(IPEndPoint endPoint) => null;
+    }
+}
