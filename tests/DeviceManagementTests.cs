@@ -1,0 +1,43 @@
+using Ixdalin.Net.Amc.Communications.DeviceManagement;
+using Ixdalin.Net.Amc.Communications.Exceptions;
+using Xunit;
+
+namespace Ixdalin.Net.Amc.Communications.Tests;
+
+[Collection("Device stand-in")]
+public class DeviceManagementTests
+{
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task ColdStartCompletesWhenTheDeviceAnswersQ2(bool smartSec)
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        using var device = await StandInDevice.StartAsync(smartSec, timeout.Token);
+
+        using var session = await new DeviceManagementClientFactory(new StandInDevice.FixedKeyProvider()).CreateClientSessionAsync(device.EndPoint, timeout.Token);
+        await session.Client.RunColdStartAsync(timeout.Token);
+    }
+
+    [Fact]
+    public async Task ColdStartFailsWhenTheDeviceAnswersAnotherType()
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        using var device = await StandInDevice.StartAsync(true, timeout.Token, coldStartReplyType: "q3");
+
+        using var session = await new DeviceManagementClientFactory(new StandInDevice.FixedKeyProvider()).CreateClientSessionAsync(device.EndPoint, timeout.Token);
+        await Assert.ThrowsAsync<DeviceOperationFailedException>(() => session.Client.RunColdStartAsync(timeout.Token));
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task SmartSecSupportFollowsTheDevice(bool smartSec)
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        using var device = await StandInDevice.StartAsync(smartSec, timeout.Token);
+
+        using var session = await new DeviceCapabilityClientFactory().CreateClientSessionAsync(device.EndPoint, timeout.Token);
+        Assert.Equal(smartSec, await session.Client.IsSmartSecSupportedAsync(timeout.Token));
+    }
+}
