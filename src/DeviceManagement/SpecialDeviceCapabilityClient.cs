@@ -28,7 +28,8 @@ namespace Ixdalin.Net.Amc.Communications.DeviceManagement
         {
             _endPoint = endPoint ?? throw new ArgumentNullException(nameof (endPoint));
             _internalAmcDiscoveryClient = internalAmcDiscoveryClient ?? throw new ArgumentNullException(nameof (internalAmcDiscoveryClient));
-            _deviceCapabilityClient = deviceCapabilityClient ?? throw new ArgumentNullException(nameof (deviceCapabilityClient));
+            // A MAC endpoint has no session, so it comes without a wrapped client.
+            _deviceCapabilityClient = deviceCapabilityClient ?? (endPoint is MacEndPoint ? null : throw new ArgumentNullException(nameof (deviceCapabilityClient)));
         }
 
         public async Task<bool> IsSmartSecSupportedAsync(CancellationToken cancellationToken = default(CancellationToken))

@@ -4,10 +4,12 @@ namespace Ixdalin.Net.Amc.Communications.NetworkConfiguration
     using Ixdalin.Net.Amc.Communications.Extensions;
     using Ixdalin.Net.Amc.Communications.Layers.Discovery;
     using System;
+    /*
     * Changes a device's network settings through the discovery layer instead of a multiplex service.
     * It first discovers the device at its endpoint to learn its MAC address, serial number and legacy
     * password. It then sends one SetIpConfig discovery packet that combines these with the requested
     * settings. No reply is read, so acceptance is not confirmed here.
+    */
     using System.Net;
     using System.Threading;
     using System.Threading.Tasks;

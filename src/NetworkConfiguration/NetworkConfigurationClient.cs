@@ -55,6 +55,12 @@ internal sealed class NetworkConfigurationClient : INetworkConfigurationClient
 		var response = await _multiplexLayer.ResendUntilReplyAvailableAsync(request, responseWatcher, cancellationToken)
 			.ConfigureAwait(false);
 
+		// An empty reply carries no status code to report.
+		if (response.Payload is not { Length: > 0 })
+		{
+			throw new DeviceOperationFailedException("Network settings not accepted by device.");
+		}
+
 		// Example: payload {0} passes. Payload {3} throws with code 3. Payload {0, 1} also throws,
 		// reporting 0, because the length must be exactly 1.
 		if (response.Payload!.Length != 1 || response.Payload[0] != _success)

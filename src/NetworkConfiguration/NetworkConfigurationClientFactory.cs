@@ -36,6 +36,11 @@ namespace Ixdalin.Net.Amc.Communications.NetworkConfiguration
         private readonly IInternalAmcDiscoveryClient _internalAmcDiscoveryClient;
 
         /// <summary>
+        /// Where discovery goes; null broadcasts on every local subnetwork.
+        /// </summary>
+        private readonly EndPoint _remoteAmcEndpoint;
+
+        /// <summary>
         /// Initializes a new instance of the <see cref="NetworkConfigurationClientFactory"/> class.
         /// </summary>
         /// <param name="deviceCommunicationKeyProvider">The instance of a <see cref="IDeviceCommunicationKeyProvider"/>.</param>
@@ -75,6 +80,19 @@ namespace Ixdalin.Net.Amc.Communications.NetworkConfiguration
         }
 
         /// <summary>
+        /// Initializes a new instance of the <see cref="NetworkConfigurationClientFactory"/> class
+        /// whose discovery goes to one endpoint instead of being broadcast.
+        /// </summary>
+        /// <param name="keyProvider">The instance of a <see cref="IDeviceCommunicationKeyProvider"/>.</param>
+        /// <param name="remoteAmcEndpoint">The endpoint discovery is sent to.</param>
+        internal NetworkConfigurationClientFactory(IDeviceCommunicationKeyProvider keyProvider, EndPoint remoteAmcEndpoint)
+            : this(new NullAmcLogger(), keyProvider)
+        {
+            _remoteAmcEndpoint = remoteAmcEndpoint;
+            _internalAmcDiscoveryClient = new InternalAmcDiscoveryClient(new AmcDiscoveryClientFactory(), remoteAmcEndpoint);
+        }
+
+        /// <summary>
         /// Creates a network configuration client.
         /// </summary>
         /// <param name="endPoint">The remote end point.</param>
@@ -95,12 +113,13 @@ namespace Ixdalin.Net.Amc.Communications.NetworkConfiguration
                     _amcLogger.LogDebug(endPoint, Direction.None, "Creating network configuration client session...");
                     // The UDP session serves only the capability check and is disposed when this
                     // block ends, whichever client is returned.
-                    using (IUdpTransportLayer udpTransportLayer = await _udpSessionManager.GetOrCreateSessionAsync(endPoint, linkedCancellationSource.Token).ConfigureAwait(false))
+                    // A MAC end point has no UDP session; its capability comes from discovery.
+                    using (IUdpTransportLayer udpTransportLayer = endPoint is MacEndPoint ? null : await _udpSessionManager.GetOrCreateSessionAsync(endPoint, linkedCancellationSource.Token).ConfigureAwait(false))
                     {
                         var specialDeviceCapabilityClient = new SpecialDeviceCapabilityClient(
                             endPoint,
                             _internalAmcDiscoveryClient,
-                            new DeviceCapabilityClient(udpTransportLayer));
+                            udpTransportLayer == null ? null : new DeviceCapabilityClient(udpTransportLayer));
 
                         // This check gets the caller's token rather than the linked one, so the
                         // default timeout does not bound it.
@@ -195,8 +214,8 @@ namespace Ixdalin.Net.Amc.Communications.NetworkConfiguration
             {
                 // A separate discovery client is made here instead of reusing the factory's shared
                 // one.
-                var amcDiscoveryClient = new InternalAmcDiscoveryClient(new AmcDiscoveryClientFactory());
-                amcDiscoveryLayer = new AmcDiscoveryLayer(_subnetGetter, _amcSocketFactory, _discoveryPacketSerializer, false);
+                var amcDiscoveryClient = new InternalAmcDiscoveryClient(new AmcDiscoveryClientFactory(), _remoteAmcEndpoint);
+                amcDiscoveryLayer = new AmcDiscoveryLayer(_subnetGetter, _amcSocketFactory, _discoveryPacketSerializer, false, _remoteAmcEndpoint);
                 var networkConfigurationClient = new LegacyNetworkConfigurationClient(endPoint, amcDiscoveryClient, amcDiscoveryLayer);
 
                 _amcLogger.LogDebug(endPoint, Direction.None, "Legacy network configuration client is created.");
