@@ -1,7 +1,9 @@
+/*
 * Wraps a seekable, readable firmware stream together with its metadata and hands it out in
 * blocks. The public constructor parses the metadata from the stream header, while the internal
 * one takes metadata that is already known. The download states then pull pages with
 * GetDataBlockAsync. This class keeps the stream reference and never disposes it.
+*/
 using System;
 using System.IO;
 using System.Threading;
@@ -66,7 +68,7 @@ namespace Ixdalin.Net.Amc.Communications.FirmwareManagement
             // Metadata is read from the stream's header here, which may move the stream position;
             // GetDataBlockAsync always seeks first, so this does not matter later.
             Metadata = FirmwareMetadataExtractor.FromFirmwareStreamHeader(
-                data: data);
+                firmwareStream: data);
         }
 
         /// <summary>

@@ -1,5 +1,7 @@
+/*
 * Immutable progress report that pairs a download stage with a fraction from 0.0 to 1.0, or with
 * NaN when the stage has no measurable progress.
+*/
 using System;
 using System.ComponentModel;
 using System.Security.Cryptography.X509Certificates;

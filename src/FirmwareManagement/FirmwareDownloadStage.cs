@@ -24,5 +24,10 @@ public enum FirmwareDownloadStage : byte
     /// Completed.
     /// </summary>
     Completed = 0x04,
+
+    /// <summary>
+    /// Waiting for the device to finish updating.
+    /// </summary>
+    UpdateWaiting = 0x05,
 }
 }

@@ -1,9 +1,11 @@
+/*
 * Turns the start of a firmware image into a FirmwareMetadata. The stream path reads the first 680
 * bytes, and Code43.Convert4To3 turns them into a 512-byte header. Fixed offsets in that header
 * give the classic version and an optional flags word. Only when the flags include
 * HasModernVersion do they also give the modern version and variant texts. Each entry point checks
 * its input size and hands on to the next, so callers can start from a stream, from encoded bytes
 * or from a decoded header.
+*/
 using System;
 using System.Buffers.Binary;
 using System.IO;

@@ -1,0 +1,73 @@
+using System.Text;
+using Ixdalin.Net.Amc.Communications.FirmwareManagement;
+using Ixdalin.Net.Amc.Communications.Legacy;
+using Xunit;
+
+namespace Ixdalin.Net.Amc.Communications.Tests;
+
+/// <summary>
+/// Firmware files as the device expects them: Code43 text of a 512-byte header followed by the image.
+/// </summary>
+internal static class FirmwareFiles
+{
+    public const string ClassicVersion = "02.07abc01.02.03wxyz";
+
+    public static byte[] Create(string classicVersion = ClassicVersion, int dataLength = 1000, bool withFlags = true)
+    {
+        var header = new byte[512];
+        if (withFlags)
+        {
+            Encoding.ASCII.GetBytes("FFS").CopyTo(header, 17);
+            header[20] = 0x14; // modern version present | SmartSec
+        }
+
+        Encoding.ASCII.GetBytes(classicVersion).CopyTo(header, 32);
+        Encoding.ASCII.GetBytes("variant-b").CopyTo(header, 320);
+        Encoding.ASCII.GetBytes("7.1.0 ").CopyTo(header, 352);
+        var data = new byte[dataLength];
+        new Random(7).NextBytes(data);
+        return Code43.Convert3To4(header.Concat(data).ToArray());
+    }
+}
+
+public class FirmwareFileTests
+{
+    [Fact]
+    public void FirmwareReadsMetadataAndVersionFromTheFileHeader()
+    {
+        var firmware = new Firmware(new MemoryStream(FirmwareFiles.Create()));
+
+        Assert.Equal(FirmwareFiles.ClassicVersion, firmware.Metadata.FirmwareVersion.Version);
+        Assert.Equal("02.07 01.02.03", firmware.Metadata.FirmwareVersion.DisplayVersion);
+        Assert.Equal(2, firmware.Metadata.FirmwareVersion.FirmwareType);
+        Assert.Equal(7, firmware.Metadata.FirmwareVersion.MajorVersion);
+        Assert.Equal("7.1.0", firmware.Metadata.ModernVersionText);
+        Assert.Equal("variant-b", firmware.Metadata.ModernVariantText);
+        Assert.True(firmware.Metadata.IsSmartSecSupported);
+    }
+
+    [Fact]
+    public void HeaderWithoutMarkerHasNoModernVersionAndNoSmartSec()
+    {
+        var metadata = FirmwareMetadataExtractor.FromFirmwareStreamHeader(new MemoryStream(FirmwareFiles.Create(withFlags: false)));
+
+        Assert.Equal(FirmwareFiles.ClassicVersion, metadata.FirmwareVersion.Version);
+        Assert.Null(metadata.ModernVersionText);
+        Assert.Null(metadata.ModernVariantText);
+        Assert.False(metadata.IsSmartSecSupported);
+    }
+
+    [Fact]
+    public void MalformedFilesAreRejected()
+    {
+        var tooShort = FirmwareFiles.Create().AsSpan(0, 679).ToArray();
+        var shortError = Assert.Throws<ArgumentException>(() => new Firmware(new MemoryStream(tooShort)));
+        Assert.Equal("firmwareStream", shortError.ParamName);
+
+        var badVersion = Assert.Throws<ArgumentException>(() => new Firmware(new MemoryStream(FirmwareFiles.Create("02-07abc01.02.03wxyz"))));
+        Assert.StartsWith("Missing field separator in version", badVersion.Message);
+
+        var badType = Assert.Throws<ArgumentException>(() => new Firmware(new MemoryStream(FirmwareFiles.Create("xx.07abc01.02.03wxyz"))));
+        Assert.StartsWith("Unexpected type in version", badType.Message);
+    }
+}
