@@ -1,5 +1,7 @@
+/*
 * Checks that the device answers after its restart. It sends an os request with no content and
 * resends until an sF reply arrives; only then does it move to DownloadingState.
+*/
 using System;
 using System.Reactive;
 using System.Reactive.Linq;

@@ -1,6 +1,8 @@
+/*
 * Decides whether the secure session has to be left first. When the host-secure client reports an
 * active session, the serial number and date from the reply are used to derive a DKey for the
 * later secure commands. Otherwise the download starts at once.
+*/
 using System;
 using System.Threading;
 using System.Threading.Tasks;

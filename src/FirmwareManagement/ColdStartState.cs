@@ -1,6 +1,8 @@
+/*
 * Asks the device to restart by sending an l9 request with fixed content and resending until a q2
 * reply arrives. After the reply it waits, five seconds by default, then moves to
 * CheckBootloaderActiveState.
+*/
 using System;
 using System.Reactive;
 using System.Reactive.Linq;

@@ -1,5 +1,7 @@
+/*
 * Final state: reports the Completed stage with NaN progress and clears context.State, so no next
 * state is set.
+*/
 using System;
 using System.Reactive;
 using System.Threading;

@@ -3,8 +3,10 @@ namespace Ixdalin.Net.Amc.Communications.FirmwareManagement
     /// <summary>
     /// Host Secure related data.
     /// </summary>
+    /*
     * Shared holder for the DKey derived from the device reply and the session identifier obtained
     * later.
+    */
     internal sealed class HostSecureContext
     {
         /// <summary>

@@ -1,6 +1,8 @@
+/*
 * After the restart, asks the device whether it supports SmartSec and compares that with the
 * image's header flag. A match leads to ReconnectingState. A mismatch waits two seconds in
 * StartWaitingState and returns here, repeating until the two match or the token is cancelled.
+*/
 using System;
 using System.Reactive;
 using System.Threading;

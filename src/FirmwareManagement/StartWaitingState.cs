@@ -1,5 +1,7 @@
+/*
 * Pauses, five seconds by default or two when PreReconnectingState loops back, then hands over to
 * PreReconnectingState. A cancelled token ends the pause with an exception and no state change.
+*/
 using System;
 using System.Threading;
 using System.Threading.Tasks;

@@ -1,5 +1,7 @@
+/*
 * Tells the device that all pages are sent. It reports the Starting stage, sends an l9 request
 * carrying the page count, and moves to StartWaitingState without waiting for a reply.
+*/
 using System;
 using System.Reactive;
 using System.Threading;
@@ -29,8 +31,8 @@ namespace Ixdalin.Net.Amc.Communications.FirmwareManagement
                 throw new ArgumentNullException(nameof(context));
             }
 
-            // PreVerification is reported before the start request is sent.
-            context.DownloadProgress?.Report(new FirmwareDownloadProgress(FirmwareDownloadStage.PreVerification));
+            // StartingFirmware is reported before the start request is sent.
+            context.DownloadProgress?.Report(new FirmwareDownloadProgress(FirmwareDownloadStage.StartingFirmware));
 
             // The start request gives the page count, "0001", then the count again; for example, 3
             // pages give "000300010003".
