@@ -12,13 +12,15 @@ internal static class FirmwareFiles
 {
     public const string ClassicVersion = "02.07abc01.02.03wxyz";
 
-    public static byte[] Create(string classicVersion = ClassicVersion, int dataLength = 1000, bool withFlags = true)
+    /// <param name="flags">The header's flags; null: no "FFS" marker, so no flags.</param>
+    public static byte[] Create(string classicVersion = ClassicVersion, int dataLength = 1000, ushort? flags = 0x14)
     {
         var header = new byte[512];
-        if (withFlags)
+        if (flags != null)
         {
             Encoding.ASCII.GetBytes("FFS").CopyTo(header, 17);
-            header[20] = 0x14; // modern version present | SmartSec
+            header[20] = (byte)flags; // 0x04 modern version present, 0x10 SmartSec
+            header[21] = (byte)(flags >> 8);
         }
 
         Encoding.ASCII.GetBytes(classicVersion).CopyTo(header, 32);
@@ -49,7 +51,7 @@ public class FirmwareFileTests
     [Fact]
     public void HeaderWithoutMarkerHasNoModernVersionAndNoSmartSec()
     {
-        var metadata = FirmwareMetadataExtractor.FromFirmwareStreamHeader(new MemoryStream(FirmwareFiles.Create(withFlags: false)));
+        var metadata = FirmwareMetadataExtractor.FromFirmwareStreamHeader(new MemoryStream(FirmwareFiles.Create(flags: null)));
 
         Assert.Equal(FirmwareFiles.ClassicVersion, metadata.FirmwareVersion.Version);
         Assert.Null(metadata.ModernVersionText);

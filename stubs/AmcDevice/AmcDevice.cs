@@ -3,8 +3,9 @@
  * this library only carries; that application can't be had here. This one is built on the
  * library's own DeviceCommunicationStackFactory, with SmartSec on or off, and answers:
  * - discovery requests, with its own configuration;
- * - the access telegram "l9" (cold start) with "q2", or with the type it was given;
- * - "os" with an "sL" OS telegram of its state (running, so no 'U' at data[50]);
+ * - the access telegram "l9" (cold start) with "q2", or with the type it was given, and the
+ *   firmware telegrams (see AmcDeviceFirmware.cs);
+ * - "os" with an OS telegram of its firmware state (see AmcDeviceFirmware.cs);
  * - with SmartSec off (the stack hands out plain datagrams only then) and an HSC session: the OS
  *   upgrade probe with an OsUpgradeReply, and the HSC commands GetSessionId and SwitchUnsecure,
  *   which ends the session. A command not sealed with its DKey gets a reject.
@@ -37,10 +38,8 @@ public sealed class HscSession
     public byte[] SessionId { get; }
 }
 
-public sealed class AmcDevice : IDisposable
+public sealed partial class AmcDevice : IDisposable
 {
-    private const string _osTelegramData = "00000000000000000000000000000000000000000000000000-";
-
     private readonly IDeviceCommunicationStack _stack;
     private readonly string _coldStartReplyType;
     private readonly CancellationTokenSource _stopped = new CancellationTokenSource();
@@ -93,9 +92,9 @@ public sealed class AmcDevice : IDisposable
     {
         return packet.Type switch
         {
-            "l9" => _stack.AccessControlManagementService.SendAsync(_coldStartReplyType, string.Empty, _stopped.Token),
+            "l9" => AnswerFirmwareTelegramAsync(packet.Data),
             OsUpgradeReply.PacketType when packet.Data == OsUpgradeReply.RequestData => AnswerOsUpgradeAsync(),
-            "os" => _stack.AccessControlManagementService.SendAsync("sL", _osTelegramData, _stopped.Token),
+            "os" => AnswerOsTelegramAsync(),
             _ => Task.CompletedTask,
         };
     }
