@@ -11,7 +11,7 @@ public interface IDeviceKeyProvider
     DeviceKeyKind GetDeviceKeyKind(IPEndPoint endPoint);
 
     /// <summary>
-    /// Gets the display key, the ASCII key shown on the device, for a fixed-key handshake.
+    /// Gets the display key, the ASCII key shown on the device, for an out-of-band (DCK-OOB) handshake.
     /// </summary>
     string GetDisplayKey(IPEndPoint endPoint);
 
