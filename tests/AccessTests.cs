@@ -10,6 +10,7 @@ using Xunit;
 
 namespace Ixdalin.Net.Amc.Communications.Tests;
 
+// DtlsSessionManager.GetInstance and UdpSessionManager.GetDefaultInstance are process-wide.
 [Collection("Sessions")]
 public class AccessTests
 {

@@ -10,7 +10,6 @@ using Xunit;
 
 namespace Ixdalin.Net.Amc.Communications.Tests;
 
-[Collection("Sessions")]
 public class DeviceStackTests
 {
     private static readonly byte[] _sdebProbe = Encoding.ASCII.GetBytes("\u0002@A osUPGRADE?");
