@@ -13,7 +13,7 @@ namespace Ixdalin.Net.Amc.Communications.Tests;
 /// <summary>
 /// Key management between KeyManagementClientFactory and a device stack on 127.0.0.1.
 /// </summary>
-[Collection("DtlsSessionManager")]
+[Collection("Sessions")]
 public class KeyManagementTests
 {
     private const string Serial = "12345678901234";
