@@ -60,6 +60,10 @@ internal static class FirmwareUpdates
     }
 }
 
+/// <summary>
+/// FirmwareClientFactory sets the process-wide DTLS session manager's key provider, so these share the "Sessions" collection.
+/// </summary>
+[Collection("Sessions")]
 public class FirmwareClientTests
 {
     [Fact]
@@ -111,6 +115,7 @@ public class FirmwareClientTests
     }
 }
 
+[Collection("Sessions")]
 public class FirmwareVerificationTests
 {
     [Fact]
