@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Ixdalin.Net.Amc.Communications.Tests;
 
-[Collection("Device stand-in")]
+[Collection("Sessions")]
 public class DeviceManagementTests
 {
     [Theory]
@@ -15,7 +15,7 @@ public class DeviceManagementTests
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         using var device = await StandInDevice.StartAsync(smartSec, timeout.Token);
 
-        using var session = await new DeviceManagementClientFactory(new StandInDevice.FixedKeyProvider()).CreateClientSessionAsync(device.EndPoint, timeout.Token);
+        using var session = await new DeviceManagementClientFactory(new FixedKeyProvider()).CreateClientSessionAsync(device.EndPoint, timeout.Token);
         await session.Client.RunColdStartAsync(timeout.Token);
     }
 
@@ -25,7 +25,7 @@ public class DeviceManagementTests
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         using var device = await StandInDevice.StartAsync(true, timeout.Token, coldStartReplyType: "q3");
 
-        using var session = await new DeviceManagementClientFactory(new StandInDevice.FixedKeyProvider()).CreateClientSessionAsync(device.EndPoint, timeout.Token);
+        using var session = await new DeviceManagementClientFactory(new FixedKeyProvider()).CreateClientSessionAsync(device.EndPoint, timeout.Token);
         await Assert.ThrowsAsync<DeviceOperationFailedException>(() => session.Client.RunColdStartAsync(timeout.Token));
     }
 

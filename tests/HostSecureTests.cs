@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Ixdalin.Net.Amc.Communications.Tests;
 
-[Collection("Device stand-in")]
+[Collection("Sessions")]
 public class HostSecureTests
 {
     private static readonly byte[] _masterKey = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray();
