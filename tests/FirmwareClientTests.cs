@@ -23,7 +23,7 @@ internal static class FirmwareUpdates
 
     public static Task<IClientSession<IFirmwareClient>> CreateSessionAsync(AmcDevice device, CancellationToken cancellationToken)
     {
-        return new FirmwareClientFactory(new StandInDevice.FixedKeyProvider(), new MasterKeyProvider())
+        return new FirmwareClientFactory(new FixedKeyProvider(), new MasterKeyProvider())
             .CreateClientSessionAsync(device.EndPoint, cancellationToken);
     }
 
