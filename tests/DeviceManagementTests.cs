@@ -1,5 +1,7 @@
 using Ixdalin.Net.Amc.Communications.DeviceManagement;
+using Ixdalin.Net.Amc.Communications.Discovery;
 using Ixdalin.Net.Amc.Communications.Exceptions;
+using Ixdalin.Net.Amc.Communications.NetworkConfiguration;
 using Xunit;
 
 namespace Ixdalin.Net.Amc.Communications.Tests;
@@ -39,5 +41,16 @@ public class DeviceManagementTests
 
         using var session = await new DeviceCapabilityClientFactory().CreateClientSessionAsync(device.EndPoint, timeout.Token);
         Assert.Equal(smartSec, await session.Client.IsSmartSecSupportedAsync(timeout.Token));
+    }
+
+    [Fact]
+    public async Task SmartSecSupportByMacAddressComesFromTheDiscoveryReply()
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        using var device = await StandInDevice.StartAsync(true, timeout.Token);
+
+        var client = new SpecialDeviceCapabilityClient(
+            new MacEndPoint(device.MacAddress), new InternalAmcDiscoveryClient(new AmcDiscoveryClientFactory(), device.EndPoint), null);
+        Assert.True(await client.IsSmartSecSupportedAsync(timeout.Token));
     }
 }
