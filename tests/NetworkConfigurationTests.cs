@@ -84,14 +84,7 @@ public class NetworkConfigurationTests
         Assert.Equal("@cfg@>", Encoding.ASCII.GetString(plain, 0, 5) + (char)plain[14]);
         var packet = new AmcDiscoveryPacketSerializer().Deserialize(datagram, 0, datagram.Length);
         Assert.Equal((mac, "12345678901234", "secret"), (packet.MacAddress, packet.SerialNumber, packet.Password));
-        var sent = new NetworkSettings(
-            packet.Hostname,
-            packet.Flags.HasFlag(DiscoveryPacketFlags.UseDhcp),
-            packet.StaticAddress,
-            packet.Port,
-            packet.Flags.HasFlag(DiscoveryPacketFlags.UseGateway),
-            packet.GatewayAddress,
-            packet.SubnetMask);
+        var sent = new DiscoveredAmcDeviceBuilder().Build(new IPEndPoint(IPAddress.Loopback, 1), packet).NetworkSettings;
         Assert.Equal(Fields(_settings), Fields(sent));
     }
 
