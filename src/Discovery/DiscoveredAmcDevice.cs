@@ -123,10 +123,6 @@ namespace Ixdalin.Net.Amc.Communications.Discovery
             // An empty serial number is rejected the same as null, and both surface as
             // ArgumentNullException rather than ArgumentException, so callers catching by type see
             // one exception for either case.
-            /// <param name="networkSettings">The network settings.</param>
-            /// <param name="securityDetail">The security details.</param>
-            /// <param name="packetFlags">The discovery packet flags.</param>
-            /// <param name="currentIpEndpoint">The current IP endpoint.</param>
             if (string.IsNullOrEmpty(serialNumber))
             {
                 throw new ArgumentNullException(nameof(serialNumber));

@@ -39,6 +39,8 @@ public sealed class AmcFirmwareVersion
 	{
         // Null and empty strings both count as absent; the constructor throws only when neither
         // version is given.
+        // Unlike the FirmwareVersion overload, one empty string is allowed, leaving that
+        // property null; both empty is rejected.
         if (string.IsNullOrEmpty(bootloaderVersion) && string.IsNullOrEmpty(applicationVersion)) throw new ArgumentException("Both versions string should not be null/empty.");
 
         // Each present string must pass FirmwareVersion's 20-character format check, so one
@@ -66,15 +68,7 @@ public sealed class AmcFirmwareVersion
         // Same rule as the string overload: one side may be null, but never both.
         // Either version may be null on its own; callers must expect BootloaderVersion or
         // ApplicationVersion to be null.
-        /// <param name="bootloaderVersion">Firmware version of the Bootloader.</param>
-        /// <param name="applicationVersion">Firmware version Application .</param>
-        /// <exception cref="ArgumentException">Thrown when both versions are null/empty.</exception>
         if (bootloaderVersion == null && applicationVersion == null) 
-            // Unlike the FirmwareVersion overload, one empty string is allowed, leaving that
-            // property null; both empty is rejected.
-            /// <param name="bootloaderVersion">Firmware version of the Bootloader.</param>
-            /// <param name="applicationVersion">Firmware version Application .</param>
-            /// <exception cref="ArgumentException">Thrown when both versions strings are null or empty or when they contain an invalid format.</exception>
             throw new ArgumentException("Both versions string should not be null/empty.");
 
         BootloaderVersion = bootloaderVersion;

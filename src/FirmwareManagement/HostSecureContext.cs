@@ -1,12 +1,12 @@
+/*
+* Shared holder for the DKey derived from the device reply and the session identifier obtained
+* later.
+*/
 namespace Ixdalin.Net.Amc.Communications.FirmwareManagement
 {
     /// <summary>
     /// Host Secure related data.
     /// </summary>
-    /*
-    * Shared holder for the DKey derived from the device reply and the session identifier obtained
-    * later.
-    */
     internal sealed class HostSecureContext
     {
         /// <summary>

@@ -17,6 +17,8 @@ namespace Ixdalin.Net.Amc.Communications.NetworkConfiguration
     /// <summary>
     /// Configures a controller through the broadcast discovery protocol, used when the device does
     /// not support SmartSec.
+    /// Represents a legacy implementation based on AMC MULTICAST algorithm
+    /// instead of AMC INDY algorithm for AMCs that don't support INDY.
     /// </summary>
     internal sealed class LegacyNetworkConfigurationClient : INetworkConfigurationClient
     {
@@ -29,8 +31,6 @@ namespace Ixdalin.Net.Amc.Communications.NetworkConfiguration
             IInternalAmcDiscoveryClient amcDiscoveryClient,
             IAmcDiscoveryLayer discoveryLayer)
         {
-            /// Represents a legacy implementation based on AMC MULTICAST algorithm
-            /// instead of AMC INDY algorithm for AMCs that don't support INDY.
             _endPoint = endPoint ?? throw new ArgumentNullException(nameof(endPoint));
             _amcDiscoveryClient = amcDiscoveryClient ?? throw new ArgumentNullException(nameof(amcDiscoveryClient));
             _discoveryLayer = discoveryLayer ?? throw new ArgumentNullException(nameof(discoveryLayer));

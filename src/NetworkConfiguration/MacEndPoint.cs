@@ -45,8 +45,6 @@ namespace Ixdalin.Net.Amc.Communications.NetworkConfiguration
         public MacEndPoint(PhysicalAddress macAddress, AddressFamily addressFamily)
         {
             // A MAC end point always requires a MAC address.
-            /// <param name="macAddress">Mac address of the <see cref="MacEndPoint"/> device.</param>
-            /// <param name="addressFamily">Address family for the <see cref="MacEndPoint"/>.</param>
             MacAddress = macAddress ?? throw new ArgumentNullException(nameof(macAddress));
             // Only AddressFamily.Unspecified is accepted, so every instance has that family and
             // equality comes down to the MAC address.
@@ -70,7 +68,6 @@ namespace Ixdalin.Net.Amc.Communications.NetworkConfiguration
             var macEndPoint = comparand as MacEndPoint;
             if (macEndPoint == null)
             {
-                /// True if the values are equal, otherwise False.
                 return false;
             }
 

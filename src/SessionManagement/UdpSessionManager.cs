@@ -69,8 +69,6 @@ internal sealed class UdpSessionManager : ISessionManager<IUdpTransportLayer>
     {
         // Each call builds a separate manager with its own cache, apart from the default
         // instance.
-        /// <param name="udpTransportLayerFactory">The <see cref="IUdpTransportLayerFactory"/>.</param>
-        /// <returns>An instance of <see cref="ISessionManager{IUdpTransportLayer}"/>.</returns>
         return new UdpSessionManager(udpTransportLayerFactory);
     }
 
