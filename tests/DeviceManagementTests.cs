@@ -12,13 +12,16 @@ public class DeviceManagementTests
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
-    public async Task ColdStartCompletesWhenTheDeviceAnswersQ2(bool smartSec)
+    public async Task ColdStartCompletesWhenTheDeviceAnswersQ2AgainInANewSession(bool smartSec)
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         using var device = await StandInDevice.StartAsync(smartSec, timeout.Token);
 
-        using var session = await new DeviceManagementClientFactory(new FixedKeyProvider()).CreateClientSessionAsync(device.EndPoint, timeout.Token);
-        await session.Client.RunColdStartAsync(timeout.Token);
+        for (var coldStart = 0; coldStart < 2; coldStart++)
+        {
+            using var session = await new DeviceManagementClientFactory(new FixedKeyProvider()).CreateClientSessionAsync(device.EndPoint, timeout.Token);
+            await session.Client.RunColdStartAsync(timeout.Token);
+        }
     }
 
     [Fact]

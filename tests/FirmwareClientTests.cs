@@ -8,7 +8,7 @@ using Xunit;
 namespace Ixdalin.Net.Amc.Communications.Tests;
 
 /// <summary>
-/// Firmware updates through FirmwareClientFactory against the stand-in device on 127.0.0.1, SmartSec off.
+/// Firmware updates through FirmwareClientFactory against the stand-in device on 127.0.0.1, SmartSec off (and on, with a SmartSec file).
 /// The state machine's fixed waits (cold start 5 s, start 5 s, update wait 5 s) and the 6 s SmartSec probe
 /// of each access session make one update take about 40 s.
 /// </summary>
@@ -67,18 +67,18 @@ internal static class FirmwareUpdates
 public class FirmwareClientTests
 {
     [Fact]
-    public async Task DownloadFirmwareUpdatesTheDeviceWithAndWithoutHscSession()
+    public async Task DownloadFirmwareUpdatesTheDeviceWithAndWithoutHscSessionAndWithSmartSec()
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(120));
 
-        await Task.WhenAll(UpdateAsync(withHscSession: true), UpdateAsync(withHscSession: false));
+        await Task.WhenAll(UpdateAsync(withHscSession: true), UpdateAsync(withHscSession: false), UpdateAsync(withHscSession: false, smartSec: true));
 
-        async Task UpdateAsync(bool withHscSession)
+        async Task UpdateAsync(bool withHscSession, bool smartSec = false)
         {
             var hscSession = withHscSession ? new HscSession(FirmwareUpdates.MasterKey, "20240131", Enumerable.Repeat((byte)7, 16).ToArray()) : null;
-            using var device = await StandInDevice.StartAsync(false, timeout.Token, hscSession);
+            using var device = await StandInDevice.StartAsync(smartSec, timeout.Token, hscSession);
             using var session = await FirmwareUpdates.CreateSessionAsync(device, timeout.Token);
-            var file = FirmwareUpdates.CreateFile();
+            var file = smartSec ? FirmwareFiles.Create() : FirmwareUpdates.CreateFile();
             var progress = new FirmwareUpdates.ProgressLog();
 
             await session.Client.DownloadFirmwareAsync(new Firmware(new MemoryStream(file)), progress, timeout.Token);

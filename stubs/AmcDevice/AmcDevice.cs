@@ -9,6 +9,8 @@
  * - with SmartSec off (the stack hands out plain datagrams only then) and an HSC session: the OS
  *   upgrade probe with an OsUpgradeReply, and the HSC commands GetSessionId and SwitchUnsecure,
  *   which ends the session. A command not sealed with its DKey gets a reject.
+ * When its DTLS session closes or faults, after a cold start and when it starts new firmware, it
+ * disposes its stack and initializes a new one, which takes the next host session.
  */
 using System.Net;
 using System.Net.NetworkInformation;
@@ -40,11 +42,14 @@ public sealed class HscSession
 
 public sealed partial class AmcDevice : IDisposable
 {
-    private readonly IDeviceCommunicationStack _stack;
+    private readonly bool _smartSec;
     private readonly string _coldStartReplyType;
+    private readonly SemaphoreSlim _restartLock = new SemaphoreSlim(1);
     private readonly CancellationTokenSource _stopped = new CancellationTokenSource();
     private readonly List<IDisposable> _subscriptions = new List<IDisposable>();
     private readonly HostSecureCommandSerializer _hscSerializer = new HostSecureCommandSerializer(new HostSecureCryptography());
+    private IDeviceCommunicationStack _stack;
+    private int _stackGeneration;
 
     public AmcDevice(IPEndPoint endPoint, string serialNumber, PhysicalAddress macAddress, bool smartSec, HscSession hscSession = null, string coldStartReplyType = "q2")
     {
@@ -53,8 +58,7 @@ public sealed partial class AmcDevice : IDisposable
         MacAddress = macAddress ?? throw new ArgumentNullException(nameof(macAddress));
         HscSession = hscSession;
         _coldStartReplyType = coldStartReplyType;
-        _stack = DeviceCommunicationStackFactory.Create(new AmcConfiguration(
-            endPoint.Address, endPoint.Port, serialNumber, macAddress, new FixedKeyProvider(), endPoint, () => { }, () => { }, () => { }, smartSec));
+        _smartSec = smartSec;
     }
 
     public IPEndPoint EndPoint { get; }
@@ -70,6 +74,10 @@ public sealed partial class AmcDevice : IDisposable
 
     public async Task StartAsync(CancellationToken cancellationToken)
     {
+        var generation = ++_stackGeneration;
+        Action restart = () => _ = Task.Run(() => RestartAsync(generation));
+        _stack = DeviceCommunicationStackFactory.Create(new AmcConfiguration(
+            EndPoint.Address, EndPoint.Port, SerialNumber, MacAddress, new FixedKeyProvider(), EndPoint, () => { }, restart, restart, _smartSec));
         await _stack.InitializeAsync(cancellationToken).ConfigureAwait(false);
         _subscriptions.Add(_stack.DiscoveryService.WhenDiscoveryRequested.Subscribe(remote => _ = _stack.DiscoveryService.SendDiscoveryResponseAsync(
             new DiscoveryResponse(MacAddress, SerialNumber, "AMC" + SerialNumber, EndPoint.Port), remote, _stopped.Token)));
@@ -84,8 +92,36 @@ public sealed partial class AmcDevice : IDisposable
     public void Dispose()
     {
         _stopped.Cancel();
+        _restartLock.Wait();
+        StopStack();
+    }
+
+    private void StopStack()
+    {
         _subscriptions.ForEach(subscription => subscription.Dispose());
-        _stack.Dispose();
+        _subscriptions.Clear();
+        _stack?.Dispose();
+    }
+
+    /// <summary>
+    /// Restarts the device when its DTLS session closed or faulted, or when it restarts itself: a new stack takes the
+    /// next host session. A call from a stack that has already been replaced does nothing.
+    /// </summary>
+    private async Task RestartAsync(int generation)
+    {
+        await _restartLock.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            if (generation == _stackGeneration && !_stopped.IsCancellationRequested)
+            {
+                StopStack();
+                await StartAsync(_stopped.Token).ConfigureAwait(false);
+            }
+        }
+        finally
+        {
+            _restartLock.Release();
+        }
     }
 
     private Task AnswerAsync(IAccessPacket packet)

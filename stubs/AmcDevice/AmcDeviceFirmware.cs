@@ -63,6 +63,7 @@ public sealed partial class AmcDevice
     {
         lock (_firmwareLock)
         {
+            var generation = _stackGeneration;
             switch (data.Length >= 12 ? data.Substring(4, 4) : null)
             {
                 case "0000":
@@ -74,12 +75,13 @@ public sealed partial class AmcDevice
                     _runningVersion = VersionAfterUpdate ?? FirmwareMetadataExtractor.FromEncodedFirmwareHeader(image).FirmwareVersion.Version;
                     _isInBootloader = false;
                     _updatingRepliesLeft = UpdatingReplies;
-                    return Task.CompletedTask;
+                    return Task.Run(() => RestartAsync(generation));
 
                 default:
                     _isInBootloader = true;
                     _firmwarePages.Clear();
-                    return _stack.AccessControlManagementService.SendAsync(_coldStartReplyType, string.Empty, _stopped.Token);
+                    return _stack.AccessControlManagementService.SendAsync(_coldStartReplyType, string.Empty, _stopped.Token)
+                        .ContinueWith(_ => RestartAsync(generation)).Unwrap();
             }
         }
     }
