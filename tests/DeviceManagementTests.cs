@@ -21,6 +21,7 @@ public class DeviceManagementTests
         {
             using var session = await new DeviceManagementClientFactory(new FixedKeyProvider()).CreateClientSessionAsync(device.EndPoint, timeout.Token);
             await session.Client.RunColdStartAsync(timeout.Token);
+            await StandInDevice.WaitForRestartAsync(timeout.Token);
         }
     }
 

@@ -27,7 +27,8 @@ public class DeviceStackTests
         await peer.SendAsync(_sdebProbe, timeout.Token);
         using (var silence = CancellationTokenSource.CreateLinkedTokenSource(timeout.Token))
         {
-            silence.CancelAfter(TimeSpan.FromSeconds(1));
+            // Only silence has a deadline: under the load of the other tests a reply can take longer than it.
+            silence.CancelAfter(TimeSpan.FromSeconds(smartSec ? 10 : 1));
             var probeReply = peer.ReceiveAsync(silence.Token).AsTask();
             if (smartSec)
             {

@@ -93,6 +93,7 @@ public class FirmwareClientTests
             Assert.Equal(Encoding.ASCII.GetString(file), string.Concat(device.FirmwarePages.Values));
             Assert.Null(device.HscSession);
 
+            await StandInDevice.WaitForRestartAsync(timeout.Token);
             var version = await session.Client.GetCurrentFirmwareVersionAsync(timeout.Token);
             Assert.Equal(FirmwareFiles.ClassicVersion, version.ApplicationVersion.Version);
         }

@@ -80,6 +80,31 @@ public class KeyManagementTests
             () => new KeyManagementClientFactory(new HostKeys()).CreateClientSessionAsync(endPoint, timeout.Token));
     }
 
+    [Fact]
+    public async Task StandInDeviceUsesTheChangedKeyFromTheNextSessionAndTheFixedKeyAfterAClear()
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        using var device = await StandInDevice.StartAsync(true, timeout.Token);
+        var factory = new KeyManagementClientFactory(new HostKeys());
+        using (var session = await factory.CreateClientSessionAsync(device.EndPoint, timeout.Token))
+        {
+            await session.Client.ChangeCredentialAsync(Master, timeout.Token);
+        }
+
+        await StandInDevice.WaitForRestartAsync(timeout.Token);
+
+        using (var session = await factory.CreateClientSessionAsync(device.EndPoint, timeout.Token))
+        {
+            Assert.Equal(DeviceKeyType.CustomKey, session.Client.UsedDeviceKeyType);
+            await session.Client.ClearCredentialAsync(timeout.Token);
+        }
+
+        await StandInDevice.WaitForRestartAsync(timeout.Token);
+
+        using var afterClear = await factory.CreateClientSessionAsync(device.EndPoint, timeout.Token);
+        Assert.Equal(DeviceKeyType.ProvisionKey, afterClear.Client.UsedDeviceKeyType);
+    }
+
     private static async Task<(IDeviceCommunicationStack Stack, IPEndPoint EndPoint)> StartDeviceAsync(
         DeviceKeyKind keyKind, bool smartSec, CancellationToken cancellationToken)
     {

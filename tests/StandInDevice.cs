@@ -17,4 +17,10 @@ internal static class StandInDevice
         await device.StartAsync(cancellationToken);
         return device;
     }
+
+    /// <summary>
+    /// The device restarts its stack after a cold start and when a DTLS session ends; while it does, a host's datagram
+    /// finds no socket and its session fails, so the next session waits a moment, as a host waits for a device to restart.
+    /// </summary>
+    public static Task WaitForRestartAsync(CancellationToken cancellationToken) => Task.Delay(TimeSpan.FromSeconds(1), cancellationToken);
 }

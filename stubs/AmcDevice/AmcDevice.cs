@@ -9,6 +9,9 @@
  * - with SmartSec off (the stack hands out plain datagrams only then) and an HSC session: the OS
  *   upgrade probe with an OsUpgradeReply, and the HSC commands GetSessionId and SwitchUnsecure,
  *   which ends the session. A command not sealed with its DKey gets a reject.
+ * - with SmartSec on, a key change (service 17): an 18-byte record (16 key bytes, 2 version bytes)
+ *   sets the custom key, one with a zero key clears it, and the reply is status 0; another length
+ *   gets status 1. The key in force holds from the next session on.
  * When its DTLS session closes or faults, after a cold start and when it starts new firmware, it
  * disposes its stack and initializes a new one, which takes the next host session.
  */
@@ -48,6 +51,7 @@ public sealed partial class AmcDevice : IDisposable
     private readonly CancellationTokenSource _stopped = new CancellationTokenSource();
     private readonly List<IDisposable> _subscriptions = new List<IDisposable>();
     private readonly HostSecureCommandSerializer _hscSerializer = new HostSecureCommandSerializer(new HostSecureCryptography());
+    private readonly DeviceKeyProvider _keys = new DeviceKeyProvider();
     private IDeviceCommunicationStack _stack;
     private int _stackGeneration;
 
@@ -77,7 +81,7 @@ public sealed partial class AmcDevice : IDisposable
         var generation = ++_stackGeneration;
         Action restart = () => _ = Task.Run(() => RestartAsync(generation));
         _stack = DeviceCommunicationStackFactory.Create(new AmcConfiguration(
-            EndPoint.Address, EndPoint.Port, SerialNumber, MacAddress, new FixedKeyProvider(), EndPoint, () => { }, restart, restart, _smartSec));
+            EndPoint.Address, EndPoint.Port, SerialNumber, MacAddress, _keys, EndPoint, () => { }, restart, restart, _smartSec));
         await _stack.InitializeAsync(cancellationToken).ConfigureAwait(false);
         _subscriptions.Add(_stack.DiscoveryService.WhenDiscoveryRequested.Subscribe(remote => _ = _stack.DiscoveryService.SendDiscoveryResponseAsync(
             new DiscoveryResponse(MacAddress, SerialNumber, "AMC" + SerialNumber, EndPoint.Port), remote, _stopped.Token)));
@@ -86,6 +90,11 @@ public sealed partial class AmcDevice : IDisposable
         {
             _subscriptions.Add(_stack.TransparentClassicAccessService.WhenPacketReceived
                 .Where(HostSecureCommandSerializer.IsHostSecureFrame).Subscribe(frame => _ = AnswerHostSecureAsync(frame)));
+        }
+
+        if (_stack.KeyManagementService != null)
+        {
+            _subscriptions.Add(_stack.KeyManagementService.WhenKeyChangeReceived.Subscribe(record => _ = AnswerKeyChangeAsync(record)));
         }
     }
 
@@ -172,15 +181,28 @@ public sealed partial class AmcDevice : IDisposable
         return _stack.TransparentClassicAccessService.SendAsync(_hscSerializer.Serialize(response, key, new SaltGenerator()), _stopped.Token);
     }
 
-    /// <summary>
-    /// The device uses its fixed key, derived from its MAC address and serial number.
-    /// </summary>
-    private sealed class FixedKeyProvider : IDeviceKeyProvider
+    private Task AnswerKeyChangeAsync(byte[] record)
     {
-        public DeviceKeyKind GetDeviceKeyKind(IPEndPoint endPoint) => DeviceKeyKind.FixedKey;
+        if (record.Length == 18)
+        {
+            var key = record.Take(16).ToArray();
+            _keys.CustomKey = key.Any(b => b != 0) ? key : null;
+        }
+
+        return _stack.KeyManagementService.SendAsync(new[] { (byte)(record.Length == 18 ? 0 : 1) }, _stopped.Token);
+    }
+
+    /// <summary>
+    /// The device uses its fixed key, derived from its MAC address and serial number, while it has no custom key.
+    /// </summary>
+    private sealed class DeviceKeyProvider : IDeviceKeyProvider
+    {
+        public byte[] CustomKey { get; set; }
+
+        public DeviceKeyKind GetDeviceKeyKind(IPEndPoint endPoint) => CustomKey == null ? DeviceKeyKind.FixedKey : DeviceKeyKind.CustomKey;
 
         public string GetDisplayKey(IPEndPoint endPoint) => null;
 
-        public byte[] GetDeviceCommunicationKey(IPEndPoint endPoint) => null;
+        public byte[] GetDeviceCommunicationKey(IPEndPoint endPoint) => CustomKey;
     }
 }
