@@ -27,7 +27,7 @@ public class DeviceStackTests
         await peer.SendAsync(_sdebProbe, timeout.Token);
         using (var silence = CancellationTokenSource.CreateLinkedTokenSource(timeout.Token))
         {
-            // Only silence has a deadline: under the load of the other tests a reply can take longer than it.
+            // Silence is 1 s without a reply; the reply gets the test's whole 10 s, as under the load of the other tests it can take longer than 1 s.
             silence.CancelAfter(TimeSpan.FromSeconds(smartSec ? 10 : 1));
             var probeReply = peer.ReceiveAsync(silence.Token).AsTask();
             if (smartSec)

@@ -103,6 +103,7 @@ public sealed partial class AmcDevice : IDisposable
         _stopped.Cancel();
         _restartLock.Wait();
         StopStack();
+        _restartLock.Release();
     }
 
     private void StopStack()
@@ -183,13 +184,14 @@ public sealed partial class AmcDevice : IDisposable
 
     private Task AnswerKeyChangeAsync(byte[] record)
     {
-        if (record.Length == 18)
+        var isRecord = record.Length == 18;
+        if (isRecord)
         {
             var key = record.Take(16).ToArray();
             _keys.CustomKey = key.Any(b => b != 0) ? key : null;
         }
 
-        return _stack.KeyManagementService.SendAsync(new[] { (byte)(record.Length == 18 ? 0 : 1) }, _stopped.Token);
+        return _stack.KeyManagementService.SendAsync(new[] { (byte)(isRecord ? 0 : 1) }, _stopped.Token);
     }
 
     /// <summary>
