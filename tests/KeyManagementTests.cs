@@ -81,14 +81,21 @@ public class KeyManagementTests
     }
 
     [Fact]
-    public async Task StandInDeviceUsesTheChangedKeyFromTheNextSessionAndTheFixedKeyAfterAClear()
+    public async Task StandInDeviceUsesTheChangedKeyForEveryLaterSessionAndTheFixedKeyAfterAClear()
     {
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(40));
         using var device = await StandInDevice.StartAsync(true, timeout.Token);
         var factory = new KeyManagementClientFactory(new HostKeys());
         using (var session = await factory.CreateClientSessionAsync(device.EndPoint, timeout.Token))
         {
             await session.Client.ChangeCredentialAsync(Master, timeout.Token);
+        }
+
+        await StandInDevice.WaitForRestartAsync(timeout.Token);
+
+        using (var session = await factory.CreateClientSessionAsync(device.EndPoint, timeout.Token))
+        {
+            Assert.Equal(DeviceKeyType.CustomKey, session.Client.UsedDeviceKeyType);
         }
 
         await StandInDevice.WaitForRestartAsync(timeout.Token);

@@ -205,6 +205,6 @@ public sealed partial class AmcDevice : IDisposable
 
         public string GetDisplayKey(IPEndPoint endPoint) => null;
 
-        public byte[] GetDeviceCommunicationKey(IPEndPoint endPoint) => CustomKey;
+        public byte[] GetDeviceCommunicationKey(IPEndPoint endPoint) => CustomKey?.ToArray();
     }
 }
