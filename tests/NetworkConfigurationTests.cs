@@ -142,13 +142,4 @@ public class NetworkConfigurationTests
             _udp.Dispose();
         }
     }
-
-    private sealed class FixedKeyProvider : IDeviceCommunicationKeyProvider
-    {
-        public Task<(byte[] ProvisionKey, bool IsStillNeeded)> GetProvisionKeyAsync(EndPoint endPoint, CancellationToken cancellationToken = default)
-            => Task.FromResult<(byte[], bool)>((null, true));
-
-        public Task<(byte[] CustomKey, byte[] CustomCaptcha)> GetCustomKeyAsync(EndPoint endPoint, CancellationToken cancellationToken = default)
-            => Task.FromResult<(byte[], byte[])>((null, null));
-    }
 }
