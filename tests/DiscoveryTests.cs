@@ -5,6 +5,7 @@ using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
 using Ixdalin.Net.Amc.Communications.Discovery;
 using Ixdalin.Net.Amc.Communications.Layers.Discovery;
+using Ixdalin.Net.Amc.Communications.Legacy;
 using Ixdalin.Net.Amc.Communications.NetworkConfiguration;
 using Xunit;
 
@@ -85,6 +86,30 @@ public class DiscoveryTests
         Assert.Equal(host.Client.LocalEndPoint, await firstRequester);
         Assert.Equal(80, (await host.ReceiveAsync(timeout.Token)).Buffer.Length);
         Assert.Equal(0, stranger.Available);
+    }
+
+    [Fact]
+    public async Task APacketThatIsNoDiscoveryReplyDoesNotEndDiscovery()
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        using var device = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var reply = new AmcDiscoveryPacketSerializer().Serialize(new DiscoveryPacket(DiscoveryOperation.NetworkConfigChange, DiscoveryPacket.DefaultClassName,
+            DiscoveryPacketFlags.None, PhysicalAddress.Parse("0012AB34CD56"), "12345678901234", "amc-1234", IPAddress.Loopback, IPAddress.Any,
+            IPAddress.Any, 10001, string.Empty));
+        var blowfish = new Blowfish(new byte[7]);
+        var unknownOperation = blowfish.DecryptFinal(reply, 0, reply.Length);
+        unknownOperation[14] = (byte)'x';
+        var answering = Task.Run(async () =>
+        {
+            var request = await device.ReceiveAsync(timeout.Token);
+            await device.SendAsync(blowfish.EncryptFinal(unknownOperation, 0, unknownOperation.Length), request.RemoteEndPoint, timeout.Token);
+            await device.SendAsync(reply, request.RemoteEndPoint, timeout.Token);
+        });
+
+        var found = await DiscoverAsync((IPEndPoint)device.Client.LocalEndPoint, timeout.Token);
+
+        await answering;
+        Assert.Equal("12345678901234", found.SerialNumber);
     }
 
     [Fact]

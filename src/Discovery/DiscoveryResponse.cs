@@ -75,12 +75,12 @@ public class DiscoveryResponse
 
         if (UseGateway)
         {
-            if (GatewayAddress == IPAddress.Any || GatewayAddress == IPAddress.None)
+            if (IPAddress.Any.Equals(GatewayAddress) || IPAddress.None.Equals(GatewayAddress))
             {
                 throw new ArgumentException("No valid gateway address specified.", nameof(gatewayAddr));
             }
 
-            if (SubnetMask == IPAddress.Any)
+            if (IPAddress.Any.Equals(SubnetMask))
             {
                 throw new ArgumentException("No valid subnet mask specified.", nameof(subnetMask));
             }

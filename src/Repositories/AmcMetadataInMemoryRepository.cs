@@ -45,21 +45,16 @@ internal sealed class AmcMetadataInMemoryRepository : IAmcMetadataRepository
 			throw new ArgumentNullException(nameof(amcMetaData));
 		}
 
-		// TryUpdate replaces the value only while the stored value is still the one just read.
+		// The indexer replaces a stored value, also one another thread stored meanwhile.
 		if (_repository.TryGetValue(endPoint, out var amcMetadata))
 		{
-#pragma warning disable CA1806
-			_repository.TryUpdate(endPoint, amcMetaData, amcMetadata);
+			_repository[endPoint] = amcMetaData;
 		}
-		// Read then TryUpdate is not atomic: if another thread replaces the value in between,
-		// TryUpdate fails and this call's value is silently dropped.
 		else
 		{
-			// If another thread added the key first, TryAdd returns false and this value is
-			// dropped.
-			_repository.TryAdd(endPoint, amcMetaData);
+			// If another thread added the key first, the indexer replaces its value.
+			_repository[endPoint] = amcMetaData;
 		}
-#pragma warning restore CA1806
 
 	}
 

@@ -60,6 +60,6 @@ internal sealed class ServiceInventoryClient : IServiceInventoryClient
 
 		// Contains uses ServiceIdentifier equality, so an identifier with the same id on the other
 		// layer does not match.
-		return supportedServices!.Contains(serviceIdentifier);
+		return supportedServices?.Contains(serviceIdentifier) == true;
 	}
 }

@@ -297,8 +297,17 @@ namespace Ixdalin.Net.Amc.Communications.Layers.Discovery
                                 continue;
                             }
 
-                            var discoveryPacket = _discoveryPacketSerializer.Deserialize(
-                                buffer.Take(receivedBytes).ToArray(), 0, receivedBytes);
+                            DiscoveryPacket discoveryPacket;
+                            try
+                            {
+                                discoveryPacket = _discoveryPacketSerializer.Deserialize(
+                                    buffer.Take(receivedBytes).ToArray(), 0, receivedBytes);
+                            }
+                            catch (InvalidDataException)
+                            {
+                                // A packet that is no discovery reply is skipped, as one of another size is.
+                                continue;
+                            }
 
                             var result = new DiscoveryResult(address, discoveryPacket);
                             _whenPacketDiscovered.SafeOnNext(result);

@@ -147,7 +147,8 @@ namespace Ixdalin.Net.Amc.Communications.Layers.Discovery
         public void Dispose()
         {
             _isDisposed = true;
-            _socket?.Shutdown(SocketShutdown.Both);
+            if (_socket?.Connected == true)
+                _socket.Shutdown(SocketShutdown.Both);
             _socket?.Close();
             _socket = null;
         }
