@@ -60,6 +60,25 @@ public class FirmwareFileTests
     }
 
     [Fact]
+    public void AStreamThatCannotSeekAndReadsInPiecesGivesTheWholeHeader()
+    {
+        var metadata = FirmwareMetadataExtractor.FromFirmwareStreamHeader(new PieceByPieceStream(FirmwareFiles.Create()));
+
+        Assert.Equal(FirmwareFiles.ClassicVersion, metadata.FirmwareVersion.Version);
+        Assert.Equal("7.1.0", metadata.ModernVersionText);
+    }
+
+    [Fact]
+    public void AFirmwareSizedTextDecodesThroughTheCharOverload()
+    {
+        var file = FirmwareFiles.Create(dataLength: 10_000_000);
+
+        var decoded = Code43.Convert4To3(Encoding.ASCII.GetString(file).AsSpan());
+
+        Assert.Equal(Code43.Convert4To3(file.AsSpan()), decoded);
+    }
+
+    [Fact]
     public void MalformedFilesAreRejected()
     {
         var tooShort = FirmwareFiles.Create().AsSpan(0, 679).ToArray();
@@ -72,4 +91,18 @@ public class FirmwareFileTests
         var badType = Assert.Throws<ArgumentException>(() => new Firmware(new MemoryStream(FirmwareFiles.Create("xx.07abc01.02.03wxyz"))));
         Assert.StartsWith("Unexpected type in version", badType.Message);
     }
+}
+
+/// <summary>A stream like a pipe's: it cannot seek, has no length, and gives at most 100 bytes a read.</summary>
+internal sealed class PieceByPieceStream(byte[] data) : MemoryStream(data)
+{
+    public override bool CanSeek => false;
+
+    public override long Length => throw new NotSupportedException();
+
+    public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+
+    public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 100));
+
+    public override int Read(Span<byte> buffer) => base.Read(buffer[..Math.Min(buffer.Length, 100)]);
 }

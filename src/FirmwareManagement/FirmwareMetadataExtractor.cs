@@ -26,7 +26,7 @@ namespace Ixdalin.Net.Amc.Communications.FirmwareManagement
             {
                 throw new ArgumentNullException(nameof(firmwareStream));
             }
-            if (firmwareStream.Length < _encodedFirmwareHeaderSize)
+            if (firmwareStream.CanSeek && firmwareStream.Length < _encodedFirmwareHeaderSize)
             {
                 throw new ArgumentException("The given stream cannot contain firmware metadata.", nameof(firmwareStream));
             }
@@ -34,21 +34,15 @@ namespace Ixdalin.Net.Amc.Communications.FirmwareManagement
             {
                 throw new ArgumentException("Cannot read data from the given stream.");
             }
-            // A non-seekable stream is accepted only if it already sits at the start. The header
-            // is always read from offset 0.
-            // Rewinds so the header is always read from offset 0; a stream already at 0 needs no seek,
-            // so a non-seekable one is accepted there.
-            if (firmwareStream.Position != 0)
+            // A seekable stream is rewound so the header is always read from offset 0; a
+            // non-seekable one has neither length nor position and is taken to sit at its start.
+            if (firmwareStream.CanSeek && firmwareStream.Position != 0)
             {
-                if (firmwareStream.CanSeek == false)
-                {
-                    throw new ArgumentException("Cannot seek to the correct header position in the given stream");
-                }
                 firmwareStream.Seek(0, SeekOrigin.Begin);
             }
 
             byte[] buffer = new byte[_encodedFirmwareHeaderSize];
-            firmwareStream.Read(buffer, 0, _encodedFirmwareHeaderSize);
+            firmwareStream.ReadExactly(buffer, 0, _encodedFirmwareHeaderSize);
 
             return FromEncodedFirmwareHeader(buffer);
         }

@@ -183,9 +183,9 @@ public static class Code43
     /// <returns>Decoded result buffer.</returns>
     public static byte[] Convert4To3(ReadOnlySpan<char> encodedData)
     {
-        // Each char is written as one ASCII byte into a stack buffer of the same length, which the
+        // Each char is written as one ASCII byte into a buffer of the same length, which the
         // byte overload then decodes.
-        Span<byte> encodedBytes = stackalloc byte[encodedData.Length];
+        Span<byte> encodedBytes = new byte[encodedData.Length];
         ASCIIEncoding.ASCII.GetBytes(encodedData, encodedBytes);
         return Convert4To3(encodedBytes);
     }

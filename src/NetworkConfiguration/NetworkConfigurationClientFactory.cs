@@ -121,9 +121,8 @@ namespace Ixdalin.Net.Amc.Communications.NetworkConfiguration
                             _internalAmcDiscoveryClient,
                             udpTransportLayer == null ? null : new DeviceCapabilityClient(udpTransportLayer));
 
-                        // This check gets the caller's token rather than the linked one, so the
-                        // default timeout does not bound it.
-                        bool isSmartSecCapable = await specialDeviceCapabilityClient.IsSmartSecSupportedAsync(cancellationToken).ConfigureAwait(false);
+                        // The default timeout bounds this check as well.
+                        bool isSmartSecCapable = await specialDeviceCapabilityClient.IsSmartSecSupportedAsync(linkedCancellationSource.Token).ConfigureAwait(false);
                         _amcLogger.LogInformation(endPoint, Direction.None, $"The target AMC device is SmartSec Capable: {isSmartSecCapable}.");
                         IClientSession<INetworkConfigurationClient> clientSession;
                         if (isSmartSecCapable)

@@ -218,7 +218,7 @@ internal sealed class NetworkSettingsSerializer : INetworkSettingsSerializer
             throw new ArgumentOutOfRangeException(nameof(length));
         }
 
-        value = Encoding.ASCII.GetString(buffer[_nameOffset..]);
+        value = Encoding.ASCII.GetString(buffer, offset, length);
     }
 
     /// <summary>
