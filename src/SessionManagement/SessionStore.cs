@@ -121,8 +121,11 @@ internal sealed class SessionStore<T> : ISessionStore<T>
 
         if (_sessions.TryGetValue(endPoint, out SessionReference? session))
         {
-            // The increment is not atomic, so concurrent callers on one endpoint can lose updates.
-            session.ReferenceCount++;
+            // The lock on the session keeps concurrent callers on one endpoint from losing updates.
+            lock (session)
+            {
+                session.ReferenceCount++;
+            }
         }
     }
 
@@ -136,9 +139,15 @@ internal sealed class SessionStore<T> : ISessionStore<T>
 
         // The count never goes below zero; reaching zero does not remove the entry, callers must
         // call RemoveSession.
-        if (_sessions.TryGetValue(endPoint, out SessionReference? session) && session.ReferenceCount != 0)
+        if (_sessions.TryGetValue(endPoint, out SessionReference? session))
         {
-            session.ReferenceCount--;
+            lock (session)
+            {
+                if (session.ReferenceCount != 0)
+                {
+                    session.ReferenceCount--;
+                }
+            }
         }
     }
 

@@ -33,7 +33,7 @@ internal sealed class DatagramTransportLayer : IDtlsTransportLayer
    private readonly CancellationTokenSource _receiveCancellationTokenSource = new();
    /// <summary>
    /// Read lazily by GetUsedKeyType, so it reports the key type chosen during the handshake rather
-   /// than the one known at construction.
+   /// than the one known at construction. A layer built without one reports Unknown.
    /// </summary>
    private readonly Func<DtlsKeyType> _keyTypeAccessor;
    private readonly AsyncLock _mutex = new();
@@ -51,7 +51,7 @@ internal sealed class DatagramTransportLayer : IDtlsTransportLayer
    }
 
    public IPAddress HostIpAddress => null;
-   public DtlsKeyType GetUsedKeyType() => _keyTypeAccessor();
+   public DtlsKeyType GetUsedKeyType() => _keyTypeAccessor?.Invoke() ?? DtlsKeyType.Unknown;
 
    /// The receive loop starts only after the handshake succeeds; if Connect throws, no
    /// receiver runs.
@@ -71,7 +71,7 @@ internal sealed class DatagramTransportLayer : IDtlsTransportLayer
          _dtlsClient.Connect();
       }, cancellationToken).ConfigureAwait(false);
       // Started only after a successful handshake; the task is not awaited, so the loop runs until
-      // cancellation or disposal.
+      // cancellation, disposal or a receive error.
       ReceiverBackgroundAsync(_receiveCancellationTokenSource.Token);
    }
 
@@ -166,8 +166,9 @@ internal sealed class DatagramTransportLayer : IDtlsTransportLayer
             }
             catch (Exception e)
             {
-               // Other failures are reported to subscribers while the loop keeps polling.
+               // Other failures are reported to subscribers and end the stream and the loop.
                _whenPacketReceived.SafeOnError(e);
+               break;
             }
          }
       });

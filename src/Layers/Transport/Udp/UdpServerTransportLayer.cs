@@ -110,8 +110,12 @@ internal sealed class UdpServerTransportLayer : ITransportLayer
                 var udpReceivedResult = new UdpReceivedResult(receivedBuffer.Take(socketReceiveFromResult.ReceivedBytes).ToArray(),
                                                               socketReceiveFromResult.RemoteEndPoint);
                 // The target is updated before publishing, so a subscriber can reply to this
-                // sender at once through SendAsync.
-                _targetAddressProvider.TargetAddress = socketReceiveFromResult.RemoteEndPoint;
+                // sender at once through SendAsync; the lock is the one the adapter holds while it
+                // sends to a target of its own.
+                lock (_targetAddressProvider)
+                {
+                    _targetAddressProvider.TargetAddress = socketReceiveFromResult.RemoteEndPoint;
+                }
                 _whenPacketReceived.SafeOnNext(udpReceivedResult);
             }
             catch (OperationCanceledException)
@@ -128,9 +132,10 @@ internal sealed class UdpServerTransportLayer : ITransportLayer
             }
             catch (Exception exception)
             {
-                // Any other failure is passed to subscribers, and the loop continues with the next
-                // receive.
+                // Any other failure is passed to subscribers and ends the stream, so the loop ends
+                // too.
                 _whenPacketReceived.SafeOnError(exception);
+                break;
             }
         }
     }

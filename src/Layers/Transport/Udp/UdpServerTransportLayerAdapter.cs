@@ -18,9 +18,13 @@ internal sealed class UdpServerTransportLayerAdapter : IUdpServerTransportLayerA
     public Task SendToAsync(byte[] packet, EndPoint targetAddress, CancellationToken cancellationToken)
     {
         // The target must be set before SendAsync, because the wrapped layer sends only to the
-        // provider's address.
-        _addressProvider.TargetAddress = targetAddress ?? throw new ArgumentNullException(nameof(targetAddress));
-        return UdpTransportLayer.SendAsync(packet, cancellationToken);
+        // provider's address. The layer reads it before its first await, so holding the provider's
+        // lock until SendAsync returns keeps the receive loop from changing it in between.
+        lock (_addressProvider)
+        {
+            _addressProvider.TargetAddress = targetAddress ?? throw new ArgumentNullException(nameof(targetAddress));
+            return UdpTransportLayer.SendAsync(packet, cancellationToken);
+        }
     }
     /// <summary>
     /// Each result is cast to UdpReceivedResult and its endpoint to IPEndPoint; every read of this

@@ -1,8 +1,8 @@
 /*
  * Client-side UDP transport over an IAmcUdpClient tied to one remote endpoint. ConnectAsync
  * connects the client, captures the local address, and starts a fire-and-forget loop that
- * publishes every non-empty datagram on WhenPacketReceived until Dispose cancels it. SendAsync
- * sends to the connected endpoint and treats a partial send as an error. After Dispose,
+ * publishes every non-empty datagram on WhenPacketReceived until Dispose cancels it or a receive
+ * fails. SendAsync sends to the connected endpoint and treats a partial send as an error. After Dispose,
  * ConnectAsync and SendAsync throw ObjectDisposedException.
  */
 using System.Net;
@@ -112,8 +112,9 @@ internal sealed class UdpTransportLayer : IUdpTransportLayer
                 }
                 catch (Exception exception)
                 {
-                    // Other exceptions reach subscribers as errors, and the loop keeps receiving.
+                    // Other exceptions reach subscribers as errors and end the stream and the loop.
                     _whenPacketReceived.SafeOnError(exception);
+                    break;
                 }
             }
         });
