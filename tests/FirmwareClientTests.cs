@@ -81,7 +81,7 @@ public class FirmwareClientTests
             var file = smartSec ? FirmwareFiles.Create() : FirmwareUpdates.CreateFile();
             var progress = new FirmwareUpdates.ProgressLog();
 
-            await session.Client.DownloadFirmwareAsync(new Firmware(new MemoryStream(file)), progress, timeout.Token);
+            await session.Client.DownloadFirmwareAsync(new Firmware(new PieceByPieceStream(file, canSeek: true)), progress, timeout.Token);
 
             var pageCount = (file.Length + 511) / 512;
             var expectedDownloading = Enumerable.Range(0, pageCount).Select(page => page * 512.0 / file.Length).Append(1.0);

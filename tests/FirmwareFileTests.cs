@@ -93,14 +93,18 @@ public class FirmwareFileTests
     }
 }
 
-/// <summary>A stream like a pipe's: it cannot seek, has no length, and gives at most 100 bytes a read.</summary>
-internal sealed class PieceByPieceStream(byte[] data) : MemoryStream(data)
+/// <summary>A stream that gives at most 100 bytes a read; unless it can seek, like a pipe's, it has no length or position.</summary>
+internal sealed class PieceByPieceStream(byte[] data, bool canSeek = false) : MemoryStream(data)
 {
-    public override bool CanSeek => false;
+    public override bool CanSeek => canSeek;
 
-    public override long Length => throw new NotSupportedException();
+    public override long Length => canSeek ? base.Length : throw new NotSupportedException();
 
-    public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+    public override long Position
+    {
+        get => canSeek ? base.Position : throw new NotSupportedException();
+        set => base.Position = canSeek ? value : throw new NotSupportedException();
+    }
 
     public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 100));
 

@@ -137,9 +137,9 @@ namespace Ixdalin.Net.Amc.Communications.FirmwareManagement
             // The stream is shared, so each read seeks first and does not depend on where an
             // earlier read left it.
             _ = _data.Seek(offset, SeekOrigin.Begin);
-            // The count returned by ReadAsync is ignored; a short read would leave the end of the
-            // block as zero bytes.
-            _ = await _data.ReadAsync(block, 0, length, cancellationToken).ConfigureAwait(false);
+            // ReadExactlyAsync reads until the block is full, also from a stream that gives fewer
+            // bytes a read.
+            await _data.ReadExactlyAsync(block, 0, length, cancellationToken).ConfigureAwait(false);
 
             // Every call moves the one shared stream position, so calls must not overlap.
             return block;
