@@ -45,17 +45,9 @@ internal sealed class AmcMetadataInMemoryRepository : IAmcMetadataRepository
 			throw new ArgumentNullException(nameof(amcMetaData));
 		}
 
-		// The indexer replaces a stored value, also one another thread stored meanwhile.
-		if (_repository.TryGetValue(endPoint, out var amcMetadata))
-		{
-			_repository[endPoint] = amcMetaData;
-		}
-		else
-		{
-			// If another thread added the key first, the indexer replaces its value.
-			_repository[endPoint] = amcMetaData;
-		}
-
+		// The indexer adds the value or replaces a stored one, also one another thread stored
+		// meanwhile.
+		_repository[endPoint] = amcMetaData;
 	}
 
 	public AmcMetadata? GetByEndPoint(EndPoint endPoint)
