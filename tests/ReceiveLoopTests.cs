@@ -11,7 +11,7 @@ namespace Ixdalin.Net.Amc.Communications.Tests;
 
 /// <summary>
 /// A receive that fails reaches the subscribers as the error that ends the stream, and the loop
-/// stops there instead of receiving again and again.
+/// stops there instead of receiving again and again. A datagram refused by a closed port is no such failure.
 /// </summary>
 public class ReceiveLoopTests
 {
@@ -41,6 +41,25 @@ public class ReceiveLoopTests
         await Assert.ThrowsAsync<IOException>(() => stream);
         await Task.Delay(300);
         Assert.Equal(1, client.Receives);
+    }
+
+    [Fact]
+    public async Task ARefusedDatagramDoesNotEndTheHostUdpStream()
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        var endPoint = new IPEndPoint(IPAddress.Loopback, TestPorts.Next());
+        using var layer = new UdpTransportLayerFactory().Create(endPoint);
+        await layer.ConnectAsync(timeout.Token);
+        var reply = layer.WhenPacketReceived.FirstAsync().ToTask(timeout.Token);
+
+        await layer.SendAsync(new byte[] { 1 }, timeout.Token);
+        await Task.Delay(300, timeout.Token);
+        using var device = new UdpClient(endPoint);
+        await layer.SendAsync(new byte[] { 2 }, timeout.Token);
+        var request = await device.ReceiveAsync(timeout.Token);
+        await device.SendAsync(new byte[] { 3 }, request.RemoteEndPoint, timeout.Token);
+
+        Assert.Equal(new byte[] { 3 }, (await reply).ReceivedBytes);
     }
 
     private sealed class FailingSocket : IAmcSocket

@@ -2,10 +2,11 @@
  * Client-side UDP transport over an IAmcUdpClient tied to one remote endpoint. ConnectAsync
  * connects the client, captures the local address, and starts a fire-and-forget loop that
  * publishes every non-empty datagram on WhenPacketReceived until Dispose cancels it or a receive
- * fails. SendAsync sends to the connected endpoint and treats a partial send as an error. After
+ * fails; a refused datagram (the device's port closed) is no failure. SendAsync sends to the connected endpoint and treats a partial send as an error. After
  * Dispose, ConnectAsync and SendAsync throw ObjectDisposedException.
  */
 using System.Net;
+using System.Net.Sockets;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using Ixdalin.Net.Amc.Communications.Extensions;
@@ -109,6 +110,11 @@ internal sealed class UdpTransportLayer : IUdpTransportLayer
                 {
                     _whenPacketReceived.SafeOnCompleted();
                     break;
+                }
+                catch (SocketException exception) when (exception.SocketErrorCode == SocketError.ConnectionRefused)
+                {
+                    // The device's port was closed for an earlier datagram, e.g. while it restarts:
+                    // only that datagram is lost, and the next ones are still received.
                 }
                 catch (Exception exception)
                 {
