@@ -65,12 +65,10 @@ namespace Ixdalin.Net.Amc.Communications.AccessManagement
             IDtlsTransportLayer dtlsTransportLayer = null;
             try
             {
-                IUdpTransportLayer udpTransportLayer2 = await _udpSessionManager.GetOrCreateSessionAsync(endPoint, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-                udpTransportLayer = udpTransportLayer2;
+                udpTransportLayer = await _udpSessionManager.GetOrCreateSessionAsync(endPoint, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
                 if (await _transportLayerExtensionsWrapper.IsSmartSecSupportedAsync(udpTransportLayer, cancellationToken).ConfigureAwait(continueOnCapturedContext: false))
                 {
-                    IDtlsTransportLayer dtlsTransportLayer2 = await _dtlsSessionManager.GetOrCreateSessionAsync(endPoint, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-                    dtlsTransportLayer = dtlsTransportLayer2;
+                    dtlsTransportLayer = await _dtlsSessionManager.GetOrCreateSessionAsync(endPoint, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
                     // The service check runs over the secure multiplex layer, so a device with
                     // encryption but no access-control service fails with NotSupportedException.
                     MultiplexLayer secureMultiplexLayer = new MultiplexLayer(ServiceLayer.Secure, dtlsTransportLayer);

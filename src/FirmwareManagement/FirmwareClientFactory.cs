@@ -59,13 +59,11 @@ public sealed class FirmwareClientFactory : IFirmwareClientFactory
             udpTransportLayer = await _udpSessionManager.GetOrCreateSessionAsync(endpoint, cancellationToken).ConfigureAwait(false);
             var accessClientFactory = new AccessClientFactory(_transportLayerExtensionsWrapper, _serviceInventoryClientFactory, _udpSessionManager, _dtlsSessionManager);
             var firmwareClient = new FirmwareClient(endpoint, accessClientFactory, deviceCapabilitySession.Client, new HostSecureClient(udpTransportLayer, endpoint, _masterKeyProvider));
-            var capabilities = deviceCapabilitySession;
-            var hostSecureLayer = udpTransportLayer;
             _amcLogger.LogDebug(endpoint, Direction.None, "Firmware client session created.");
             return new ClientSession<IFirmwareClient>(firmwareClient, () =>
             {
-                capabilities.Dispose();
-                hostSecureLayer.Dispose();
+                deviceCapabilitySession.Dispose();
+                udpTransportLayer.Dispose();
                 _amcLogger.LogDebug(endpoint, Direction.None, "Firmware client session is disposed.");
             });
         }

@@ -40,7 +40,7 @@ public static class Code43
         }
         // Each full 3-byte group gives 4 bytes, and the switch adds the tail. Example: 5 bytes
         // gives 1*4 = 4, and the remainder of 2 adds 3, for a total of 7; 4 bytes gives 4 + 2 = 6.
-        var encodedDataSize = (int)(dataSize / _bytesPerDecodedBlock * _bytesPerEncodedBlock);
+        var encodedDataSize = dataSize / _bytesPerDecodedBlock * _bytesPerEncodedBlock;
         switch (dataSize % _bytesPerDecodedBlock)
         {
             case 0:
@@ -142,7 +142,7 @@ public static class Code43
         // This is the inverse of GetEncodedDataLength: 7 encoded bytes give 1*3 = 3, plus 2 for
         // the remainder of 3, for a total of 5. A remainder of 1 cannot come from encoding,
         // because one leftover byte carries only 6 bits.
-        var decodedDataSize = (int)(encodedDataSize / _bytesPerEncodedBlock * _bytesPerDecodedBlock);
+        var decodedDataSize = encodedDataSize / _bytesPerEncodedBlock * _bytesPerDecodedBlock;
         switch (encodedDataSize % _bytesPerEncodedBlock)
         {
             case 0:
@@ -251,9 +251,9 @@ public static class Code43
             {
                 byte part1 = (byte)(encodedData[0] & 0b0011_1111);
                 byte part2 = (byte)(encodedData[1] & 0b0011_1111);
-                byte num = (byte)(encodedData[2] & 0b0011_1111);
+                byte part3 = (byte)(encodedData[2] & 0b0011_1111);
                 data[0] = (byte)(part1 | (part2 << 6));
-                data[1] = (byte)((part2 >> 2) | (num << 4));
+                data[1] = (byte)((part2 >> 2) | (part3 << 4));
             }
         }
         return resultLen;
