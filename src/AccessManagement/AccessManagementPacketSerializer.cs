@@ -31,10 +31,10 @@ namespace Ixdalin.Net.Amc.Communications.AccessManagement
             // written. Data characters outside ASCII are encoded by ASCII rules rather than
             // rejected.
             int length = accessManagementPacket.Data.Length;
-            byte[] array = new byte[2 + length];
-            array[0] = (byte)accessManagementPacket.Type[0];
-            array[1] = (byte)accessManagementPacket.Type[1];
-            Encoding.ASCII.GetBytes(accessManagementPacket.Data, 0, length, array, 2);
+            byte[] array = new byte[_dataOffset + length];
+            array[_typeOffset] = (byte)accessManagementPacket.Type[0];
+            array[_typeOffset + 1] = (byte)accessManagementPacket.Type[1];
+            Encoding.ASCII.GetBytes(accessManagementPacket.Data, 0, length, array, _dataOffset);
             return array;
         }
 
@@ -57,7 +57,7 @@ namespace Ixdalin.Net.Amc.Communications.AccessManagement
 
             // Two bytes is the smallest valid frame, a type with empty data. The range checks run
             // before any byte is read.
-            if (size < 2)
+            if (size < _typeLength)
             {
                 throw new ArgumentOutOfRangeException("size");
             }
@@ -69,7 +69,7 @@ namespace Ixdalin.Net.Amc.Communications.AccessManagement
 
             // Each byte is widened directly to a char, mirroring the truncating cast used in
             // Serialize.
-            string type = new string(new char[2]
+            string type = new string(new char[_typeLength]
             {
                 (char)buffer[offset],
                 (char)buffer[offset + 1]
@@ -77,8 +77,8 @@ namespace Ixdalin.Net.Amc.Communications.AccessManagement
 
             // For example, offset 0 and size 5 give type bytes 0 to 1 and three data bytes
             // starting at index 2.
-            int count = size - 2;
-            string data = Encoding.ASCII.GetString(buffer, offset + 2, count);
+            int count = size - _dataOffset;
+            string data = Encoding.ASCII.GetString(buffer, offset + _dataOffset, count);
 
             return new AccessManagementPacket(type, data);
         }

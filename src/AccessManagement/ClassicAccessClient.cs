@@ -60,7 +60,7 @@ namespace Ixdalin.Net.Amc.Communications.AccessManagement
         {
             // Only frames that start with the 2 marker byte held in _stx are kept; empty frames
             // are dropped before any index is read.
-            return packet => packet.Length >= 1 && packet[0] == 2 && NotHostSecurePacket(packet);
+            return packet => packet.Length >= 1 && packet[0] == _stx && NotHostSecurePacket(packet);
         }
 
         private static bool NotHostSecurePacket(ReadOnlySpan<byte> packet)

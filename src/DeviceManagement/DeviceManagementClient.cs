@@ -55,12 +55,12 @@ namespace Ixdalin.Net.Amc.Communications.DeviceManagement
              // The first packet the device sends back is its reply to the cold start; the check
              // below tells "q2" from any other type.
              var coldStartReplyPacketContext = accessClient.Client.WhenPacketReceived;
-             IAccessPacket coldStartRequestPacketContext = accessClient.Client.AccessPacketCreator.CreatePacket("l9", "000000020000");
+             IAccessPacket coldStartRequestPacketContext = accessClient.Client.AccessPacketCreator.CreatePacket(_coldStartRequestPacketType, _coldStartPacketData);
             
             var replyColdStart = await accessClient.Client.ResendUntilReplyAvailableAsync(coldStartRequestPacketContext, coldStartReplyPacketContext, linkedCancellationSource.Token)
                 .ConfigureAwait(continueOnCapturedContext: false);
             // A null reply or a reply of another type is treated as failure rather than success.
-            if (replyColdStart?.Type != "q2")
+            if (replyColdStart?.Type != _coldStartReplyPacketType)
             {
                 throw new DeviceOperationFailedException("Failed to run the cold start command on target AMC.");
             }

@@ -37,7 +37,7 @@ internal class DiscoveryPackerSerializer : IDiscoveryPackerSerializer
     private const int _passwordOffset = _subnetMaskOffset + _subnetMaskLength;
     private const int _passwordLength = 8;
     private const int _keyKindOffset = _passwordOffset;
-    private const int _serialOffset = _keyKindOffset + 8;
+    private const int _serialOffset = _keyKindOffset + _passwordLength;
     private const int _serialLength = 18;
     #endregion Offsets
 
@@ -82,7 +82,7 @@ internal class DiscoveryPackerSerializer : IDiscoveryPackerSerializer
         var header = _encoding.GetString(decryptedData, _headerOffset, _headerLength);
         var classname = _encoding.GetString(decryptedData, _deviceClassNameOffset, _deviceClassNameLength);
         char type = _encoding.GetString(decryptedData, _operationTypeOffset, _operationTypeLength)[0];
-        if (header != _askHeader || classname != "IXDALIN-AMC"[.._deviceClassNameLength] || type != _typeRequest)
+        if (header != _askHeader || classname != DiscoveryPacket.DefaultClassName[.._deviceClassNameLength] || type != _typeRequest)
         {
             return false;
         }
@@ -145,7 +145,7 @@ internal class DiscoveryPackerSerializer : IDiscoveryPackerSerializer
         packetBuffer[_keyKindOffset] = packet.DeviceKeyKind == DeviceKeyKind.CustomKey ? (byte)_DeviceKeyKind_Custom : (byte)_DeviceKeyKind_InitialDefault;
 
         // The serial number is an ASCII char array.
-        for (int i = 0; i < packet.SerialNumber.Length && i < _serialLength && i < 18 - 1; i++)
+        for (int i = 0; i < packet.SerialNumber.Length && i < _serialLength && i < _serialLength - 1; i++)
         {
             packetBuffer[_serialOffset + i] = (byte)packet.SerialNumber[i];
         }

@@ -67,9 +67,9 @@ internal class DiscoveryService: IDiscoveryService
         }
 
 
-        DeviceDiscoveryPacket packet = new DeviceDiscoveryPacket(
+        return new DeviceDiscoveryPacket(
             DiscoveryOperation.Response,
-            "IXDALIN-AMC",
+            DiscoveryPacket.DefaultClassName,
             flags,
             response.MacAddress,
             response.SerialNo,
@@ -79,8 +79,6 @@ internal class DiscoveryService: IDiscoveryService
             response.SubnetMask ?? IPAddress.None,
             response.Port,
             response.UsesCustomKey ? DeviceKeyKind.CustomKey : DeviceKeyKind.FixedKey);
-
-        return packet;
     }
 
     #endregion

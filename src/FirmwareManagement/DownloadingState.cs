@@ -31,7 +31,7 @@ internal sealed class DownloadingState : IDownloading
 
         // Pages are at most 512 bytes, so a 1300-byte image goes out as 512, 512 and 276.
         // Pages hold at most 512 bytes; for example, 1300 bytes are sent as 512, 512 and 276.
-        int pageSize = Math.Min(context.BytesRemaining, 512);
+        int pageSize = Math.Min(context.BytesRemaining, FirmwareDownloadContext.PageSize);
         byte[] data = await context.Firmware.GetDataBlockAsync(context.BytesSent, pageSize, cancellationToken).ConfigureAwait(false);
         string dataBlock = Encoding.ASCII.GetString(data, 0, pageSize);
 

@@ -68,7 +68,7 @@ namespace Ixdalin.Net.Amc.Communications.NetworkConfiguration
 
             var packet = new DiscoveryPacket(
                 DiscoveryOperation.SetConfigRequest,
-                "IXDALIN-AMC",
+                DiscoveryPacket.DefaultClassName,
                 flags,
                 discoveredAmcDevice.MacAddress,
                 discoveredAmcDevice.SerialNumber,

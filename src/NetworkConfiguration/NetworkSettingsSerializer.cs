@@ -88,9 +88,7 @@ internal sealed class NetworkSettingsSerializer : INetworkSettingsSerializer
     /// </summary>
     private const int _addressSize = 4;
 
-    /// <summary>
-    /// {@inheritDoc}
-    /// </summary>
+    /// <inheritdoc/>
     public byte[] Serialize(NetworkSettings settings)
     {
         if (settings is null)
@@ -120,7 +118,7 @@ internal sealed class NetworkSettingsSerializer : INetworkSettingsSerializer
         }
 
         var hostName = Encoding.ASCII.GetBytes(settings.Hostname);
-        if (hostName.Length > 14)
+        if (hostName.Length > _nameLength)
         {
             throw new ArgumentException("The hostname is too long.", nameof(NetworkSettings.Hostname));
         }
@@ -156,9 +154,7 @@ internal sealed class NetworkSettingsSerializer : INetworkSettingsSerializer
         return payload;
     }
 
-    /// <summary>
-    /// {@inheritDoc}
-    /// </summary>
+    /// <inheritdoc/>
     public NetworkSettings Deserialize(byte[] buffer)
     {
         if (buffer is null || buffer.Length == 0)
@@ -240,7 +236,7 @@ internal sealed class NetworkSettingsSerializer : INetworkSettingsSerializer
             throw new ArgumentOutOfRangeException(nameof(offset));
         }
 
-        if (length != 4)
+        if (length != _addressSize)
         {
             throw new ArgumentException("Only length of 4 is supported", nameof(length));
         }
@@ -267,7 +263,7 @@ internal sealed class NetworkSettingsSerializer : INetworkSettingsSerializer
             throw new ArgumentOutOfRangeException(nameof(offset));
         }
 
-        if (length != 2)
+        if (length != _portLength)
         {
             throw new ArgumentException("Only length of 2 is supported", nameof(length));
         }
