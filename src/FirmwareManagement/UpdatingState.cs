@@ -31,7 +31,7 @@ namespace Ixdalin.Net.Amc.Communications.FirmwareManagement
                 throw new ArgumentNullException(nameof(context));
             }
 
-            // 10 - Request OS telegram.
+            // Request OS telegram.
             IObservable<IAccessPacket> responseObservable = context.AccessClientSession.Client.WhenPacketReceived
                 .Where(p => _osTelegramReplyPacketTypeRegex.IsMatch(p.Type));
 

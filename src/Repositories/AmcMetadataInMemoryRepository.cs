@@ -21,16 +21,16 @@ internal sealed class AmcMetadataInMemoryRepository : IAmcMetadataRepository
 	private static readonly Lazy<AmcMetadataInMemoryRepository> _lazyRepository = new(() => new AmcMetadataInMemoryRepository());
 	private readonly ConcurrentDictionary<EndPoint, AmcMetadata> _repository;
 
-	// Lazy gives thread-safe creation of the shared instance on first use of GetInstance.
 	public AmcMetadataInMemoryRepository()
 	{
+		// Keys are compared with the session end point comparer, so two end point objects that
+		// it treats as equal share one entry.
 		_repository = new ConcurrentDictionary<EndPoint, AmcMetadata>(new EndPointEqualityComparer());
 	}
 
-	// Keys are compared with the session end point comparer, so two end point objects that
-	// it treats as equal share one entry.
 	public static IAmcMetadataRepository GetInstance()
 	{
+		// Lazy gives thread-safe creation of the shared instance on first use of GetInstance.
 		return _lazyRepository.Value;
     }
 
