@@ -279,7 +279,7 @@ namespace Ixdalin.Net.Amc.Communications {
         /// Used as the length of the one-character 'S' marker read at index 13, not as the length
         /// of the serial number.
         /// </summary>
-        private const int _serialNumberLength = 1;
+        private const int _serialNumberPrefixLength = 1;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="DeviceCommunicationSalt"/> class.
@@ -341,7 +341,7 @@ namespace Ixdalin.Net.Amc.Communications {
             // 'M' and 'S' checks ignore case, so lowercase markers also pass.
             return dcs.Length is _dcsMinLength or _dcsMaxLength &&
                    dcs.StartsWith("M", StringComparison.InvariantCultureIgnoreCase) &&
-                   dcs.Substring(_serialNumberPrefixStartIndex, _serialNumberLength).Equals("S", StringComparison.InvariantCultureIgnoreCase);
+                   dcs.Substring(_serialNumberPrefixStartIndex, _serialNumberPrefixLength).Equals("S", StringComparison.InvariantCultureIgnoreCase);
         }
     }
 
@@ -531,13 +531,13 @@ namespace Ixdalin.Net.Amc.Communications {
             // One Secure multiplex is shared by the access client and the inventory, key and
             // network configuration services over the single DTLS connection.
             var dtlsServiceMultiplexLayer = new MultiplexLayer(ServiceLayer.Secure, this._dtlsTransportLayer);
-            var dtlsClassicAccessClient = new SecureAccessClient(
+            var secureAccessClient = new SecureAccessClient(
                 dtlsServiceMultiplexLayer,
                 new AccessManagementPacketCreator(),
                 new AccessManagementPacketSerializer());
 
             this._secureInventoryService = new SecureInventoryService(dtlsServiceMultiplexLayer);
-            this.AccessControlManagementService = new AccessControlManagementService(dtlsClassicAccessClient);
+            this.AccessControlManagementService = new AccessControlManagementService(secureAccessClient);
             this.KeyManagementService = new KeyManagementService(dtlsServiceMultiplexLayer);
             this.NetworkConfigurationService = new NetworkConfigurationService(dtlsServiceMultiplexLayer);
         }

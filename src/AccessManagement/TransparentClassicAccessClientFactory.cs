@@ -50,17 +50,17 @@ public sealed class TransparentClassicAccessClientFactory : ITransparentClassicA
 
             // The linked source adds a fixed timeout on top of the caller's token; disposing it at
             // the end of the block releases the timer whether creation succeeds or fails.
-            using (var linkedCancellationToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
+            using (var linkedCancellationSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
             {
                 // Cancellation fires at whichever comes first, the caller's token or the default
                 // timeout.
-                linkedCancellationToken.CancelAfter(DefaultTimeIntervals.Timeout);
+                linkedCancellationSource.CancelAfter(DefaultTimeIntervals.Timeout);
 
                 try
                 {
                     this._amcLogger.LogDebug(endPoint, Direction.None, "Creating classic access client session...");
 
-                    udpTransportLayer = await this._udpSessionManager.GetOrCreateSessionAsync(endPoint, linkedCancellationToken.Token)
+                    udpTransportLayer = await this._udpSessionManager.GetOrCreateSessionAsync(endPoint, linkedCancellationSource.Token)
                         .ConfigureAwait(false);
 
                     // The session owns the transport layer: disposing the session disposes the

@@ -66,18 +66,18 @@ public sealed class TransparentSecureAccessClientFactory : ITransparentSecureAcc
 
             IDtlsTransportLayer? dtlsTransportLayer = null;
 
-            using (var linkedCancellationToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
+            using (var linkedCancellationSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
             {
                 // One timeout covers the whole sequence: the DTLS handshake, the service inventory
                 // query and the capability check together must finish within
                 // DefaultTimeIntervals.Timeout.
-                linkedCancellationToken.CancelAfter(DefaultTimeIntervals.Timeout);
+                linkedCancellationSource.CancelAfter(DefaultTimeIntervals.Timeout);
 
                 try
                 {
                     this._amcLogger.LogDebug(endPoint, Direction.None, "Creating secure access client session...");
 
-                    dtlsTransportLayer = await this._dtlsSessionManager.GetOrCreateSessionAsync(endPoint, linkedCancellationToken.Token)
+                    dtlsTransportLayer = await this._dtlsSessionManager.GetOrCreateSessionAsync(endPoint, linkedCancellationSource.Token)
                         .ConfigureAwait(false);
 
                     // Access traffic runs over the Secure service layer multiplexed on the DTLS
@@ -91,7 +91,7 @@ public sealed class TransparentSecureAccessClientFactory : ITransparentSecureAcc
                     // AccessControlManagement; otherwise the DTLS layer is disposed in the catch
                     // block below.
                     var isSupported = await serviceInventoryClient
-                        .IsServiceSupportedAsync(ServiceIdentifier.AccessControlManagement, linkedCancellationToken.Token)
+                        .IsServiceSupportedAsync(ServiceIdentifier.AccessControlManagement, linkedCancellationSource.Token)
                         .ConfigureAwait(false);
                     if (!isSupported)
                     {

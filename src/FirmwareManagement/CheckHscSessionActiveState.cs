@@ -33,9 +33,9 @@ namespace Ixdalin.Net.Amc.Communications.FirmwareManagement
 
             // The reply supplies the serial number and date that the D key is derived from; it is
             // used only when a session answered.
-            var (sessionResponseReceived, osUpgradeReply) = await context.HostSecureClient.IsHscSessionActiveAsync(cancellationToken).ConfigureAwait(false);
+            var (isHscSessionActive, osUpgradeReply) = await context.HostSecureClient.IsHscSessionActiveAsync(cancellationToken).ConfigureAwait(false);
 
-            if (sessionResponseReceived)
+            if (isHscSessionActive)
             {
                 // A new HostSecureContext replaces any earlier one; GetSessionIdState and
                 // SwitchUnsecureState read its DKey.

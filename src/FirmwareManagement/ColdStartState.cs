@@ -60,12 +60,12 @@ namespace Ixdalin.Net.Amc.Communications.FirmwareManagement
                 p => string.Equals(p.Type, _coldStartReplyPacketType, StringComparison.InvariantCulture));
 
             // Send OS Command with resetMode = 0x02: Cold Start
-            var osMessageRequest = context.AccessClientSession.Client.AccessPacketCreator.CreatePacket(
+            var coldStartRequest = context.AccessClientSession.Client.AccessPacketCreator.CreatePacket(
             _coldStartRequestPacketType,
             "000000020000"); // Send CS via SR0
 
             var response = await context.AccessClientSession.Client.ResendUntilReplyAvailableAsync(
-            osMessageRequest,
+            coldStartRequest,
             whenResponseReceived,
             cancellationToken);
 

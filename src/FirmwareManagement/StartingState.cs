@@ -38,14 +38,14 @@ namespace Ixdalin.Net.Amc.Communications.FirmwareManagement
             // pages give "000300010003".
             string data = $"{context.NumberOfPages:d04}0001{context.NumberOfPages:d04}";
 
-            var osMessageRequest = context.AccessClientSession.Client.AccessPacketCreator.CreatePacket(
+            var startRequest = context.AccessClientSession.Client.AccessPacketCreator.CreatePacket(
                                                                   _startRequestPacketType,
                                                                   data);
 
             // This is sent once with no reply awaited, because the device restarts into the new
             // firmware.
             await context.AccessClientSession.Client.SendAsync(
-                                                        osMessageRequest,
+                                                        startRequest,
                                                         cancellationToken)
                                                     .ConfigureAwait(false);
 

@@ -9,8 +9,8 @@ internal interface ISaltGenerator
         /// <summary>
         /// Generate a random byte array.
         /// </summary>
-        /// <param name="slatLength">The expected length of the generated salt.</param>
+        /// <param name="saltLength">The expected length of the generated salt.</param>
         /// <returns>The generated random bytes.</returns>
-        byte[] Generate(int slatLength);
+        byte[] Generate(int saltLength);
     }
 }

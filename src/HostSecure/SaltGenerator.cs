@@ -7,8 +7,8 @@ namespace Ixdalin.Net.Amc.Communications.HostSecure;
 
 internal sealed class SaltGenerator : ISaltGenerator
 {
-    public byte[] Generate(int slatLength)
+    public byte[] Generate(int saltLength)
     {
-        return RandomNumberGenerator.GetBytes(slatLength);
+        return RandomNumberGenerator.GetBytes(saltLength);
     }
 }

@@ -1,7 +1,7 @@
 /*
  * Opens key-management sessions on SmartSec devices: a DTLS session from the shared session
  * manager, the Secure multiplex layer on it, and a check that the device offers the KeyManagement
- * service before a KeyManagementClient is handed out. Modelled on TransparentSecureAccessClientFactory.
+ * service before a KeyManagementClient is handed out.
  */
 using Ixdalin.Net.Amc.Communications.Extensions;
 using Ixdalin.Net.Amc.Communications.Layers.Multiplex;
@@ -59,17 +59,17 @@ public sealed class KeyManagementClientFactory : IKeyManagementClientFactory
         endPoint.ThrowIfInvalid();
 
         IDtlsTransportLayer dtlsTransportLayer = null;
-        using var linkedCancellationToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        linkedCancellationToken.CancelAfter(DefaultTimeIntervals.Timeout);
+        using var linkedCancellationSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        linkedCancellationSource.CancelAfter(DefaultTimeIntervals.Timeout);
         try
         {
             _amcLogger.LogDebug(endPoint, Direction.None, "Creating key management client session...");
-            dtlsTransportLayer = await _dtlsSessionManager.GetOrCreateSessionAsync(endPoint, linkedCancellationToken.Token)
+            dtlsTransportLayer = await _dtlsSessionManager.GetOrCreateSessionAsync(endPoint, linkedCancellationSource.Token)
                 .ConfigureAwait(false);
 
             var secureMultiplexLayer = new MultiplexLayer(ServiceLayer.Secure, dtlsTransportLayer);
             var isSupported = await _serviceInventoryClientFactory.Create(secureMultiplexLayer)
-                .IsServiceSupportedAsync(ServiceIdentifier.KeyManagement, linkedCancellationToken.Token)
+                .IsServiceSupportedAsync(ServiceIdentifier.KeyManagement, linkedCancellationSource.Token)
                 .ConfigureAwait(false);
             if (!isSupported)
             {

@@ -12,7 +12,7 @@ internal sealed class SessionStore<T> : ISessionStore<T>
 {
     #region Static
 
-    private static readonly Lazy<SessionStore<T>> _lazyCommunicationSession;
+    private static readonly Lazy<SessionStore<T>> _lazyInstance;
     /// <summary>
     /// Static per closed generic type, so every SessionStore&lt;T&gt; for the same T shares one
     /// dictionary keyed by endpoint equality.
@@ -24,7 +24,7 @@ internal sealed class SessionStore<T> : ISessionStore<T>
     /// </summary>
     static SessionStore()
     {
-        _lazyCommunicationSession = new Lazy<SessionStore<T>>(() => new SessionStore<T>());
+        _lazyInstance = new Lazy<SessionStore<T>>(() => new SessionStore<T>());
         // Endpoints are matched with EndPointEqualityComparer rather than reference equality, so
         // equal addresses built separately find the same session.
         _sessions = new ConcurrentDictionary<EndPoint, SessionReference>(new EndPointEqualityComparer());
@@ -51,7 +51,7 @@ internal sealed class SessionStore<T> : ISessionStore<T>
     /// <returns>The singleton instance.</returns>
     public static ISessionStore<T> GetInstance()
     {
-        return _lazyCommunicationSession.Value;
+        return _lazyInstance.Value;
     }
 
     /// <inheritdoc />

@@ -90,7 +90,7 @@ namespace Ixdalin.Net.Amc.Communications.Layers.Discovery
         /// <summary>
         /// List of subnetworks for corresponding socket. It has same count as _amcSockets.
         /// </summary>
-        private Dictionary<SubNetwork, IAmcSocket> _subnetForSocket;
+        private Dictionary<SubNetwork, IAmcSocket> _socketForSubnet;
 
         /// <summary>
         /// Defines if the object has been disposed.
@@ -129,7 +129,7 @@ namespace Ixdalin.Net.Amc.Communications.Layers.Discovery
             _discoveryPacketSerializer = discoveryPacketSerializer ?? throw new ArgumentNullException(nameof(discoveryPacketSerializer));
             _subNetworks = new List<SubNetwork>();
             _amcSockets = new List<IAmcSocket>();
-            _subnetForSocket = new Dictionary<SubNetwork, IAmcSocket>();
+            _socketForSubnet = new Dictionary<SubNetwork, IAmcSocket>();
             _whenPacketDiscovered = new Subject<DiscoveryResult>();
             _receiveCancellationTokenSource = new CancellationTokenSource();
             _remoteAmcEndpoint = remoteAmcEndpoint;
@@ -151,7 +151,7 @@ namespace Ixdalin.Net.Amc.Communications.Layers.Discovery
         public async Task SendAsync(DiscoveryPacket packet, CancellationToken cancellationToken)
         {
             var subNetworks = _subNetworks;
-            var subnetForSocket = _subnetForSocket;
+            var socketForSubnet = _socketForSubnet;
             var amcSockets = _amcSockets;
 
             ThrowIfObjectIsDisposed();
@@ -166,7 +166,7 @@ namespace Ixdalin.Net.Amc.Communications.Layers.Discovery
             {
                 foreach (var subnet in subNetworks)
                 {
-                    var socket = subnetForSocket[subnet];
+                    var socket = socketForSubnet[subnet];
                     foreach (var target in subnet.TargetAddresses)
                     {
                         await socket.SendToAsync(data, target, cancellationToken).ConfigureAwait(false);
@@ -193,7 +193,7 @@ namespace Ixdalin.Net.Amc.Communications.Layers.Discovery
             _receiveCancellationTokenSource?.Cancel();
             _receiveCancellationTokenSource?.Dispose();
             _subNetworks = null;
-            _subnetForSocket = null;
+            _socketForSubnet = null;
 
             // the empty list replaces the current sockets
             var closingSockets = _noSockets;
@@ -225,7 +225,7 @@ namespace Ixdalin.Net.Amc.Communications.Layers.Discovery
                     newSocket.Bind(network.SourceAddress);
                     newSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
                     _amcSockets.Add(newSocket);
-                    _subnetForSocket.Add(network, newSocket);
+                    _socketForSubnet.Add(network, newSocket);
                 }
             }
             else

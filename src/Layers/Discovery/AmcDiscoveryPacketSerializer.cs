@@ -315,7 +315,7 @@ namespace Ixdalin.Net.Amc.Communications.Layers.Discovery
             var hostname = GetZeroTerminatedString(data, _nameOffset, _nameLength);
             var port = data[_portOffset + 0] | (ushort)(data[_portOffset + 1] << 8);
             var gatewayAddress = GetIpAddress(data, _gatewayAddressOffset);
-            var subnetAddress = GetIpAddress(data, _subnetMaskOffset);
+            var subnetMask = GetIpAddress(data, _subnetMaskOffset);
 
             var serialNumberMaximumLength = flags.HasFlag(DiscoveryPacketFlags.HasExtendedData)
                 ? _serialLength
@@ -335,7 +335,7 @@ namespace Ixdalin.Net.Amc.Communications.Layers.Discovery
                     hostname,
                     staticAddress,
                     gatewayAddress,
-                    subnetAddress,
+                    subnetMask,
                     port,
                     useCustomKey);
             }
@@ -351,7 +351,7 @@ namespace Ixdalin.Net.Amc.Communications.Layers.Discovery
                     hostname,
                     staticAddress,
                     gatewayAddress,
-                    subnetAddress,
+                    subnetMask,
                     port,
                     devicePassword);
             }

@@ -87,18 +87,18 @@ namespace Ixdalin.Net.Amc.Communications.Layers.Discovery
                 throw new ArgumentNullException(nameof(unicastAddress));
             }
 
-            var ipAdressBytes = unicastAddress.Address.GetAddressBytes();
+            var ipAddressBytes = unicastAddress.Address.GetAddressBytes();
             var subnetMaskBytes = unicastAddress.IPv4Mask.GetAddressBytes();
 
-            if (ipAdressBytes.Length != subnetMaskBytes.Length)
+            if (ipAddressBytes.Length != subnetMaskBytes.Length)
             {
                 return null;
             }
 
-            var broadcastAddress = new byte[ipAdressBytes.Length];
-            for (var i = 0; i < ipAdressBytes.Length; i++)
+            var broadcastAddress = new byte[ipAddressBytes.Length];
+            for (var i = 0; i < ipAddressBytes.Length; i++)
             {
-                broadcastAddress[i] = (byte)(ipAdressBytes[i] | ~subnetMaskBytes[i]);
+                broadcastAddress[i] = (byte)(ipAddressBytes[i] | ~subnetMaskBytes[i]);
             }
 
             return new IPAddress(broadcastAddress);

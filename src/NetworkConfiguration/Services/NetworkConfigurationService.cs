@@ -7,7 +7,7 @@ namespace Ixdalin.Net.Amc.Communications.NetworkConfiguration.Services;
 
 internal class NetworkConfigurationService : INetworkConfigurationService, IDisposable
 {
-    private const int _maxPacketLength = 30;
+    private const int _packetLength = 30;
     private readonly IMultiplexLayer _secureMultiplexLayer;
     private readonly INetworkSettingsSerializer _networkSettingsSerializer;
     private readonly Subject<NetworkSettings> _subject;
@@ -45,7 +45,7 @@ internal class NetworkConfigurationService : INetworkConfigurationService, IDisp
 
     private async Task HandleRequestAsync(MultiplexPacket multiplexPacket, CancellationToken cancellationToken)
     {
-        if (multiplexPacket.Payload.Length != _maxPacketLength)
+        if (multiplexPacket.Payload.Length != _packetLength)
         {
             await SendResponseAsync(Reply.UnsupportedLength).ConfigureAwait(false);
             return;

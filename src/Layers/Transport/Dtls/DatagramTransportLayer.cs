@@ -129,7 +129,7 @@ internal sealed class DatagramTransportLayer : IDtlsTransportLayer
    private Task ReceiverBackgroundAsync(CancellationToken cancellationToken) =>
       Task.Run(() =>
       {
-         var receivedBytes = new byte[_mtuSize];
+         var receiveBuffer = new byte[_mtuSize];
          var waitTimeInMs = (int)DefaultTimeIntervals.WaitTimeInMs;
 
          // Receive waits at most this long, so the cancellation check runs at least once
@@ -142,12 +142,12 @@ internal sealed class DatagramTransportLayer : IDtlsTransportLayer
 
                // Only a positive count publishes anything; -1 on timeout or 0 from a missing
                // client just loops again.
-               var numberOfReceivedBytes = _dtlsClient?.Receive(receivedBytes, 0, receivedBytes.Length, waitTimeInMs) ?? 0;
+               var numberOfReceivedBytes = _dtlsClient?.Receive(receiveBuffer, 0, receiveBuffer.Length, waitTimeInMs) ?? 0;
                if (numberOfReceivedBytes > 0)
                {
                   // The buffer is reused on every pass, so only the received prefix is copied into
                   // a new array before it is published.
-                  var result = new DtlsReceivedResult(receivedBytes.Take(numberOfReceivedBytes).ToArray());
+                  var result = new DtlsReceivedResult(receiveBuffer.Take(numberOfReceivedBytes).ToArray());
                   _whenPacketReceived.SafeOnNext(result);
                }
             }

@@ -16,10 +16,10 @@ internal sealed class AmcUdpClient : IAmcUdpClient
     public AmcUdpClient(int port = 0)
     {
         _udpClient = new UdpClient(port);
-        var serverIpEndPoint = _udpClient.Client.LocalEndPoint as IPEndPoint;
+        var localIpEndPoint = _udpClient.Client.LocalEndPoint as IPEndPoint;
         // Reads back the bound port, so a request for port 0 still reports the port actually
         // assigned.
-        ListenerPort = serverIpEndPoint?.Port ?? 0;
+        ListenerPort = localIpEndPoint?.Port ?? 0;
     }
     public Task ConnectAsync(IPEndPoint endpoint, CancellationToken cancellationToken)
     {
