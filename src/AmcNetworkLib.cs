@@ -892,10 +892,7 @@ namespace Ixdalin.Net.Amc.Communications.SessionManagement {
                     var entry = new KeyValuePair<EndPoint, CachedSession>(endPoint, session);
                     this._sessions.TryRemove(entry);
                     // The DTLS layer is disposed before the UDP layer beneath it.
-                    // Removal matches both key and value, so a newer session cached for the
-                    // endpoint after ForceNewSession is not removed.
                     session.TransportLayer.Dispose();
-                    // The DTLS layer is disposed before the UDP layer it runs on.
                     session.LowerLayer.Dispose();
                 }
             }

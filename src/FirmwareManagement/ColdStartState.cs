@@ -69,17 +69,14 @@ namespace Ixdalin.Net.Amc.Communications.FirmwareManagement
             whenResponseReceived,
             cancellationToken);
 
+            // With no reply the state is kept and the cold start is sent again on the next
+            // run.
             if (response != null)
             {
                 // The device needs time to restart before the bootloader can answer the os
                 // telegram; cancellation cuts the wait short.
-                // The delay gives the device time to restart before it is polled; a cancelled token
-                // ends the wait with an exception.
-                // Same request and reply types as a download page; only the fixed content differs.
                 await Task.Delay(_waitTimeSpan, cancellationToken).ConfigureAwait(false);
 
-                // With no reply the state is kept and the cold start is sent again on the next
-                // run.
                 context.State = new CheckBootloaderActiveState();
             }
         }

@@ -29,7 +29,6 @@ internal sealed class DownloadingState : IDownloading
 
         context.DownloadProgress?.Report(new FirmwareDownloadProgress(FirmwareDownloadStage.Downloading, context.Progress));
 
-        // Pages are at most 512 bytes, so a 1300-byte image goes out as 512, 512 and 276.
         // Pages hold at most 512 bytes; for example, 1300 bytes are sent as 512, 512 and 276.
         int pageSize = Math.Min(context.BytesRemaining, FirmwareDownloadContext.PageSize);
         byte[] data = await context.Firmware.GetDataBlockAsync(context.BytesSent, pageSize, cancellationToken).ConfigureAwait(false);
@@ -48,8 +47,6 @@ internal sealed class DownloadingState : IDownloading
         // page is sent on the next run.
         if (context.CurrentPage == downloadingAckPacket.FirmwareAcknowledgedPage())
         {
-            // The counters move only when the device confirms this exact page; otherwise the state
-            // stays unchanged and the same page is sent again on the next run.
             context.CurrentPage++;
             context.BytesSent += pageSize;
             context.BytesRemaining -= pageSize;

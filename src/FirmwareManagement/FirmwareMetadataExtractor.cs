@@ -112,7 +112,6 @@ namespace Ixdalin.Net.Amc.Communications.FirmwareManagement
         private static string ExtractModernFirmwareVariant(ReadOnlySpan<byte> header)
         {
             // Bytes 320 to 351, trimmed the same way as the modern version.
-            // Bytes 320 to 351, trimmed the same way as the version text.
             return Encoding.ASCII.GetString(header.Slice(320, 32)).TrimEnd('\0', ' ');
         }
 
@@ -120,8 +119,6 @@ namespace Ixdalin.Net.Amc.Communications.FirmwareManagement
         {
             // Bytes 17 to 19 must hold the marker "FFS". Without it the header carries no extended
             // flags, so the modern version, the variant and secure key support all read as absent.
-            // Bytes 17 to 19 must hold the three marker characters; otherwise there is no flags word
-            // and every extended feature reads as absent.
             if (header[17] != 'F' || header[18] != 'F' || header[19] != 'S')
             {
                 return ExtendedFirmwareFlags.None;

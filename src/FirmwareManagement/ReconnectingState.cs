@@ -36,8 +36,6 @@ internal sealed class ReconnectingState : IDownloading
                 // Only timeouts are retried: the first three fail silently and the fourth
                 // rethrows, giving four tries in all; other exceptions propagate at once.
                 if (retry++ >= 3) throw;
-                // Only timeouts are retried: the first try plus three retries, four attempts
-                // in all, before the TimeoutException is rethrown.
                 continue;
             }
 

@@ -100,8 +100,6 @@ internal sealed class UdpSessionManager : ISessionManager<IUdpTransportLayer>
 
                 // The closure captures this exact session object, so cleanup acts on it even if
                 // the cache later holds a different session for the same endpoint.
-                // The closure captures this session object, so cleanup affects it even after
-                // it has been replaced in the cache.
                 return new LayerWrapper(session.TransportLayer, () => CleanupSession(endPoint, session));
             }
 
@@ -235,7 +233,6 @@ internal sealed class UdpSessionManager : ISessionManager<IUdpTransportLayer>
             TransportLayer = transport ?? throw new ArgumentNullException(nameof(transport));
             // Starts at 1 because it is only ever created on behalf of the caller that connected
             // it.
-            // Starts at 1 for the caller that created it.
             ReferenceCount = 1;
         }
 

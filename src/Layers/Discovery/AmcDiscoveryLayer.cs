@@ -38,7 +38,6 @@ namespace Ixdalin.Net.Amc.Communications.Layers.Discovery
         /// <summary>
         /// The empty socket list used after the layer has been disposed.
         /// </summary>
-        // nothing to do if stopping.
         private static readonly List<IAmcSocket> _noSockets = new List<IAmcSocket>();
 
         /// <summary>
@@ -249,6 +248,7 @@ namespace Ixdalin.Net.Amc.Communications.Layers.Discovery
             catch
             {
                 // Background method fails silently
+                // nothing to do if stopping.
             }
         }
 
