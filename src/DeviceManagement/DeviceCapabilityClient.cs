@@ -4,7 +4,7 @@ namespace Ixdalin.Net.Amc.Communications.DeviceManagement
     using System.Threading;
     using System.Threading.Tasks;
     using Ixdalin.Net.Amc.Communications.Layers.Transport;
-    using ITransportLayerExtensions = Ixdalin.Net.Amc.Communications.Extensions.TransportLayerExtensions;
+    using Ixdalin.Net.Amc.Communications.Extensions;
 
     /// <inheritdoc />
     internal sealed class DeviceCapabilityClient : IDeviceCapabilityClient
@@ -37,7 +37,7 @@ namespace Ixdalin.Net.Amc.Communications.DeviceManagement
                 // Disposing the linked source after the await is safe because the result has
                 // already been received; cancellation surfaces as an exception from the transport
                 // call.
-                return await ITransportLayerExtensions.IsSmartSecSupportedAsync(this._udpTransportLayer, linkedCancellationSource.Token);
+                return await TransportLayerExtensions.IsSmartSecSupportedAsync(this._udpTransportLayer, linkedCancellationSource.Token);
             }
         }
 
@@ -49,7 +49,7 @@ namespace Ixdalin.Net.Amc.Communications.DeviceManagement
                 linkedCancellationSource.CancelAfter(DefaultTimeIntervals.Timeout);
                 // Only the first element of the returned tuple is reported as the session state;
                 // the other element is discarded here.
-                return (await ITransportLayerExtensions.IsHscSessionActiveAsync(this._udpTransportLayer, linkedCancellationSource.Token).ConfigureAwait(false)).Item1;
+                return (await TransportLayerExtensions.IsHscSessionActiveAsync(this._udpTransportLayer, linkedCancellationSource.Token).ConfigureAwait(false)).Item1;
             }
         }
     }
