@@ -64,12 +64,12 @@ namespace Ixdalin.Net.Amc.Communications.Layers.Discovery
                     continue;
                 }
 
-                var target1 = new IPEndPoint(broadcastAddress, _amcBroadcastPort);
-                var target2 = new IPEndPoint(IPAddress.Broadcast, _amcBroadcastPort);
+                var directedBroadcastTarget = new IPEndPoint(broadcastAddress, _amcBroadcastPort);
+                var limitedBroadcastTarget = new IPEndPoint(IPAddress.Broadcast, _amcBroadcastPort);
 
                 networks.Add(new SubNetwork(
                     source,
-                    new[] { target1, target2 }));
+                    new[] { directedBroadcastTarget, limitedBroadcastTarget }));
             }
 
             return networks;
