@@ -2,8 +2,9 @@
  * Client-side UDP transport over an IAmcUdpClient tied to one remote endpoint. ConnectAsync
  * connects the client, captures the local address, and starts a fire-and-forget loop that
  * publishes every non-empty datagram on WhenPacketReceived until Dispose cancels it or a receive
- * fails; a refused datagram (the device's port closed) is no failure. SendAsync sends to the connected endpoint and treats a partial send as an error. After
- * Dispose, ConnectAsync and SendAsync throw ObjectDisposedException.
+ * fails; a refused datagram (the device's port closed) is no failure. SendAsync sends to the
+ * connected endpoint and treats a partial send as an error. After Dispose, ConnectAsync and
+ * SendAsync throw ObjectDisposedException.
  */
 using System.Net;
 using System.Net.Sockets;
